@@ -1,0 +1,41 @@
+namespace BranoMex.DataAbstract.Linq
+{
+    using global::System;
+    using BranoMex.DataAbstract.IL;
+    using global::System.Collections.Generic;
+    using BranoMex.DataAbstract.Linq;
+    using BranoMex.DataAbstract.Schema;
+    using global::System.ComponentModel;
+    using global::System.Runtime.InteropServices;
+    using BranoMex.DataAbstract.Utils;
+    using global::System.Threading;
+
+    [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
+    internal partial class InsertWorker<T> where T: class, new()
+    {
+        // Fields
+        private T fData;
+        private DeltaChange fChange;
+
+        // Methods
+        public InsertWorker(T aData, RemoteTable<T> aTable, DeltaChange aChange)
+        {
+            this.fData = aData;
+            this.fTable = aTable;
+            this.fChange = aChange;
+        }
+
+        public void Changed(object sender, PropertyChangedEventArgs args)
+        {
+            int index = this.fChange.Delta.GetFieldIndexInValueArray(args.PropertyName);
+            if (index >= 0)
+            {
+                this.fChange.NewValues.set_Values(index, this.fTable.Properties[index].GetValue(this.fData, null));
+            }
+            if (this.fTable.fDataAdapter.InitScriptProvider())
+            {
+                this.fTable.fDataAdapter.ScriptProvider.BeforePost(this.fChange);
+            }
+        }
+    }
+}

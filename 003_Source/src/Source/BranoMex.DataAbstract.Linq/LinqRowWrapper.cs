@@ -1,0 +1,97 @@
+namespace BranoMex.DataAbstract.Linq
+{
+    using global::System;
+    using global::System.Collections;
+    using BranoMex.DataAbstract.Linq;
+    using BranoMex.DataAbstract.Schema;
+    using global::System.ComponentModel;
+    using global::System.Data;
+    using global::System.Data.Common;
+    using global::System.Data.SqlClient;
+    using global::System.Drawing;
+    using global::System.Runtime.CompilerServices;
+    using global::System.Runtime.InteropServices;
+    using BranoMex.DataAbstract.Utils;
+
+    [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
+    internal class LinqRowWrapper<T> : IRowHelper
+    {
+        // Fields
+        private IRemoteTable fRow;
+        private T fData;
+
+        // Methods
+        public LinqRowWrapper(IRemoteTable aRow, T aData)
+        {
+            this.fRow = aRow;
+            this.fData = aData;
+        }
+
+        // Properties
+        public string TableName
+        {
+            get
+            {
+                return this.fRow.TableName;
+            }
+        }
+
+        public object get_PreviousValues(int index)
+        {
+            return null;
+        }
+
+        public object get_CurrentValues(string index)
+        {
+            return this.fRow.Properties[this.fRow.Schema.Fields.IndexOfName(index)].GetValue(this.fData, null);
+        }
+
+        public void set_CurrentValues(string index, object value)
+        {
+            this.fRow.Properties[this.fRow.Schema.Fields.IndexOfName(index)].SetValue(this.fData, value, null);
+        }
+
+        public object get_PreviousValues(string index)
+        {
+            return null;
+        }
+
+        public object get_CurrentValues(int index)
+        {
+            return this.fRow.Properties[index].GetValue(this.fData, null);
+        }
+
+        public void set_CurrentValues(int index, object value)
+        {
+            this.fRow.Properties[index].SetValue(this.fData, value, null);
+        }
+
+        public DataType get_FieldType(int index)
+        {
+            return this.fRow.Schema.Fields[index].DataType;
+        }
+
+        public string get_FieldName(int index)
+        {
+            return this.fRow.Schema.Fields[index].Name;
+        }
+
+        public int FieldCount
+        {
+            get
+            {
+                return this.fRow.Schema.Fields.Count;
+            }
+        }
+
+        public bool get_Changed(int index)
+        {
+            return true;
+        }
+
+        public bool get_Changed(string index)
+        {
+            return true;
+        }
+    }
+}

@@ -1,0 +1,1205 @@
+using System;
+
+namespace BranoMex.DataAbstract.Scripting
+{
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class WhereParameterWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+	{
+		internal WhereParameterWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
+		{
+		}
+
+		public string name
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).ParameterName;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).ParameterName = (string)((string)(value));
+			}
+		}
+		public int size
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Size;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Size = (int)((int)(value));
+			}
+		}
+		public string type
+		{
+			get
+			{
+				return ((Enum)(((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Type)).ToString();
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Type = (BranoMex.DataAbstract.Schema.DataType)((BranoMex.DataAbstract.Schema.DataType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.DataType), (string)value, true)));
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class WhereConstantWrapper : global::BranoMex.DataAbstract.Scripting.WhereParameterWrapper
+	{
+		internal WhereConstantWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
+		{
+		}
+
+		public object value
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Expressions.ConstantExpression)(fWhere)).Value;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Expressions.ConstantExpression)(fWhere)).Value = (object)((object)(value));
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class WhereFieldWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+	{
+		internal WhereFieldWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
+		{
+		}
+
+		public string table
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).TableName;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).TableName = (string)((string)(value));
+			}
+		}
+		public string field
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).FieldName;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).FieldName = (string)((string)(value));
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class WhereMacroWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+	{
+		public void add(WhereBuilderWrapper val)
+		{
+			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Add((BranoMex.DataAbstract.Expressions.WhereExpression)val);
+		}
+		public void removeAt(int no)
+		{
+			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).RemoveAt((int)no);
+		}
+		public void insert(int no, WhereBuilderWrapper val)
+		{
+			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Insert((int)no, (BranoMex.DataAbstract.Expressions.WhereExpression)val);
+		}
+		internal WhereMacroWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
+		{
+		}
+
+		public int count
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Count;
+			}
+			
+		}
+		[System.Runtime.CompilerServices.IndexerName("items")]
+		public WhereBuilderWrapper this[int no]
+		{
+			get
+			{
+				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere))[no];
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere))[no] = (BranoMex.DataAbstract.Expressions.WhereExpression)value;
+			}
+		}
+		public string name
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Name;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Name = (string)((string)(value));
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class WhereBetweenWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+	{
+		internal WhereBetweenWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
+		{
+		}
+
+		public WhereBuilderWrapper lower
+		{
+			get
+			{
+				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Lower;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Lower = (BranoMex.DataAbstract.Expressions.WhereExpression)(value);
+			}
+		}
+		public WhereBuilderWrapper upper
+		{
+			get
+			{
+				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Upper;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Upper = (BranoMex.DataAbstract.Expressions.WhereExpression)(value);
+			}
+		}
+		public WhereBuilderWrapper value
+		{
+			get
+			{
+				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Expression;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Expression = (BranoMex.DataAbstract.Expressions.WhereExpression)(value);
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class SchemaWrapper
+	{
+		private SchemaListWrapper fupdateRules;
+		private SchemaListWrapper fRelationships;
+		private SchemaListWrapper fcommands;
+		private SchemaListWrapper fDatatables;
+		private BranoMex.DataAbstract.Schema.Schema fSchema;
+		internal SchemaWrapper(BranoMex.DataAbstract.Schema.Schema aSchema)
+		{
+			fSchema = aSchema;
+			fupdateRules = new SchemaListWrapper(aSchema.UpdateRules);
+			fRelationships = new SchemaListWrapper(aSchema.Relationships);
+			fcommands = new SchemaListWrapper(aSchema.Commands);
+			System.Collections.Generic.List<BranoMex.DataAbstract.Schema.SchemaDataTable> all = new System.Collections.Generic.List<BranoMex.DataAbstract.Schema.SchemaDataTable>();
+			all.AddRange(aSchema.DataTables);
+			if (aSchema.UnionDataTables != null)
+			{
+				foreach (BranoMex.DataAbstract.Schema.SchemaUnionDataTable i in aSchema.UnionDataTables)
+				{
+					all.Add(i);
+				}
+			}
+			if (aSchema.JoinDataTables != null)
+			{
+				foreach (BranoMex.DataAbstract.Schema.SchemaJoinDataTable i in aSchema.JoinDataTables)
+				{
+					all.Add(i);
+				}
+			}
+			fDatatables = new SchemaListWrapper(all);
+		}
+
+		public SchemaCommandWrapper findCommand(string aName)
+		{
+			return ((SchemaCommandWrapper)(fSchema.Commands).FindItem(aName));
+		}
+
+		public SchemaDataTableWrapper findDataTable(string aName)
+		{
+			return ((SchemaDataTableWrapper)(fSchema.FindDataset(aName)));
+		}
+
+		public SchemaListWrapper dataTables
+		{
+			get
+			{
+				return fDatatables;
+			}
+			
+		}
+		public SchemaListWrapper commands
+		{
+			get
+			{
+				return fcommands;
+			}
+		}
+		public SchemaListWrapper relationships
+		{
+			get
+			{
+				return fRelationships;
+			}
+		}
+		public SchemaListWrapper updateRules
+		{
+			get
+			{
+				return fupdateRules;
+			}
+		}
+		public int version
+		{
+			get
+			{
+				return fSchema.Version;
+			}
+			set
+			{
+                fSchema.Version = (int)((int)(value));
+			}
+		}
+		public string customAttributes
+		{
+			get
+			{
+				return fSchema.CustomAttributes;
+			}
+			set
+			{
+                fSchema.CustomAttributes = (string)((string)(value));
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class SchemaListWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+	{
+		internal System.Collections.IList fList;
+		public SchemaListWrapper(System.Collections.IList aList)
+		{
+			fList = aList;
+		}
+
+		public void add(object aitem)
+		{
+			fList.Add(SchemaListWrapper.Unwrap(aitem));
+		}
+		public void removeAt(int no)
+		{
+			fList.RemoveAt(no);
+		}
+		public object find(string aName)
+		{
+			if (fList != null)
+				foreach (BranoMex.Common.Collections.INamedObject obj in fList)
+				{
+					if (obj.Name == aName)
+						return this.Wrap(obj);
+				}
+			return null;
+		}
+		public virtual object Wrap(object o)
+		{
+			if (o is ISchemaWrapper)
+				return o;
+			else if (o is BranoMex.DataAbstract.Schema.SchemaDataTable)
+				return new SchemaDataTableWrapper(o as BranoMex.DataAbstract.Schema.SchemaDataTable);
+			else if (o is BranoMex.DataAbstract.Schema.SchemaCommand)
+				return new SchemaCommandWrapper(o as BranoMex.DataAbstract.Schema.SchemaCommand);
+			else if (o is BranoMex.DataAbstract.Schema.SchemaRelationship)
+				return new SchemaRelationshipWrapper(o as BranoMex.DataAbstract.Schema.SchemaRelationship);
+			else if (o is BranoMex.DataAbstract.Schema.SchemaUpdateRule)
+				return new SchemaUpdateRuleWrapper(o as BranoMex.DataAbstract.Schema.SchemaUpdateRule);
+			else if (o is BranoMex.DataAbstract.Schema.SchemaField)
+				return new SchemaFieldWrapper(o as BranoMex.DataAbstract.Schema.SchemaField);
+			else if (o is BranoMex.DataAbstract.Schema.SchemaParameter)
+				return new SchemaParameterWrapper(o as BranoMex.DataAbstract.Schema.SchemaParameter);
+			else if (o is BranoMex.DataAbstract.Schema.SchemaSQLStatement)
+				return new SchemaSQLStatementWrapper(o as BranoMex.DataAbstract.Schema.SchemaSQLStatement);
+			else if (o is BranoMex.DataAbstract.Schema.SchemaColumnMapping)
+				return new SchemaColumnMappingWrapper(o as BranoMex.DataAbstract.Schema.SchemaColumnMapping);
+			else if (o is BranoMex.DataAbstract.Schema.SchemaUnionSourceTable)
+				return new SchemaUnionSourceTableWrapper(o as BranoMex.DataAbstract.Schema.SchemaUnionSourceTable);
+			else if (o is Delta)
+				return new DeltaWrapper(null, o as Delta);
+			return null;
+		}
+		public static object Unwrap(object o)
+		{
+			var w = o as ISchemaWrapper;
+			return o is ISchemaWrapper ? w.Native : null;
+		}
+		object ISchemaWrapper.Native
+		{
+			get
+			{
+				return fList;
+			}
+		}
+		public int count
+		{
+			get
+			{
+				return fList.Count;
+			}
+			
+		}
+		public object this[int i]
+		{
+			get
+			{
+				return this.Wrap(fList[i]);
+			}
+			set
+			{
+				fList[i] = SchemaListWrapper.Unwrap(value);
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class SchemaSQLElementWrapper
+	{
+		private SchemaListWrapper fparameters;
+		private SchemaListWrapper fstatements;
+		private BranoMex.DataAbstract.Schema.SQLSchemaElement fElement;
+		public WhereBuilderWrapper whereBuilder
+		{
+			get
+			{
+				return (WhereBuilderWrapper)BranoMex.DataAbstract.Expressions.WhereExpression.FromString(where);
+			}
+			set
+			{
+                where = value == null || value.fWhere == null ? null : value.fWhere.ToXmlString();
+			}
+		}
+		public SchemaSQLElementWrapper(BranoMex.DataAbstract.Schema.SQLSchemaElement aElement)
+		{
+			fElement = aElement;
+			fstatements = new SchemaListWrapper(fElement.Statements);
+			fparameters = new SchemaListWrapper(fElement.Parameters);
+		}
+
+		public SchemaListWrapper statements
+		{
+			get
+			{
+				return fstatements;
+			}
+			
+		}
+		public SchemaListWrapper parameters
+		{
+			get
+			{
+				return fparameters;
+			}
+			
+		}
+		public string where
+		{
+			get
+			{
+				return fElement.DynamicWhereXML;
+			}
+			set
+			{
+                fElement.DynamicWhereXML = (string)((string)(value));
+			}
+		}
+		public string customAttributes
+		{
+			get
+			{
+				return fElement.CustomAttributes;
+			}
+			set
+			{
+                fElement.CustomAttributes = (string)((string)(value));
+			}
+		}
+		public bool @public
+		{
+			get
+			{
+				return fElement.IsPublic;
+			}
+			set
+			{
+                fElement.IsPublic = (bool)((bool)(value));
+			}
+		}
+		public string businessClassID
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fElement).BusinessClassID;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fElement).BusinessClassID = (string)((string)(value));
+			}
+		}
+		public string description
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaElement)fElement).Description;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaElement)fElement).Description = (string)((string)(value));
+			}
+		}
+		public string name
+		{
+			get
+			{
+				return ((BranoMex.Common.Collections.NamedObject)fElement).Name;
+			}
+			set
+			{
+                ((BranoMex.Common.Collections.NamedObject)fElement).Name = (string)((string)(value));
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class SchemaCommandWrapper : global::BranoMex.DataAbstract.Scripting.SchemaSQLElementWrapper, BranoMex.DataAbstract.Scripting.ISchemaWrapper
+	{
+		private BranoMex.DataAbstract.Schema.SchemaCommand fCommand;
+		public SchemaCommandWrapper(BranoMex.DataAbstract.Schema.SchemaCommand aCommand) : base(aCommand)
+		{
+			fCommand = aCommand;
+		}
+
+		public static implicit operator SchemaCommandWrapper(BranoMex.DataAbstract.Schema.SchemaCommand aType)
+		{
+			return new SchemaCommandWrapper(aType);
+		}
+
+		object ISchemaWrapper.Native
+		{
+			get
+			{
+				return fCommand;
+			}
+		}
+		public string kind
+		{
+			get
+			{
+				return "command";
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.SchemaSQLElementWrapper, BranoMex.DataAbstract.Scripting.ISchemaWrapper
+	{
+		private SchemaListWrapper fsourceTables;
+		private SchemaListWrapper ffields;
+		private BranoMex.DataAbstract.Schema.SchemaDataTable fDatatable;
+		public SchemaDataTableWrapper(BranoMex.DataAbstract.Schema.SchemaDataTable aDatatable) : base(aDatatable)
+		{
+			fDatatable = aDatatable;
+			ffields = new SchemaListWrapper(aDatatable.Fields);
+			if (fDatatable is BranoMex.DataAbstract.Schema.SchemaUnionDataTable)
+				fsourceTables = new SchemaListWrapper((fDatatable as BranoMex.DataAbstract.Schema.SchemaUnionDataTable).SourceTables);
+		}
+
+		public static implicit operator SchemaDataTableWrapper(BranoMex.DataAbstract.Schema.SchemaDataTable aType)
+		{
+			return new SchemaDataTableWrapper(aType);
+		}
+
+		object ISchemaWrapper.Native
+		{
+			get
+			{
+				return fDatatable;
+			}
+		}
+		public bool readOnly
+		{
+			get
+			{
+				return fDatatable.ReadOnly;
+			}
+			set
+			{
+                fDatatable.ReadOnly = (bool)((bool)(value));
+			}
+		}
+		public SchemaListWrapper fields
+		{
+			get
+			{
+				return ffields;
+			}
+			
+		}
+		public string updateCommand
+		{
+			get
+			{
+				return fDatatable.UpdateCommand;
+			}
+			set
+			{
+                fDatatable.UpdateCommand = (string)((string)(value));
+			}
+		}
+		public string deleteCommand
+		{
+			get
+			{
+				return fDatatable.DeleteCommand;
+			}
+			set
+			{
+                fDatatable.DeleteCommand = (string)((string)(value));
+			}
+		}
+		public string insertCommand
+		{
+			get
+			{
+				return fDatatable.InsertCommand;
+			}
+			set
+			{
+                fDatatable.InsertCommand = (string)((string)(value));
+			}
+		}
+		public string kind
+		{
+			get
+			{
+				return fDatatable is BranoMex.DataAbstract.Schema.SchemaUnionDataTable ? "uniondatatable" : "datatable";
+			}
+		}
+		public SchemaListWrapper sourceTables
+		{
+			get
+			{
+				return fsourceTables;
+			}
+			
+		}
+		public string defaultSourceTable
+		{
+			get
+			{
+				return (fDatatable as BranoMex.DataAbstract.Schema.SchemaUnionDataTable).DefaultSourceTable;
+			}
+			set
+			{
+                (fDatatable as BranoMex.DataAbstract.Schema.SchemaUnionDataTable).DefaultSourceTable = (string)((string)(value));
+			}
+		}
+		public int defaultSourceTableIndex
+		{
+			get
+			{
+				return (fDatatable as BranoMex.DataAbstract.Schema.SchemaUnionDataTable).DefaultSourceTableIndex;
+			}
+			
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class SchemaUnionSourceTableWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+	{
+		private SchemaListWrapper fColumnMappings;
+		private BranoMex.DataAbstract.Schema.SchemaUnionSourceTable fOrigin;
+		public SchemaUnionSourceTableWrapper(BranoMex.DataAbstract.Schema.SchemaUnionSourceTable aValue)
+		{
+			fOrigin = aValue;
+			fColumnMappings = new SchemaListWrapper(aValue.ColumnMappings);
+		}
+
+		object ISchemaWrapper.Native
+		{
+			get
+			{
+				return fOrigin;
+			}
+		}
+		public string name
+		{
+			get
+			{
+				return ((BranoMex.Common.Collections.NamedObject)fOrigin).Name;
+			}
+		}
+		public SchemaListWrapper columnMappings
+		{
+			get
+			{
+				return fColumnMappings;
+			}
+			
+		}
+		public bool isReadOnly
+		{
+			get
+			{
+				return fOrigin.IsReadOnly;
+			}
+			set
+			{
+                fOrigin.IsReadOnly = (bool)((bool)(value));
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+	{
+		internal BranoMex.DataAbstract.Schema.BaseField fField;
+		public SchemaBaseField(BranoMex.DataAbstract.Schema.BaseField aValue)
+		{
+			fField = aValue;
+		}
+
+		object ISchemaWrapper.Native
+		{
+			get
+			{
+				return fField;
+			}
+		}
+		public string businessClassID
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fField).BusinessClassID;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fField).BusinessClassID = (string)((string)(value));
+			}
+		}
+		public string description
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaElement)fField).Description;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaElement)fField).Description = (string)((string)(value));
+			}
+		}
+		public string name
+		{
+			get
+			{
+				return ((BranoMex.Common.Collections.NamedObject)fField).Name;
+			}
+			set
+			{
+                ((BranoMex.Common.Collections.NamedObject)fField).Name = (string)((string)(value));
+			}
+		}
+		public string dataType
+		{
+			get
+			{
+				return ((Enum)(fField.DataType)).ToString();
+			}
+			set
+			{
+                fField.DataType = (BranoMex.DataAbstract.Schema.DataType)((BranoMex.DataAbstract.Schema.DataType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.DataType), (string)value, true)));
+			}
+		}
+		public int size
+		{
+			get
+			{
+				return (int)fField.Size;
+			}
+			set
+			{
+                fField.Size = (uint)((uint)(value));
+			}
+		}
+		public string blobType
+		{
+			get
+			{
+				return ((Enum)(fField.BlobType)).ToString();
+			}
+			set
+			{
+                fField.BlobType = (BranoMex.DataAbstract.Schema.BlobType)((BranoMex.DataAbstract.Schema.BlobType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.BlobType), (string)value, true)));
+			}
+		}
+		public string generatorName
+		{
+			get
+			{
+				return fField.GeneratorName;
+			}
+			set
+			{
+                fField.GeneratorName = (string)((string)(value));
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class SchemaParameterWrapper : global::BranoMex.DataAbstract.Scripting.SchemaBaseField
+	{
+		public SchemaParameterWrapper(BranoMex.DataAbstract.Schema.BaseField aValue) : base(aValue)
+		{
+		}
+
+		public string direction
+		{
+			get
+			{
+				return ((Enum)(((BranoMex.DataAbstract.Schema.SchemaParameter)fField).Direction)).ToString();
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaParameter)fField).Direction = (BranoMex.SDK.ParameterDirection)((BranoMex.SDK.ParameterDirection)(Enum.Parse(typeof(BranoMex.SDK.ParameterDirection), (string)value, true)));
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.SchemaBaseField
+	{
+		public SchemaFieldWrapper(BranoMex.DataAbstract.Schema.BaseField aValue) : base(aValue)
+		{
+		}
+
+		public bool calculated
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).Calculated;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Calculated = (bool)((bool)(value));
+			}
+		}
+		public bool serverCalculated
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerCalculated;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerCalculated = (bool)((bool)(value));
+			}
+		}
+		public string defaultValue
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).DefaultValue;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DefaultValue = (string)((string)(value));
+			}
+		}
+		public string customAttributes
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).CustomAttributes;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).CustomAttributes = (string)((string)(value));
+			}
+		}
+		public string dictionaryEntry
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).DictionaryEntry;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DictionaryEntry = (string)((string)(value));
+			}
+		}
+		public string displayFormat
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayFormat;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayFormat = (string)((string)(value));
+			}
+		}
+		public string displayLabel
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayLabel;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayLabel = (string)((string)(value));
+			}
+		}
+		public int displayWidth
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayWidth;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayWidth = (int)((int)(value));
+			}
+		}
+		public string editFormat
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditFormat;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditFormat = (string)((string)(value));
+			}
+		}
+		public string editMask
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditMask;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditMask = (string)((string)(value));
+			}
+		}
+		public bool inPrimaryKey
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).InPrimaryKey;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).InPrimaryKey = (bool)((bool)(value));
+			}
+		}
+		public bool logChanges
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).LogChanges;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).LogChanges = (bool)((bool)(value));
+			}
+		}
+		public bool readOnly
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).ReadOnly;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ReadOnly = (bool)((bool)(value));
+			}
+		}
+		public string regExpression
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).RegExpression;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).RegExpression = (string)((string)(value));
+			}
+		}
+		public bool required
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).Required;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Required = (bool)((bool)(value));
+			}
+		}
+		public bool serverAutoRefresh
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerAutoRefresh;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerAutoRefresh = (bool)((bool)(value));
+			}
+		}
+		public bool visible
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).Visible;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Visible = (bool)((bool)(value));
+			}
+		}
+		public string expression
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).Expression;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Expression = (string)((string)(value));
+			}
+		}
+		public string alignment
+		{
+			get
+			{
+				return ((Enum)(((BranoMex.DataAbstract.Schema.SchemaField)fField).Alignment)).ToString();
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Alignment = (BranoMex.DataAbstract.Schema.AlignmentType)((BranoMex.DataAbstract.Schema.AlignmentType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.AlignmentType), (string)value, true)));
+			}
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+	{
+		private BranoMex.DataAbstract.Schema.SchemaSQLStatement fStatement;
+		private SchemaListWrapper fColumnMappings;
+		public SchemaSQLStatementWrapper(BranoMex.DataAbstract.Schema.SchemaSQLStatement aStatement)
+		{
+			fStatement = aStatement;
+			fColumnMappings = new SchemaListWrapper(fStatement.ColumnMappings);
+		}
+
+		object ISchemaWrapper.Native
+		{
+			get
+			{
+				return fStatement;
+			}
+		}
+		public string connection
+		{
+			get
+			{
+				return fStatement.Connection;
+			}
+			set
+			{
+                fStatement.Connection = (string)((string)(value));
+			}
+		}
+		public string sql
+		{
+			get
+			{
+				return fStatement.SQL;
+			}
+			set
+			{
+                fStatement.SQL = (string)((string)(value));
+			}
+		}
+		public string name
+		{
+			get
+			{
+				return ((BranoMex.Common.Collections.NamedObject)fStatement).Name;
+			}
+			set
+			{
+                ((BranoMex.Common.Collections.NamedObject)fStatement).Name = (string)((string)(value));
+			}
+		}
+		public string description
+		{
+			get
+			{
+				return ((BranoMex.DataAbstract.Schema.SchemaElement)fStatement).Description;
+			}
+			set
+			{
+                ((BranoMex.DataAbstract.Schema.SchemaElement)fStatement).Description = (string)((string)(value));
+			}
+		}
+		public string targetTable
+		{
+			get
+			{
+				return fStatement.TargetTable;
+			}
+			set
+			{
+                fStatement.TargetTable = (string)((string)(value));
+			}
+		}
+		public string connectionType
+		{
+			get
+			{
+				return fStatement.ConnectionType;
+			}
+			set
+			{
+                fStatement.ConnectionType = (string)((string)(value));
+			}
+		}
+		public bool @default
+		{
+			get
+			{
+				return fStatement.Default;
+			}
+			set
+			{
+                fStatement.Default = (bool)((bool)(value));
+			}
+		}
+		public string statementName
+		{
+			get
+			{
+				return fStatement.StatementName;
+			}
+			set
+			{
+                fStatement.StatementName = (string)((string)(value));
+			}
+		}
+		public string statementType
+		{
+			get
+			{
+				return ((Enum)(fStatement.StatementType)).ToString();
+			}
+			set
+			{
+                fStatement.StatementType = (BranoMex.DataAbstract.Schema.StatementType)((BranoMex.DataAbstract.Schema.StatementType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.StatementType), (string)value, true)));
+			}
+		}
+		public string generatorName
+		{
+			get
+			{
+				return fStatement.GeneratorName;
+			}
+			set
+			{
+                fStatement.GeneratorName = (string)((string)(value));
+			}
+		}
+		public SchemaListWrapper columnMappings
+		{
+			get
+			{
+				return fColumnMappings;
+			}
+			
+		}
+	}
+	/// <exclude/>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+	{
+		private BranoMex.DataAbstract.Schema.SchemaColumnMapping fColumn;
+		public SchemaColumnMappingWrapper(BranoMex.DataAbstract.Schema.SchemaColumnMapping aColumn)
+		{
+			fColumn = aColumn;
+		}
+
+		object ISchemaWrapper.Native
+		{
+			get
+			{
+				return fColumn;
+			}
+		}
+		public string name
+		{
+			get
+			{
+				return ((BranoMex.Common.Collections.NamedObject)fColumn).Name;
+			}
+			set
+			{
+                ((BranoMex.Common.Collections.NamedObject)fColumn).Name = (string)((string)(value));
+			}
+		}
+		public string dataTableField
+		{
+			get
+			{
+				return fColumn.DataTableField;
+			}
+			set
+			{
+                fColumn.DataTableField = (string)((string)(value));
+			}
+		}
+		public string sqlOrigin
+		{
+			get
+			{
+				return fColumn.SQLOrigin;
+			}
+			set
+			{
+                fColumn.SQLOrigin = (string)((string)(value));
+			}
+		}
+		public string tableField
+		{
+			get
+			{
+				return fColumn.TableField;
+			}
+			set
+			{
+                fColumn.TableField = (string)((string)(value));
+			}
+		}
+	}
+}
