@@ -312,6 +312,7 @@ namespace BranoMex.DataAbstract.Linq
 									VisitValue(val.Object);
 									fSb.Append(" FROM ");
 									VisitValue(val.Arguments[0]);
+									fSb.Append(" + 1");
 									if (val.Arguments.Count > 1)
 									{
 										fSb.Append(" FOR ");
@@ -764,7 +765,7 @@ namespace BranoMex.DataAbstract.Linq
                 case JoinType.OuterApply:
                     fSb.Append("OUTER APPLY ");
                     break;
-                case JoinType.LeftOuterJoin:
+                case JoinType.LeftOuter:
                     fSb.Append("LEFT OUTER JOIN ");
                     break;
             }
@@ -794,7 +795,7 @@ namespace BranoMex.DataAbstract.Linq
         {
             switch (val.AggregateType)
             {
-                case AggregateType.Avg:
+                case AggregateType.Average:
                     fSb.Append("AVG");
                     break;
                 case AggregateType.Count:

@@ -333,7 +333,7 @@ namespace BranoMex.DataAbstract.Linq
                         {
                             switch (delta.Type)
                             {
-                                case ChangeType.Modify:
+                                case ChangeType.Update:
                                 case ChangeType.Insert:
                                     {
                                         //apply the logged changes to the delta
@@ -443,8 +443,7 @@ namespace BranoMex.DataAbstract.Linq
 
         public T CloneTable(T aInput)
         {
-            fDataAdapter.CloneTable<T>(aInput);
-            T result = null;
+            T result = fDataAdapter.CloneTable<T>(aInput);
 
             return result;
         }

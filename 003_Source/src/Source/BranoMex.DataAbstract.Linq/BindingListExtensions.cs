@@ -7,7 +7,6 @@ namespace BranoMex.DataAbstract.Linq
     using BranoMex.DataAbstract.Linq;
     using global::System;
     using global::System.Data;
-    using global::System.Data.SqlClient;
     using global::System.Collections.Generic;
     using global::System.Linq;
     using BranoMex.DataAbstract.Linq;

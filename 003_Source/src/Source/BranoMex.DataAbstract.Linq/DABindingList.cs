@@ -10,7 +10,6 @@ namespace BranoMex.DataAbstract.Linq
     using global::System.Reflection;
     using global::System.Runtime.CompilerServices;
     using global::System.Runtime.InteropServices;
-    using BranoMex.DataAbstract.Utils;
     using global::System.Threading;
 
     [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
@@ -330,6 +329,7 @@ namespace BranoMex.DataAbstract.Linq
 
         public void SaveChanges(LinqRemoteDataAdapter rda)
         {
+            rda.ApplyChanges();
         }
 
         public void SetIdenties(T anItem)

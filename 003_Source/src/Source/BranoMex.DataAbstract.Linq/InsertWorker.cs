@@ -1,13 +1,11 @@
 namespace BranoMex.DataAbstract.Linq
 {
     using global::System;
-    using BranoMex.DataAbstract.IL;
     using global::System.Collections.Generic;
     using BranoMex.DataAbstract.Linq;
     using BranoMex.DataAbstract.Schema;
     using global::System.ComponentModel;
     using global::System.Runtime.InteropServices;
-    using BranoMex.DataAbstract.Utils;
     using global::System.Threading;
 
     [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]

@@ -9,8 +9,6 @@ using System.Linq.Expressions;
 using BranoMex.DataAbstract;
 using System.Data.Common;
 using BranoMex.DataAbstract.Schema;
-using BranoMex.DataAbstract.Filtering;
-using BranoMex.DataAbstract.Storage;
 using System.Collections;
 
 #endregion

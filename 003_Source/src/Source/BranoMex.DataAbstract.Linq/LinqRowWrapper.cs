@@ -7,11 +7,9 @@ namespace BranoMex.DataAbstract.Linq
     using global::System.ComponentModel;
     using global::System.Data;
     using global::System.Data.Common;
-    using global::System.Data.SqlClient;
     using global::System.Drawing;
     using global::System.Runtime.CompilerServices;
     using global::System.Runtime.InteropServices;
-    using BranoMex.DataAbstract.Utils;
 
     [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
     internal class LinqRowWrapper<T> : IRowHelper

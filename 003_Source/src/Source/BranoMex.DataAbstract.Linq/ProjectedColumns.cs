@@ -8,7 +8,6 @@ namespace BranoMex.DataAbstract.Linq
     using global::System.Linq.Expressions;
     using global::System.Runtime.CompilerServices;
     using global::System.Runtime.InteropServices;
-    using BranoMex.DataAbstract.Utils;
 
     [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
     internal class ProjectedColumns

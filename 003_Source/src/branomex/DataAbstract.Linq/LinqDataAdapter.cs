@@ -10,7 +10,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using BranoMex.DataAbstract;
-using BranoMex.DataAbstract.Error;
 using BranoMex.DataAbstract.Linq;
 using BranoMex.DataAbstract.Schema;
 using BranoMex.DataAbstract.Server;
