@@ -1,0 +1,141 @@
+using System;
+using System.Data;
+using System.Linq;
+using APIExportador.Dapper;
+using BranoMex.DataAbstract;
+using BranoMex.DataAbstract.Expressions;
+using BranoMex.DataAbstract.Linq;
+using BranoMex.DataAbstract.Server;
+using BranoMex.SDK;
+using Dapper;
+using PluginExportacaoJalberio;
+using TabelasVerticais;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    // DataService on Firebird, called through its proxies and through the LINQ client, on rows the tests write.
+    [Collection("Database")]
+    public class DataServiceTests
+    {
+        readonly int fLigar, fParar;
+
+        static RemoteService Servico()
+        {
+            return new RemoteService(new BinMessage(), new InProcessClientChannel(), "DataService");
+        }
+
+        static DataTable Ler(byte[] aDados)
+        {
+            return new Bin2DataStreamer().ReadTables(aDados).Single();
+        }
+
+        public DataServiceTests()
+        {
+            Environment.SetEnvironmentVariable("EXPORTADOR_BANCO", null);
+            using (var lCon = new DapperConFactory().Con)
+            {
+                lCon.Execute("DELETE FROM MACROGRAVAR");
+                fLigar = lCon.ExecuteScalar<int>("INSERT INTO MACROGRAVAR (DESCRICAO) VALUES ('ligar') RETURNING CODIGO");
+                fParar = lCon.ExecuteScalar<int>("INSERT INTO MACROGRAVAR (DESCRICAO) VALUES ('parar') RETURNING CODIGO");
+            }
+        }
+
+        [Fact]
+        public void ServiceAnswersSchemaAndDataThroughCoDataService()
+        {
+            IDataService lService = CoDataService.Create(new BinMessage(), new InProcessClientChannel());
+
+            Assert.Contains("MacrosPendentesCarregar", lService.GetSchema(""));
+            Assert.Equal(2, Ler(lService.GetData(new[] { "MacroGravar" }, new[] { new TableRequestInfo() })).Rows.Count);
+            var lSql = Ler(lService.GetData(new[] { "q" }, new TableRequestInfo[] { new TableRequestInfoV6 {
+                Sql = "SELECT TOP (1) [t0].[CODIGO] FROM [MacroGravar] AS [t0] WHERE ([t0].[DESCRICAO] = :p0 + 'ar')",
+                Parameters = new[] { new DataParameter { Name = "p0", Value = "lig" } } } }));
+            Assert.Equal(fLigar, Convert.ToInt32(lSql.Rows.Cast<DataRow>().Single()[0]));
+            var lCampos = Ler(lService.GetData(new[] { "MacroGravar" }, new TableRequestInfo[] { new TableRequestInfoV5 {
+                DynamicSelectFieldNames = new[] { "DESCRICAO" },
+                WhereClause = new BinaryExpression(new FieldExpression("CODIGO"), new ConstantExpression(fParar), BinaryOperator.Equal).ToXmlNode() } }));
+            Assert.Equal("DESCRICAO", lCampos.Columns.Cast<DataColumn>().Single().ColumnName);
+            Assert.Equal("parar", lCampos.Rows.Cast<DataRow>().Single()[0]);
+        }
+
+        [Fact]
+        public void AsyncProxyAnswersTheData()
+        {
+            var lProxy = new DataService_AsyncProxy(Servico());
+            var lAsync = lProxy.BeginGetData(new[] { "MacroGravar" }, new[] { new TableRequestInfo() }, null, null);
+            Assert.Equal(2, Ler(lProxy.EndGetData(lAsync)).Rows.Count);
+        }
+
+        [Fact]
+        public void LinqClientQueriesTheServicesRows()
+        {
+            var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico() };
+            var lContext = new DataContext { MacroGravar = lAdapter.GetTable<MacroGravar>() };
+            var lMacros = lAdapter.GetTable<MacroGravar>();
+
+            Assert.Equal(new[] { "ligar", "parar" }, lContext.MacroGravar.OrderBy(m => m.CODIGO).Select(m => m.DESCRICAO));
+            Assert.Equal(fParar, lMacros.Where(m => m.DESCRICAO.StartsWith("pa")).First().CODIGO);
+            Assert.Equal(2, lMacros.Count());
+            Assert.Empty(lMacros.Where(m => m.DESCRICAO == "nenhuma").ToList());
+            var lResultados = lAdapter.Execute(new IQueryable[] { lMacros.Where(m => m.CODIGO == fLigar), lAdapter.GetTable<MacrosPendentesCarregar>() });
+            Assert.Equal("ligar", ((System.Collections.Generic.IList<MacroGravar>)lResultados[0]).Single().DESCRICAO);
+            Assert.Empty((System.Collections.IList)lResultados[1]);
+        }
+
+        [Fact]
+        public void LinqClientQueriesAsyncAndWithDynamicWhere()
+        {
+            var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico(), UseDynamicWhere = true };
+            var lQuery = lAdapter.GetTable<MacroGravar>().Where(m => m.DESCRICAO == "parar");
+            Assert.Equal(fParar, lQuery.Single().CODIGO);
+
+            var lAsync = lAdapter.BeginExecute(new IQueryable[] { lQuery }, null, null);
+            lAdapter.EndExecute(lAsync);
+            Assert.Equal(fParar, ((System.Collections.Generic.IList<MacroGravar>)lAdapter.CheckAsyncResult(lQuery.Expression)).Single().CODIGO);
+        }
+
+        [Fact]
+        public void ApplyChangesWritesInsertsUpdatesDeletesAndMergesTheNewKey()
+        {
+            var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico() };
+            var lMacros = lAdapter.GetTable<MacroGravar>();
+            var lLista = lMacros.Where(m => m.CODIGO == fLigar).ToDABindingList();
+            var lNova = new MacroGravar { DESCRICAO = "acelerar" };
+            lAdapter.InsertRow(lNova);
+            lAdapter.DeleteRow(new MacroGravar { CODIGO = fParar, DESCRICAO = "parar" });
+            lAdapter.UpdateRow(lLista[0], new MacroGravar { CODIGO = fLigar, DESCRICAO = "ligar motor" });
+
+            lAdapter.ApplyChanges();
+
+            Assert.True(lNova.CODIGO > fParar);
+            Assert.Equal(new[] { "ligar motor", "acelerar" }, lMacros.ToList().OrderBy(m => m.CODIGO).Select(m => m.DESCRICAO));
+        }
+
+        [Fact]
+        public void BindingListEditsAreSaved()
+        {
+            var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico() };
+            var lLista = lAdapter.GetTable<MacroGravar>().ToDABindingList();
+            lLista.RemoveAt(lLista.IndexOf(lLista.Single(m => m.CODIGO == fParar)));
+            var lNova = new MacroGravar { DESCRICAO = "frear" };
+            lLista.Add(lNova);
+
+            lLista.SaveChanges(lAdapter);
+
+            Assert.True(lNova.CODIGO > fParar);
+            Assert.Equal(new[] { "ligar", "frear" }, lAdapter.GetTable<MacroGravar>().ToList().OrderBy(m => m.CODIGO).Select(m => m.DESCRICAO));
+        }
+
+        [Fact]
+        public void UpdateOfARowThatIsGoneFailsWithItsMessage()
+        {
+            var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico() };
+            var lAntiga = new MacroGravar { CODIGO = fParar + 100, DESCRICAO = "x" };
+            lAdapter.UpdateRow(lAntiga, new MacroGravar { CODIGO = lAntiga.CODIGO, DESCRICAO = "y" });
+
+            var lErro = Assert.Throws<DAUpdatesFailedException>(() => lAdapter.ApplyChanges());
+            Assert.NotEmpty(Assert.Single(lErro.FailedChanges).Message);
+        }
+    }
+}
