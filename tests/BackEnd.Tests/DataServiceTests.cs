@@ -5,6 +5,8 @@ using APIExportador.Dapper;
 using BranoMex.DataAbstract;
 using BranoMex.DataAbstract.Expressions;
 using BranoMex.DataAbstract.Linq;
+using BranoMex.DataAbstract.Schema;
+using BranoMex.DataAbstract.Scripting;
 using BranoMex.DataAbstract.Server;
 using BranoMex.SDK;
 using Dapper;
@@ -136,6 +138,21 @@ namespace BackEnd.Tests
 
             var lErro = Assert.Throws<DAUpdatesFailedException>(() => lAdapter.ApplyChanges());
             Assert.NotEmpty(Assert.Single(lErro.FailedChanges).Message);
+        }
+
+        [Fact]
+        public void ClientRulesOfTheSchemaReadFromTheServiceRunOnNewAndPostedRows()
+        {
+            var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico(), ScriptProvider = new EcmaScriptProvider() };
+            lAdapter.Schema.FindDataset("MacroGravar").BusinessRulesClient = new SchemaBusinessRuleScript { Script = @"
+                function onNewRow(row) { row.DESCRICAO = 'nova'; }
+                function beforePost(row) { row.newValues.DESCRICAO = row.newValues.DESCRICAO + '!'; }" };
+
+            Assert.Equal("nova", lAdapter.NewRow<MacroGravar>().DESCRICAO);
+            lAdapter.UpdateRow(new MacroGravar { CODIGO = fLigar, DESCRICAO = "ligar" }, new MacroGravar { CODIGO = fLigar, DESCRICAO = "ligado" });
+            lAdapter.ApplyChanges();
+
+            Assert.Equal("ligado!", lAdapter.GetTable<MacroGravar>().Single(m => m.CODIGO == fLigar).DESCRICAO);
         }
     }
 }

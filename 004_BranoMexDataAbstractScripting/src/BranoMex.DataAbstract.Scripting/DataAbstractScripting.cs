@@ -539,7 +539,7 @@ namespace BranoMex.DataAbstract.Scripting
         fDeltas.Add(delta);
       }
       var change = delta.Add(delta.CurrentChangeID);
-      change.Type = ChangeType.Edit;
+      change.Type = ChangeType.Update;
       GetList(delta, pkeydata, change.OldValues);
       GetList(delta, data, change.NewValues);
     }
@@ -587,7 +587,7 @@ namespace BranoMex.DataAbstract.Scripting
       info.Parameters = FillParameters(parameters);
       DataTable dataTable = new DataTable();
       fLDA.Fill(dataTable, info, true);
-      return null;
+      return new SelectResult(dataTable);
     }
 
     public SelectResult selectWhere(string table, EcmaScriptArrayObject fields, WhereBuilderWrapper aWhere, EcmaScriptArrayObject parameters)
@@ -606,15 +606,15 @@ namespace BranoMex.DataAbstract.Scripting
       else
         info.WhereClause = aWhere.fWhere != null ? aWhere.fWhere.ToXmlNode() : null;
       info.Parameters = FillParameters(parameters);
-      DataTable dataTable = new DataTable();
+      DataTable dataTable = new DataTable(table);
       fLDA.Fill(dataTable, info, true);
-      return null;
+      return new SelectResult(dataTable);
     }
   }
   public class SchemaNamedListWrapper : SchemaListWrapper
   {
-    private Microsoft.Scripting.Utils.Func<object, string> fGetName;
-    private Microsoft.Scripting.Utils.Func<object, object> fWrap;
+    private System.Func<object, string> fGetName;
+    private System.Func<object, object> fWrap;
 
     [System.Runtime.CompilerServices.IndexerName("item")]
     public object this[string s]
@@ -640,7 +640,7 @@ namespace BranoMex.DataAbstract.Scripting
       }
     }
 
-    public SchemaNamedListWrapper(System.Collections.IList aList, Microsoft.Scripting.Utils.Func<object, object> aWrap, Microsoft.Scripting.Utils.Func<object, string> aGetName)
+    public SchemaNamedListWrapper(System.Collections.IList aList, System.Func<object, object> aWrap, System.Func<object, string> aGetName)
       : base(aList)
     {
       fGetName = aGetName;
