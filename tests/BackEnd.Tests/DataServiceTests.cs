@@ -34,7 +34,6 @@ namespace BackEnd.Tests
 
         public DataServiceTests()
         {
-            Environment.SetEnvironmentVariable("EXPORTADOR_BANCO", null);
             using (var lCon = new DapperConFactory().Con)
             {
                 lCon.Execute("DELETE FROM MACROGRAVAR");

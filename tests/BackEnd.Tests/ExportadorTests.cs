@@ -10,7 +10,7 @@ using Xunit;
 namespace BackEnd.Tests
 {
     [Collection("Database")]
-    public class ExportadorTests
+    public class ExportadorTests : IDisposable
     {
         // the columns the exporter's queries are checked by
         class Campos { public int codigo_transportador, codigo_empresa; public string descricao_campo, valor_string, url_servico; }
@@ -31,13 +31,18 @@ namespace BackEnd.Tests
 
         public ExportadorTests()
         {
-            Environment.SetEnvironmentVariable("EXPORTADOR_BANCO", null);
             foreach (var lTable in new[] { "LINHASTABELAIMP", "LINHASTERMINAISIMP", "TROCAVEICULOIMP", "ROTA_INDUSTRIAL_TROCA_VEICULO",
                 "ROTA_INDUSTRIAL_VEICULO", "ROTA_INDUSTRIAL_ENTIDADE", "ROTA_INDUSTRIAL", "VEICULOS", "LINHAS_TABELAS" })
                 Sql("DELETE FROM " + lTable);
             Sql("INSERT INTO VEICULOS (CODIGO, IDENTIFICADOR) VALUES (1, 'V-100')");
             PluginSharedMemory.Session["CodigoEmpresa"] = 7;
             PluginSharedMemory.Session["DataExecucao"] = Segunda;
+        }
+
+        // the exporter's database goes back to the default for the tests that follow
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("EXPORTADOR_BANCO", null);
         }
 
         // a route of company 7, scheduled on Monday for vehicle 1, with entities (arrival, departure) in sequence
