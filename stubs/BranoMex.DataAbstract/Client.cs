@@ -249,9 +249,16 @@ namespace BranoMex.DataAbstract
             aTable.Merge(lResult, false, aApplySchema ? MissingSchemaAction.Add : MissingSchemaAction.Ignore);
         }
 
+        /// <summary>Applies aDeltas; failed changes raise DAUpdatesFailedException unless FailureBehavior ignores them.</summary>
         public void Update(Delta[] aDeltas)
         {
             InternalUpdate(aDeltas);
+            var lFailed = new List<DeltaChange>();
+            var lMessages = new StringBuilder();
+            foreach (Delta lDelta in aDeltas)
+                CheckFailures(lDelta, lFailed, lMessages);
+            if (lFailed.Count > 0 && (FailureBehavior == FailureBehavior.Raise || FailureBehavior == FailureBehavior.ShowDialogAndRaise))
+                throw new DAUpdatesFailedException("One or more updates failed to apply.\r\n\r\n" + lMessages, lFailed.ToArray());
         }
 
         protected override void InternalUpdate(Delta[] aDeltas)

@@ -114,10 +114,6 @@ namespace BranoMex.SDK
     /// <summary>The channel, the message and the name of the service that proxies call.</summary>
     public class RemoteService : IRemoteService
     {
-        public RemoteService()
-        {
-        }
-
         public RemoteService(IMessage aMessage, IClientChannel aClientChannel, string aServiceName)
         {
             Message = aMessage;
@@ -125,9 +121,9 @@ namespace BranoMex.SDK
             ServiceName = aServiceName;
         }
 
-        public IClientChannel Channel { get; set; }
-        public IMessage Message { get; set; }
-        public string ServiceName { get; set; }
+        public IClientChannel Channel { get; }
+        public IMessage Message { get; }
+        public string ServiceName { get; }
     }
 
     /// <summary>Runs a call on a Task, which is the call's IAsyncResult (AsyncState = aState).</summary>

@@ -58,8 +58,6 @@ namespace BranoMex.DataAbstract.Server
 
     public interface IDataAbstractService_Async : IROService_Async
     {
-        IAsyncResult BeginGetSchema(string aFilter, AsyncCallback aCallback, object aUserData);
-        string EndGetSchema(IAsyncResult aAsyncResult);
         IAsyncResult BeginGetData(string[] aTableNameArray, TableRequestInfo[] aTableRequestInfoArray, AsyncCallback aCallback, object aUserData);
         byte[] EndGetData(IAsyncResult aAsyncResult);
         IAsyncResult BeginUpdateData(byte[] aDelta, AsyncCallback aCallback, object aUserData);
@@ -134,16 +132,6 @@ namespace BranoMex.DataAbstract.Server
         protected override string __GetInterfaceName()
         {
             return "DataAbstractService";
-        }
-
-        public IAsyncResult BeginGetSchema(string aFilter, AsyncCallback aCallback, object aUserData)
-        {
-            return __BeginCall("GetSchema", new object[] { aFilter }, aCallback, aUserData);
-        }
-
-        public string EndGetSchema(IAsyncResult aAsyncResult)
-        {
-            return (string)__EndCall(aAsyncResult);
         }
 
         public IAsyncResult BeginGetData(string[] aTableNameArray, TableRequestInfo[] aTableRequestInfoArray, AsyncCallback aCallback, object aUserData)

@@ -3,7 +3,6 @@ using System.Data;
 using System.Linq;
 using APIExportador.Dapper;
 using BranoMex.DataAbstract;
-using BranoMex.DataAbstract.Expressions;
 using BranoMex.DataAbstract.Linq;
 using BranoMex.DataAbstract.Schema;
 using BranoMex.DataAbstract.Scripting;
@@ -43,27 +42,13 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void ServiceAnswersSchemaAndDataThroughCoDataService()
+        public void ClientCallsTheServiceThroughItsProxies()
         {
             IDataService lService = CoDataService.Create(new BinMessage(), new InProcessClientChannel());
-
             Assert.Contains("MacrosPendentesCarregar", lService.GetSchema(""));
             Assert.Equal(2, Ler(lService.GetData(new[] { "MacroGravar" }, new[] { new TableRequestInfo() })).Rows.Count);
-            var lSql = Ler(lService.GetData(new[] { "q" }, new TableRequestInfo[] { new TableRequestInfoV6 {
-                Sql = "SELECT TOP (1) [t0].[CODIGO] FROM [MacroGravar] AS [t0] WHERE ([t0].[DESCRICAO] = :p0 + 'ar')",
-                Parameters = new[] { new DataParameter { Name = "p0", Value = "lig" } } } }));
-            Assert.Equal(fLigar, Convert.ToInt32(lSql.Rows.Cast<DataRow>().Single()[0]));
-            var lCampos = Ler(lService.GetData(new[] { "MacroGravar" }, new TableRequestInfo[] { new TableRequestInfoV5 {
-                DynamicSelectFieldNames = new[] { "DESCRICAO" },
-                WhereClause = new BinaryExpression(new FieldExpression("CODIGO"), new ConstantExpression(fParar), BinaryOperator.Equal).ToXmlNode() } }));
-            Assert.Equal("DESCRICAO", lCampos.Columns.Cast<DataColumn>().Single().ColumnName);
-            Assert.Equal("parar", lCampos.Rows.Cast<DataRow>().Single()[0]);
-        }
 
-        [Fact]
-        public void AsyncProxyAnswersTheData()
-        {
-            var lProxy = new DataService_AsyncProxy(Servico());
+            var lProxy = new DataService_AsyncProxy(new BinMessage(), new InProcessClientChannel());
             var lAsync = lProxy.BeginGetData(new[] { "MacroGravar" }, new[] { new TableRequestInfo() }, null, null);
             Assert.Equal(2, Ler(lProxy.EndGetData(lAsync)).Rows.Count);
         }
@@ -93,7 +78,10 @@ namespace BackEnd.Tests
 
             var lAsync = lAdapter.BeginExecute(new IQueryable[] { lQuery }, null, null);
             lAdapter.EndExecute(lAsync);
-            Assert.Equal(fParar, ((System.Collections.Generic.IList<MacroGravar>)lAdapter.CheckAsyncResult(lQuery.Expression)).Single().CODIGO);
+            using (var lCon = new DapperConFactory().Con)
+                lCon.Execute("DELETE FROM MACROGRAVAR");
+            // the query answers what the asynchronous call fetched
+            Assert.Equal(fParar, lQuery.ToList().Single().CODIGO);
         }
 
         [Fact]

@@ -1,11 +1,17 @@
 using System;
+using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using BranoMex.DataAbstract;
+using BranoMex.DataAbstract.Expressions;
+using WhereBinary = BranoMex.DataAbstract.Expressions.BinaryExpression;
+using WhereParameter = BranoMex.DataAbstract.Expressions.ParameterExpression;
+using WhereConstant = BranoMex.DataAbstract.Expressions.ConstantExpression;
 using BranoMex.DataAbstract.Linq;
 using BranoMex.DataAbstract.Schema;
 using BranoMex.DataAbstract.Server;
+using BranoMex.SDK;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -37,14 +43,37 @@ namespace BackEnd.Tests
             public string Code { get; set; }
         }
 
-        readonly LinqRemoteDataAdapter fAdapter = new LinqRemoteDataAdapter();
+        // the service's side: it keeps the requests that reach it and answers an empty table
+        class Recorder : IClientChannel
+        {
+            public TableRequestInfo Request;
+            public string TableName;
+
+            public void Dispatch(IMessage aMessage)
+            {
+                TableName = ((string[])aMessage.Parameters[0]).Single();
+                Request = ((TableRequestInfo[])aMessage.Parameters[1]).Single();
+                aMessage.Result = new Bin2DataStreamer().WriteTables(new[] { new DataTable(TableName) });
+            }
+        }
+
+        readonly Recorder fRecorder = new Recorder();
+        readonly LinqRemoteDataAdapter fAdapter;
         readonly RemoteTable<Item> fItems;
         readonly RemoteTable<Part> fParts;
 
         public LinqTranslationTests()
         {
+            fAdapter = new LinqRemoteDataAdapter { RemoteService = new RemoteService(new BinMessage(), fRecorder, "DataService") };
             fItems = fAdapter.GetTable<Item>();
             fParts = fAdapter.GetTable<Part>();
+        }
+
+        // the request that the query sends
+        TableRequestInfo Request(IQueryable aQuery)
+        {
+            ((System.Collections.IEnumerable)aQuery).Cast<object>().ToList();
+            return fRecorder.Request;
         }
 
         static string Flat(string aSql) => 
@@ -81,12 +110,15 @@ namespace BackEnd.Tests
         {
             fAdapter.UseDynamicWhere = true;
             string lName = "abc";
-            var lRequest = fItems.Translate(fItems.Where(x => x.Name == lName && x.Cat > 3).Select(x => new { x.Id, x.Name }).Expression);
-            var lInfo = Assert.IsType<TableRequestInfoV5>(lRequest.RequestInfo);
-            Assert.Equal("Item", lRequest.TableName);
+            var lInfo = Assert.IsType<TableRequestInfoV5>(Request(fItems.Where(x => x.Name == lName && x.Cat > 3).Select(x => new { x.Id, x.Name })));
+            Assert.Equal("Item", fRecorder.TableName);
             Assert.Equal(new[] { "CODIGO", "DESCRICAO" }, lInfo.DynamicSelectFieldNames);
-            Assert.Equal("<binary operator=\"And\"><binary operator=\"Equal\"><field name=\"DESCRICAO\" /><parameter name=\"p0\" type=\"WideString\" size=\"-1\" />"
-                + "</binary><binary operator=\"Greater\"><field name=\"Cat\" /><constant type=\"Integer\" value=\"3\" /></binary></binary>", lInfo.WhereClause.OuterXml);
+            var lWhere = (WhereBinary)WhereExpression.FromXmlNode(lInfo.WhereClause);
+            var lLeft = (WhereBinary)lWhere.Left;
+            var lRight = (WhereBinary)lWhere.Right;
+            Assert.Equal((BinaryOperator.And, BinaryOperator.Equal, "DESCRICAO", "p0", BinaryOperator.Greater, "Cat", (object)3),
+                (lWhere.Operator, lLeft.Operator, ((FieldExpression)lLeft.Left).FieldName, ((WhereParameter)lLeft.Right).ParameterName,
+                lRight.Operator, ((FieldExpression)lRight.Left).FieldName, ((WhereConstant)lRight.Right).Value));
             Assert.Equal("p0=abc", string.Join(",", lInfo.Parameters.Select(p => p.Name + "=" + p.Value)));
         }
 
@@ -99,17 +131,17 @@ namespace BackEnd.Tests
             var lQuery = fItems.Where(x => x.Name == lName && x.Cat == lCat && x.Name != lWhen.ToString("yyyy") && x.Name != lName);
             Assert.Equal("SELECT " + Columns + " FROM [Item] AS [t0] WHERE (((([t0].[DESCRICAO] = :p0) AND ([t0].[Cat] = 7))"
                 + " AND ([t0].[DESCRICAO] <> :p1)) AND ([t0].[DESCRICAO] <> :p0))", Sql(lQuery));
-            var lRequest = fItems.Translate(lQuery.Expression);
-            Assert.Equal(lRequest.Sql, ((TableRequestInfoV6)lRequest.RequestInfo).Sql);
-            Assert.Equal("p0=O'Brien,p1=2026", string.Join(",", lRequest.RequestInfo.Parameters.Select(p => p.Name + "=" + p.Value)));
+            var lRequest = Request(lQuery);
+            Assert.Equal(Sql(lQuery), Flat(((TableRequestInfoV6)lRequest).Sql));
+            Assert.Equal("p0=O'Brien,p1=2026", string.Join(",", lRequest.Parameters.Select(p => p.Name + "=" + p.Value)));
         }
 
         [Fact]
         public void TableParameters_AreSentWithTheRequest()
         {
             var lParameters = new[] { new DataParameter { Name = "Since", Value = 3 } };
-            var lRequest = fItems.Translate(fAdapter.GetTable<Item>(lParameters).Where(x => x.Name == "x").Expression);
-            Assert.Equal("Since=3,p0=x", string.Join(",", lRequest.RequestInfo.Parameters.Select(p => p.Name + "=" + p.Value)));
+            var lRequest = Request(fAdapter.GetTable<Item>(lParameters).Where(x => x.Name == "x"));
+            Assert.Equal("Since=3,p0=x", string.Join(",", lRequest.Parameters.Select(p => p.Name + "=" + p.Value)));
         }
 
         [Fact]
@@ -164,10 +196,10 @@ namespace BackEnd.Tests
         public void DynamicWhere_RefusesWhatItCannotSend()
         {
             fAdapter.UseDynamicWhere = true;
-            Assert.Contains("OrderBy", Assert.Throws<LinqException>(() => fItems.Translate(fItems.OrderBy(x => x.Name).Expression)).Message);
-            Assert.Contains("GroupBy", Assert.Throws<LinqException>(() => fItems.Translate(fItems.GroupBy(x => x.Cat).Select(g => g.Key).Expression)).Message);
-            Assert.Contains("table source", Assert.Throws<LinqException>(() => fItems.Translate(fItems.Join(fParts, x => x.Id, y => y.ItemId, (x, y) => x).Expression)).Message);
-            Assert.Contains("not supported", Assert.Throws<LinqException>(() => fItems.Translate(fItems.Where(x => x.Name.StartsWith("a")).Expression)).Message);
+            Assert.Contains("OrderBy", Assert.Throws<LinqException>(() => Request(fItems.OrderBy(x => x.Name))).Message);
+            Assert.Contains("GroupBy", Assert.Throws<LinqException>(() => Request(fItems.GroupBy(x => x.Cat).Select(g => g.Key))).Message);
+            Assert.Contains("table source", Assert.Throws<LinqException>(() => Request(fItems.Join(fParts, x => x.Id, y => y.ItemId, (x, y) => x))).Message);
+            Assert.Contains("not supported", Assert.Throws<LinqException>(() => Request(fItems.Where(x => x.Name.StartsWith("a")))).Message);
         }
 
         [Fact]

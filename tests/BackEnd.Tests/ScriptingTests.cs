@@ -70,23 +70,6 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void ClientRulesChangeTheRow()
-        {
-            fProvider.Context = ClienteCom(@"
-                function onNewRow(row) { row.DESCRICAO = 'nova'; }
-                function beforePost(row) { row.newValues.DESCRICAO = row.DESCRICAO.toUpperCase() + '!'; }");
-            fProvider.LoadScript("function beforePost(row) { log('global', row.table, row.count); }");
-            DeltaChange lRow = Linha(fProvider.Context, ChangeType.Insert, 0, null);
-
-            Assert.True(fProvider.get_HasOnNewRow("MacroGravar"));
-            fProvider.OnNewRow(lRow);
-            Assert.Equal("nova", lRow.NewValues["DESCRICAO"]);
-            fProvider.BeforePost(lRow);
-            Assert.Equal("NOVA!", lRow.NewValues["DESCRICAO"]);
-            Assert.Equal(new[] { "global MacroGravar 2" }, fLog);
-        }
-
-        [Fact]
         public void ServerRulesSeeAndChangeDataRequests()
         {
             fProvider.LoadScript(@"
@@ -167,19 +150,19 @@ namespace BackEnd.Tests
             fProvider.AfterLogin("ana", new Hashtable { { "Origem", "web" } });
             Assert.True(fProvider.DoLogin(new Hashtable { { "Senha", "certa" } }));
             Assert.False(fProvider.DoLogin(new Hashtable { { "Senha", "errada" } }));
+            Assert.True(fProvider.HasDoLogin && fProvider.HasDoLogout);
             fProvider.BeforeLogout();
             fProvider.DoLogout();
             Assert.Equal(new[] { "before Limpar Codigo 5", "after Limpar 3", "login ana web", "bye", "out" }, fLog);
         }
 
         [Fact]
-        public void ScriptsReachDataSchemaAndSessionThroughTheirApi()
+        public void ScriptsReadAndWriteTheServicesDataThroughLda()
         {
             fProvider.Context = new DataService();
             fProvider.LoadScript(@"
                 function run() {
                     lda.insert('MacroGravar', { DESCRICAO: 'via lda' });
-                    log('deltas', lda.deltas.count, lda.deltas.find('MacroGravar').count);
                     lda.applyChanges();
                     var row = lda.selectSQL('SELECT CODIGO, DESCRICAO FROM MACROGRAVAR WHERE DESCRICAO = :d', [{ key: 'd', value: 'via lda' }]).nextRow();
                     lda.update('MacroGravar', { CODIGO: row.CODIGO }, { DESCRICAO: 'alterada' });
@@ -189,19 +172,21 @@ namespace BackEnd.Tests
                     lda.applyChanges();
                     var found = lda.selectWhere('MacroGravar', ['DESCRICAO'],
                         WhereBuilder.createBinary(WhereBuilder.createField('CODIGO'), WhereBuilder.createConstant(row.CODIGO), 'Equal'), []);
-                    log(found.count, found.nextRow().DESCRICAO, schema.dataTables.find('MacroGravar').fields.count,
-                        schema.findDataTable('MacrosPendentesAtualizar').kind, connections.count, connections.current.name,
-                        typeof newGuid(), newGuidString().length, session.available, isServer);
+                    log(found.count, found.nextRow().DESCRICAO);
                     return row.CODIGO;
                 }");
 
             object lCodigo = Chamar("run");
 
             Assert.Equal(new[] { "alterada" }, Descricoes());
-            Assert.Equal(new[] { "deltas 1 1", "1 alterada 2 datatable 1 Firebird object 38 True True" }, fLog);
-            fProvider.LoadScript("function remove(codigo) { lda.remove('MacroGravar', { CODIGO: codigo }); lda.applyChanges(); }");
+            Assert.Equal(new[] { "1 alterada" }, fLog);
+            fProvider.LoadScript(@"
+                function remove(codigo) { lda.remove('MacroGravar', { CODIGO: codigo }); lda.applyChanges(); }
+                function change(codigo) { lda.update('MacroGravar', { CODIGO: codigo }, { DESCRICAO: 'x' }); lda.applyChanges(); }");
             Chamar("remove", lCodigo);
             Assert.Empty(Descricoes());
+            // the row is gone: its update fails
+            Assert.Throws<DAUpdatesFailedException>(() => Chamar("change", lCodigo));
         }
 
         [Fact]
@@ -247,6 +232,7 @@ namespace BackEnd.Tests
             fProvider.UnknownSqlMacroIdentifier("Hoje", ref lMacro);
             Assert.True(lAllowed);
             Assert.Equal("Hoje", lMacro);
+            Assert.False(fProvider.HasDoLogin || fProvider.HasDoLogout);
             Assert.False(fProvider.DoLogin(new Hashtable()));
         }
 

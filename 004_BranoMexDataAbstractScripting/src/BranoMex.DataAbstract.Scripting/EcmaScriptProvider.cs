@@ -279,9 +279,9 @@ namespace BranoMex.DataAbstract.Scripting {
         [Browsable(false)]
         public bool HasBeforeLogout { get { return fEngine.GlobalObject.HasProperty("beforeLogout"); } }
         [Browsable(false)]
-        public bool HasDoLogout { get { return fEngine.GlobalObject.HasProperty("doLogout"); } }
+        public bool HasDoLogout { get { return fEngine.GlobalObject.HasProperty("onLogout"); } }
         [Browsable(false)]
-        public bool HasDoLogin { get { return fEngine.GlobalObject.HasProperty("doLogin"); } }
+        public bool HasDoLogin { get { return fEngine.GlobalObject.HasProperty("onLogin"); } }
         [Browsable(false)]
         public bool HasAfterGetData { get { return fEngine.GlobalObject.HasProperty("afterGetData"); } }
         [Browsable(false)]

@@ -17,13 +17,6 @@ namespace BranoMex.DataAbstract.Linq {
     }
 
     /// <summary>
-    /// Initializes a new instance of the LinqRemoteDataAdapter class.
-    /// </summary>
-    /// <param name="aContainer"></param>
-    public LinqRemoteDataAdapter(IContainer aContainer) : base(aContainer) {
-    }
-
-    /// <summary>
     /// Gets or sets the channel, message and service name the adapter calls.
     /// </summary>
     [Category("Data Access")]
