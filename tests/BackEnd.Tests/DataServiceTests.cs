@@ -94,11 +94,13 @@ namespace BackEnd.Tests
             lAdapter.InsertRow(lNova);
             lAdapter.DeleteRow(new MacroGravar { CODIGO = fParar, DESCRICAO = "parar" });
             lAdapter.UpdateRow(lLista[0], new MacroGravar { CODIGO = fLigar, DESCRICAO = "ligar motor" });
+            var lNovaDepois = lAdapter.NewRow<MacroGravar>();
+            lNovaDepois.DESCRICAO = "frear";
 
             lAdapter.ApplyChanges();
 
             Assert.True(lNova.CODIGO > fParar);
-            Assert.Equal(new[] { "ligar motor", "acelerar" }, lMacros.ToList().OrderBy(m => m.CODIGO).Select(m => m.DESCRICAO));
+            Assert.Equal(new[] { "ligar motor", "acelerar", "frear" }, lMacros.ToList().OrderBy(m => m.CODIGO).Select(m => m.DESCRICAO));
         }
 
         [Fact]
@@ -109,11 +111,12 @@ namespace BackEnd.Tests
             lLista.RemoveAt(lLista.IndexOf(lLista.Single(m => m.CODIGO == fParar)));
             var lNova = new MacroGravar { DESCRICAO = "frear" };
             lLista.Add(lNova);
+            lLista.Single(m => m.CODIGO == fLigar).DESCRICAO = "ligar motor";
 
             lLista.SaveChanges(lAdapter);
 
             Assert.True(lNova.CODIGO > fParar);
-            Assert.Equal(new[] { "ligar", "frear" }, lAdapter.GetTable<MacroGravar>().ToList().OrderBy(m => m.CODIGO).Select(m => m.DESCRICAO));
+            Assert.Equal(new[] { "ligar motor", "frear" }, lAdapter.GetTable<MacroGravar>().ToList().OrderBy(m => m.CODIGO).Select(m => m.DESCRICAO));
         }
 
         [Fact]
@@ -139,7 +142,7 @@ namespace BackEnd.Tests
             lAdapter.UpdateRow(new MacroGravar { CODIGO = fLigar, DESCRICAO = "ligar" }, new MacroGravar { CODIGO = fLigar, DESCRICAO = "ligado" });
             lAdapter.ApplyChanges();
 
-            Assert.Equal("ligado!", lAdapter.GetTable<MacroGravar>().Single(m => m.CODIGO == fLigar).DESCRICAO);
+            Assert.Equal(new[] { "ligado!", "parar", "nova" }, lAdapter.GetTable<MacroGravar>().ToList().OrderBy(m => m.CODIGO).Select(m => m.DESCRICAO));
         }
     }
 }
