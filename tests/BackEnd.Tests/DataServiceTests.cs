@@ -153,5 +153,20 @@ namespace BackEnd.Tests
 
             Assert.Equal("ligado!", lAdapter.GetTable<MacroGravar>().Single(m => m.CODIGO == fLigar).DESCRICAO);
         }
+
+        [Fact]
+        public void StoredQueriesComputedValuesAndCompositeJoinsGiveTheRowsOfTheQueryInMemory()
+        {
+            var lMacros = new LinqRemoteDataAdapter { RemoteService = Servico() }.GetTable<MacroGravar>();
+            var lMemoria = lMacros.ToList().AsQueryable();
+            string lInicio = "pa";
+            void Igual(Func<IQueryable<MacroGravar>, IQueryable<string>> aConsulta) =>
+                Assert.Equal(aConsulta(lMemoria).OrderBy(a => a), aConsulta(lMacros).ToList().OrderBy(a => a));
+
+            Igual(q => { var lGuardada = q.Where(m => m.DESCRICAO.StartsWith(lInicio)); return q.Where(m => lGuardada.Any(g => g.CODIGO == m.CODIGO)).Select(m => m.DESCRICAO); });
+            Igual(q => q.Select(m => m.DESCRICAO.Length).Distinct().Select(n => n.ToString()));
+            Igual(q => q.GroupBy(m => m.DESCRICAO.Length).Select(g => g.Key + ":" + g.Count()));
+            Igual(q => from a in q join b in q on new { a.DESCRICAO, a.CODIGO } equals new { b.DESCRICAO, b.CODIGO } select a.DESCRICAO);
+        }
     }
 }

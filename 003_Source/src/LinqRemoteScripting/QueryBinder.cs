@@ -66,7 +66,7 @@ namespace BranoMex.DataAbstract.Linq
             IEnumerable<Expression> aGroupBy = null, bool aDistinct = false, Expression aSkip = null, Expression aTake = null, LambdaExpression anAggregator = null)
         {
             var lAlias = new TableAlias();
-            ProjectedColumns lColumns = ColumnProjector.Project(aProjector, lAlias, DeclaredAliasGatherer.Gather(aFrom));
+            ProjectedColumns lColumns = ColumnProjector.Project(aProjector, lAlias, DeclaredAliasGatherer.Gather(aFrom), aComputed: aDistinct);
             return new ProjectionExpression(new SelectExpression(typeof(void), lAlias, lColumns.Columns, aFrom, aWhere, null, anOrderBy, aGroupBy, aDistinct, aSkip, aTake),
                 lColumns.Projector, anAggregator);
         }
@@ -93,8 +93,8 @@ namespace BranoMex.DataAbstract.Linq
         {
             if (val.Value is IRemoteTable lTable)
                 return GetTableProjection(lTable);
-            if (val.Value is IQueryable lQuery && lQuery.Provider is IRemoteTable)
-                return Visit(lQuery.Expression);
+            if (val.Value is IQueryable lQuery && lQuery.Provider is IRemoteTable lProvider)
+                return Visit(Evaluator.Eval(lQuery.Expression, lProvider.CanBeEvaluatedLocally));
             return val;
         }
 
@@ -240,7 +240,11 @@ namespace BranoMex.DataAbstract.Linq
         {
             ProjectionExpression lOuter = VisitSequence(anOuter);
             ProjectionExpression lInner = VisitSequence(anInner);
-            Expression lCondition = Expression.Equal(BindLambda(anOuterKey, lOuter.Projector), BindLambda(anInnerKey, lInner.Projector));
+            Expression lOuterKey = BindLambda(anOuterKey, lOuter.Projector), lInnerKey = BindLambda(anInnerKey, lInner.Projector);
+            // a composite key is compared member by member
+            Expression lCondition = lOuterKey is NewExpression lOuterNew && lInnerKey is NewExpression lInnerNew
+                ? lOuterNew.Arguments.Zip(lInnerNew.Arguments, (a, b) => (Expression)Expression.Equal(a, b)).Aggregate(Expression.AndAlso)
+                : Expression.Equal(lOuterKey, lInnerKey);
             var lJoin = new JoinExpression(typeof(void), lOuter.Select, lInner.Select, lCondition, JoinType.InnerJoin);
             return NewProjection(BindLambda(aResultSelector, lOuter.Projector, lInner.Projector), lJoin);
         }
@@ -274,12 +278,12 @@ namespace BranoMex.DataAbstract.Linq
             Expression lKey = BindLambda(aKeySelector, lProjection.Projector);
             Expression lElement = anElementSelector == null ? lProjection.Projector : BindLambda(anElementSelector, lProjection.Projector);
             TableAlias lSourceAlias = lProjection.Select.Alias;
-            IEnumerable<Expression> lGroupExprs = ColumnProjector.Project(lKey, lSourceAlias, new[] { lSourceAlias }).Columns.Select(c => c.Expression);
+            IEnumerable<Expression> lGroupExprs = ColumnProjector.Project(lKey, lSourceAlias, new[] { lSourceAlias }, aComputed: true).Columns.Select(c => c.Expression);
 
             // the elements of a group: the source bound once more, filtered on its key being the group's key
             ProjectionExpression lBasis = VisitSequence(aSource);
             Expression lBasisKey = BindLambda(aKeySelector, lBasis.Projector);
-            IEnumerable<Expression> lBasisGroupExprs = ColumnProjector.Project(lBasisKey, lBasis.Select.Alias, new[] { lBasis.Select.Alias }).Columns.Select(c => c.Expression);
+            IEnumerable<Expression> lBasisGroupExprs = ColumnProjector.Project(lBasisKey, lBasis.Select.Alias, new[] { lBasis.Select.Alias }, aComputed: true).Columns.Select(c => c.Expression);
             Expression lCorrelation = null;
             foreach (var lPair in lBasisGroupExprs.Zip(lGroupExprs, (a, b) => new[] { a, b }))
             {
@@ -302,7 +306,7 @@ namespace BranoMex.DataAbstract.Linq
             else
                 lResult = Expression.New(typeof(Grouping<,>).MakeGenericType(lKey.Type, lBasisElement.Type).GetConstructors()[0], lKey, lElementQuery);
 
-            ProjectedColumns lColumns = ColumnProjector.Project(lResult, lInfo.Alias, new[] { lSourceAlias });
+            ProjectedColumns lColumns = ColumnProjector.Project(lResult, lInfo.Alias, new[] { lSourceAlias }, aComputed: true);
             if (aResultSelector == null)
                 fGroupByMap[((NewExpression)lColumns.Projector).Arguments[1]] = lInfo;
             return new ProjectionExpression(new SelectExpression(typeof(void), lInfo.Alias, lColumns.Columns, lProjection.Select, null, null, null, lGroupExprs),
@@ -387,7 +391,7 @@ namespace BranoMex.DataAbstract.Linq
         List<ColumnDeclaration> fColumns;
 
         public static ProjectedColumns Project(Expression anExpression, TableAlias aNewAlias, IEnumerable<TableAlias> anExisting,
-            IEnumerable<ColumnDeclaration> aColumns = null)
+            IEnumerable<ColumnDeclaration> aColumns = null, bool aComputed = false)
         {
             var lProjector = new ColumnProjector
             {
@@ -395,7 +399,7 @@ namespace BranoMex.DataAbstract.Linq
                 fNewAlias = aNewAlias,
                 fColumns = new List<ColumnDeclaration>(aColumns ?? new ColumnDeclaration[0])
             };
-            new Nominator(lProjector.fCandidates).Visit(anExpression);
+            new Nominator(lProjector.fCandidates, aComputed).Visit(anExpression);
             Expression lProjected = lProjector.Visit(anExpression);
             return new ProjectedColumns(lProjected, lProjector.fColumns.AsReadOnly());
         }
@@ -410,7 +414,8 @@ namespace BranoMex.DataAbstract.Linq
 
         public override Expression Visit(Expression val)
         {
-            if (val == null || !fCandidates.Contains(val))
+            // a computed value over the columns of an inner query stays there
+            if (val == null || !fCandidates.Contains(val) || Nominator.IsComputed(val) && NodeGatherer<ColumnExpression>.Gather(val).Any(c => !fExisting.Contains(c.Alias)))
                 return base.Visit(val);
             string lName;
             if (val is ColumnExpression lColumn)
@@ -429,16 +434,35 @@ namespace BranoMex.DataAbstract.Linq
         }
 
         /// <summary>
-        /// Finds the largest sub-expressions that can be columns: columns, aggregates and subqueries.
+        /// Finds the largest sub-expressions that can be columns: columns, aggregates and subqueries; where aComputed,
+        /// also the values QueryFormatter writes over them (arithmetic, a string's Length, its methods that give a string).
         /// </summary>
         class Nominator : ExpressionVisitor
         {
             readonly HashSet<Expression> fCandidates;
+            readonly bool fComputed;
             bool fBlocked;
 
-            public Nominator(HashSet<Expression> aCandidates)
+            public Nominator(HashSet<Expression> aCandidates, bool aComputed)
             {
                 fCandidates = aCandidates;
+                fComputed = aComputed;
+            }
+
+            public static bool IsComputed(Expression anExpression)
+            {
+                switch (anExpression)
+                {
+                    case BinaryExpression lBinary:
+                        return (lBinary.NodeType == ExpressionType.Add || lBinary.NodeType == ExpressionType.Subtract || lBinary.NodeType == ExpressionType.Multiply
+                            || lBinary.NodeType == ExpressionType.Divide) && (lBinary.Method == null || lBinary.Method.DeclaringType == typeof(string) || lBinary.Method.DeclaringType == typeof(decimal));
+                    case MemberExpression lMember:
+                        return lMember.Member.DeclaringType == typeof(string) && lMember.Member.Name == "Length";
+                    case MethodCallExpression lCall:
+                        return lCall.Method.DeclaringType == typeof(string) && (lCall.Method.Name == "Substring"
+                            || lCall.Arguments.Count == 0 && new[] { "Trim", "TrimStart", "TrimEnd", "ToLower", "ToUpper" }.Contains(lCall.Method.Name));
+                }
+                return false;
             }
 
             public override Expression Visit(Expression val)
@@ -452,10 +476,10 @@ namespace BranoMex.DataAbstract.Linq
                     base.Visit(val);
                 if (!fBlocked)
                 {
-                    if (lIsSubquery || val is ColumnExpression || val is AggregateExpression)
+                    if (lIsSubquery || val is ColumnExpression || val is AggregateExpression || fComputed && IsComputed(val))
                         fCandidates.Add(val);
-                    else
-                        fBlocked = true;
+                    else if (!fComputed || !(val is ConstantExpression) || val.Type == typeof(string))
+                        fBlocked = true; // a number is written within a computed value; a string would be a parameter, which GROUP BY does not match
                 }
                 fBlocked |= lSaveBlocked;
                 return val;

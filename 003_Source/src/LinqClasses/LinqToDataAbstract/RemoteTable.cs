@@ -118,6 +118,11 @@ namespace BranoMex.DataAbstract.Linq
             return this.Translate(anExpression);
         }
 
+        bool IRemoteTable.CanBeEvaluatedLocally(Expression anExpression)
+        {
+            return this.CanBeEvaluatedLocally(anExpression);
+        }
+
         internal bool CanBeEvaluatedLocally(Expression expr)
         {
             ConstantExpression c = expr as ConstantExpression;

@@ -40,6 +40,7 @@ namespace BranoMex.DataAbstract.Linq
 	{
 		void MergeChanges();
 		RequestData Translate(Expression anExpression);
+		bool CanBeEvaluatedLocally(Expression anExpression);
 		PropertyInfo[] GetPropertiesWithRelation();
 		string TableName
 		{ get; }
