@@ -250,9 +250,30 @@ namespace BranoMex.DataAbstract.Expressions
             return lElement;
         }
 
+        /// <summary>Appends the parameter cast to the constant's type, as Firebird cannot tell the type of a parameter in arithmetic.</summary>
         internal override void ToSql(StringBuilder aSql, List<object> aConstants)
         {
-            aSql.Append("@w").Append(aConstants.Count);
+            string lType;
+            switch (Type)
+            {
+                case DataType.DateTime: lType = "TIMESTAMP"; break;
+                case DataType.Float: lType = "DOUBLE PRECISION"; break;
+                case DataType.SingleFloat: lType = "FLOAT"; break;
+                case DataType.Currency:
+                case DataType.Decimal: lType = "DECIMAL(18, 4)"; break;
+                case DataType.Byte:
+                case DataType.SmallInt: lType = "SMALLINT"; break;
+                case DataType.AutoInc:
+                case DataType.Integer: lType = "INTEGER"; break;
+                case DataType.LargeAutoInc:
+                case DataType.LargeInt: lType = "BIGINT"; break;
+                case DataType.Boolean: lType = "BOOLEAN"; break;
+                case DataType.Blob:
+                case DataType.Guid: lType = null; break;
+                default: lType = "VARCHAR(" + Math.Max(1, Convert.ToString(Value, CultureInfo.InvariantCulture).Length) + ")"; break;
+            }
+            string lName = "@w" + aConstants.Count;
+            aSql.Append(lType == null ? lName : "CAST(" + lName + " AS " + lType + ")");
             aConstants.Add(Value);
         }
     }

@@ -375,7 +375,14 @@ namespace BranoMex.DataAbstract.Server
                         ScriptProvider.ValidateDirectSQLAccess(lV6.Sql, lParameterNames, lParameterValues, ref lAllowed);
                     if (!lAllowed)
                         throw new DAException("Direct SQL access is not allowed");
-                    lSql = ToFirebirdSql(lV6.Sql);
+                    // the strings that + may join: the string fields of the tables the SQL reads (-1), and the string parameters by their length
+                    var lStrings = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+                    foreach (SchemaDataTable lTable in Regex.Matches(lV6.Sql, @"\[(\w+)\]\s+AS\s+\[").Cast<Match>().Select(a => ServiceSchema.FindDataset(a.Groups[1].Value)).Where(a => a != null))
+                        foreach (SchemaField lField in lTable.Fields.Where(a => FieldUtils.DataTypeToType(a.DataType) == typeof(string)))
+                            lStrings[lField.Name] = -1;
+                    foreach (DataParameter lParameter in lParameters.Where(a => a.Value is string))
+                        lStrings[lParameter.Name] = ((string)lParameter.Value).Length;
+                    lSql = ToFirebirdSql(lV6.Sql, lStrings);
                 }
                 else
                 {
@@ -432,10 +439,11 @@ namespace BranoMex.DataAbstract.Server
         }
 
         /// <summary>
-        /// Turns QueryFormatter's SQL into Firebird SQL: brackets dropped, :name to @name, + beside a string literal
-        /// to ||, TRIM(BOTH x) to TRIM(BOTH FROM x), TOP (n) to FIRST (n) placed (with SKIP) ahead of DISTINCT.
+        /// Turns QueryFormatter's SQL into Firebird SQL: brackets dropped, :name to @name (cast to VARCHAR of its length when
+        /// aStrings names it, as Firebird cannot tell its type beside ||), + beside a string literal or a field or parameter
+        /// that aStrings names to ||, TRIM(BOTH x) to TRIM(BOTH FROM x), TOP (n) to FIRST (n) placed (with SKIP) ahead of DISTINCT.
         /// </summary>
-        internal static string ToFirebirdSql(string aSql)
+        internal static string ToFirebirdSql(string aSql, IDictionary<string, int> aStrings)
         {
             var lResult = new StringBuilder();
             for (int i = 0; i < aSql.Length; i++)
@@ -453,8 +461,14 @@ namespace BranoMex.DataAbstract.Server
                     i = lEnd;
                 }
                 else if (lChar == ':' && i + 1 < aSql.Length && (Char.IsLetter(aSql[i + 1]) || aSql[i + 1] == '_'))
-                    lResult.Append('@');
-                else if (lChar == '+' && (lResult.ToString().TrimEnd().EndsWith("'") || aSql.Substring(i + 1).TrimStart().StartsWith("'")))
+                {
+                    string lName = Regex.Match(aSql.Substring(i + 1), @"^\w+").Value;
+                    lResult.Append(aStrings.TryGetValue(lName, out int lLength) && lLength >= 0 ? "CAST(@" + lName + " AS VARCHAR(" + Math.Max(1, lLength) + "))" : "@" + lName);
+                    i += lName.Length;
+                }
+                else if (lChar == '+' && (lResult.ToString().TrimEnd().EndsWith("'") || aSql.Substring(i + 1).TrimStart().StartsWith("'")
+                    || aStrings.ContainsKey(Regex.Match(aSql.Substring(0, i), @"(\w+)\]?\s*$").Groups[1].Value)
+                    || aStrings.ContainsKey(Regex.Match(aSql.Substring(i + 1), @"^\s*(?:\[\w+\]\.)?\[?:?(\w+)").Groups[1].Value)))
                     lResult.Append("||");
                 else if (lChar != '[' && lChar != ']')
                     lResult.Append(lChar);

@@ -168,5 +168,19 @@ namespace BackEnd.Tests
             Igual(q => q.GroupBy(m => m.DESCRICAO.Length).Select(g => g.Key + ":" + g.Count()));
             Igual(q => from a in q join b in q on new { a.DESCRICAO, a.CODIGO } equals new { b.DESCRICAO, b.CODIGO } select a.DESCRICAO);
         }
+
+        [Fact]
+        public void StringJoinsAndDynamicWhereArithmeticGiveTheRowsOfTheQueryInMemory()
+        {
+            var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico() };
+            var lMemoria = lAdapter.GetTable<MacroGravar>().ToList();
+            string lFim = "!", lProcurada = "parar!";
+
+            Assert.Equal(lMemoria.Where(m => m.DESCRICAO + lFim == lProcurada).Select(m => m.CODIGO),
+                lAdapter.GetTable<MacroGravar>().Where(m => m.DESCRICAO + lFim == lProcurada).Select(m => m.CODIGO));
+            lAdapter.UseDynamicWhere = true;
+            Assert.Equal(lMemoria.Where(m => m.CODIGO * 2 > fLigar + fParar).Select(m => m.CODIGO),
+                lAdapter.GetTable<MacroGravar>().Where(m => m.CODIGO * 2 > fLigar + fParar).Select(m => m.CODIGO));
+        }
     }
 }
