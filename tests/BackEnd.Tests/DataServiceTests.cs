@@ -144,5 +144,34 @@ namespace BackEnd.Tests
 
             Assert.Equal(new[] { "ligado!", "parar", "nova" }, lAdapter.GetTable<MacroGravar>().ToList().OrderBy(m => m.CODIGO).Select(m => m.DESCRICAO));
         }
+
+        [Fact]
+        public void StoredQueriesComputedValuesAndCompositeJoinsGiveTheRowsOfTheQueryInMemory()
+        {
+            var lMacros = new LinqRemoteDataAdapter { RemoteService = Servico() }.GetTable<MacroGravar>();
+            var lMemoria = lMacros.ToList().AsQueryable();
+            string lInicio = "pa";
+            void Igual(Func<IQueryable<MacroGravar>, IQueryable<string>> aConsulta) =>
+                Assert.Equal(aConsulta(lMemoria).OrderBy(a => a), aConsulta(lMacros).ToList().OrderBy(a => a));
+
+            Igual(q => { var lGuardada = q.Where(m => m.DESCRICAO.StartsWith(lInicio)); return q.Where(m => lGuardada.Any(g => g.CODIGO == m.CODIGO)).Select(m => m.DESCRICAO); });
+            Igual(q => q.Select(m => m.DESCRICAO.Length).Distinct().Select(n => n.ToString()));
+            Igual(q => q.GroupBy(m => m.DESCRICAO.Length).Select(g => g.Key + ":" + g.Count()));
+            Igual(q => from a in q join b in q on new { a.DESCRICAO, a.CODIGO } equals new { b.DESCRICAO, b.CODIGO } select a.DESCRICAO);
+        }
+
+        [Fact]
+        public void StringJoinsAndDynamicWhereArithmeticGiveTheRowsOfTheQueryInMemory()
+        {
+            var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico() };
+            var lMemoria = lAdapter.GetTable<MacroGravar>().ToList();
+            string lFim = "!", lProcurada = "parar!";
+
+            Assert.Equal(lMemoria.Where(m => m.DESCRICAO + lFim == lProcurada).Select(m => m.CODIGO),
+                lAdapter.GetTable<MacroGravar>().Where(m => m.DESCRICAO + lFim == lProcurada).Select(m => m.CODIGO));
+            lAdapter.UseDynamicWhere = true;
+            Assert.Equal(lMemoria.Where(m => m.CODIGO * 2 > fLigar + fParar).Select(m => m.CODIGO),
+                lAdapter.GetTable<MacroGravar>().Where(m => m.CODIGO * 2 > fLigar + fParar).Select(m => m.CODIGO));
+        }
     }
 }
