@@ -158,6 +158,7 @@ namespace BackEnd.Tests
             Igual(q => q.Select(m => m.DESCRICAO.Length).Distinct().Select(n => n.ToString()));
             Igual(q => q.GroupBy(m => m.DESCRICAO.Length).Select(g => g.Key + ":" + g.Count()));
             Igual(q => from a in q join b in q on new { a.DESCRICAO, a.CODIGO } equals new { b.DESCRICAO, b.CODIGO } select a.DESCRICAO);
+            Igual(q => from a in q join b in q on new { a.DESCRICAO, a.CODIGO } equals new { b.DESCRICAO, b.CODIGO } into g select a.CODIGO + ":" + g.Count());
         }
 
         [Fact]

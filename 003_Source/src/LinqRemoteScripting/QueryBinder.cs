@@ -241,12 +241,16 @@ namespace BranoMex.DataAbstract.Linq
             ProjectionExpression lOuter = VisitSequence(anOuter);
             ProjectionExpression lInner = VisitSequence(anInner);
             Expression lOuterKey = BindLambda(anOuterKey, lOuter.Projector), lInnerKey = BindLambda(anInnerKey, lInner.Projector);
-            // a composite key is compared member by member
-            Expression lCondition = lOuterKey is NewExpression lOuterNew && lInnerKey is NewExpression lInnerNew
-                ? lOuterNew.Arguments.Zip(lInnerNew.Arguments, (a, b) => (Expression)Expression.Equal(a, b)).Aggregate(Expression.AndAlso)
-                : Expression.Equal(lOuterKey, lInnerKey);
-            var lJoin = new JoinExpression(typeof(void), lOuter.Select, lInner.Select, lCondition, JoinType.InnerJoin);
+            var lJoin = new JoinExpression(typeof(void), lOuter.Select, lInner.Select, KeysEqual(lOuterKey, lInnerKey), JoinType.InnerJoin);
             return NewProjection(BindLambda(aResultSelector, lOuter.Projector, lInner.Projector), lJoin);
+        }
+
+        static Expression KeysEqual(Expression aLeft, Expression aRight)
+        {
+            // a composite key is compared member by member
+            return aLeft is NewExpression lLeftNew && aRight is NewExpression lRightNew
+                ? lLeftNew.Arguments.Zip(lRightNew.Arguments, (a, b) => (Expression)Expression.Equal(a, b)).Aggregate(Expression.AndAlso)
+                : Expression.Equal(aLeft, aRight);
         }
 
         Expression BindGroupJoin(Expression anOuter, Expression anInner, LambdaExpression anOuterKey, LambdaExpression anInnerKey, LambdaExpression aResultSelector)
@@ -256,7 +260,7 @@ namespace BranoMex.DataAbstract.Linq
             fMap[anOuterKey.Parameters[0]] = lOuter.Projector;
             ParameterExpression lInnerRow = anInnerKey.Parameters[0];
             Expression lGroup = Visit(Expression.Call(typeof(Enumerable), "Where", new[] { lInnerRow.Type }, anInner,
-                Expression.Lambda(Expression.Equal(anInnerKey.Body, anOuterKey.Body), lInnerRow)));
+                Expression.Lambda(KeysEqual(anInnerKey.Body, anOuterKey.Body), lInnerRow)));
             return NewProjection(BindLambda(aResultSelector, lOuter.Projector, lGroup), lOuter.Select);
         }
 
