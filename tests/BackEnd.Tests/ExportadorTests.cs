@@ -121,6 +121,39 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void PluginFcvWritesALineForEachScheduleOfARouteAndMarksThemAll()
+        {
+            Rota(1, 0, "08:00-08:10", "09:00-09:05");
+            Sql("INSERT INTO ROTA_INDUSTRIAL_VEICULO (CODIGO_ROTA_INDUSTRIAL, CODIGO_VEICULO, DATA_AGENDA_EXECUCAO, DELTATEMPO_INICIO, PROCESSADO) VALUES (1, 1, @Terca, 0, 'F')", new { Terca = Segunda.AddDays(1) });
+
+            GerarFcv();
+
+            Assert.Equal(new[] { "Segunda", "Terca" }, Query<string>("SELECT CODIGOTABELA FROM LINHASTABELAIMP ORDER BY DATAEXECUCAO"));
+            Assert.Equal(4, Terminais().Length);
+            Assert.Equal(new[] { "T", "T" }, Query<string>("SELECT PROCESSADO FROM ROTA_INDUSTRIAL_VEICULO"));
+        }
+
+        [Fact]
+        public void PluginFcvFailingToWriteRaisesTheErrorAndKeepsThePreviousLines()
+        {
+            Sql("INSERT INTO LINHASTABELAIMP (CODIGOLINHA) VALUES ('antiga')");
+            Rota(1, 0, "08:00-08:10");
+            using (var lCon = new DapperConFactory().Con)
+            {
+                // a schedule being edited elsewhere: marking it processed conflicts
+                lCon.Open();
+                using (var lTransaction = lCon.BeginTransaction())
+                {
+                    lCon.Execute("UPDATE ROTA_INDUSTRIAL_VEICULO SET DELTATEMPO_INICIO = 0", null, lTransaction);
+                    Assert.ThrowsAny<Exception>(() => GerarFcv());
+                }
+            }
+
+            Assert.Equal("antiga", Query<string>("SELECT CODIGOLINHA FROM LINHASTABELAIMP").Single());
+            Assert.Empty(Terminais());
+        }
+
+        [Fact]
         public void IniciarAnswersFalseWithoutCodigoEmpresa()
         {
             PluginSharedMemory.Session.Remove("CodigoEmpresa");

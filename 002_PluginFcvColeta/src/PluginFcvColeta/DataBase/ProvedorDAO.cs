@@ -71,13 +71,13 @@ namespace PluginFcvColeta.DataBase
         }
 
         public List<RotaIndustrial> CarregarRota_RotaEntidade(int codigoEmpresa) {
-            Dictionary<int, RotaIndustrial> rotaindDict = new Dictionary<int, RotaIndustrial>();
+            Dictionary<(int, DateTime?, string), RotaIndustrial> rotaindDict = new Dictionary<(int, DateTime?, string), RotaIndustrial>();
             List<RotaIndustrial> rotasIndustriais = SelectSql<RotaIndustrial, RotaIndustrialEntidade, RotaIndustrial>(Sql_Fb_Pg_PluginFcvColeta.RotaIndustrial.Sql2, 
                             (rotaind, rodaindent) => {
-                                if (!rotaindDict.TryGetValue(rotaind.Codigo, out RotaIndustrial rotaindent)) {
+                                if (!rotaindDict.TryGetValue((rotaind.Codigo, rotaind.Data_Agenda_Execucao, rotaind.Identificador_Veiculo), out RotaIndustrial rotaindent)) {
                                     rotaindent = rotaind;
                                     rotaindent.RotaIndustrialEntidades = new List<RotaIndustrialEntidade>();
-                                    rotaindDict.Add(rotaindent.Codigo, rotaindent);
+                                    rotaindDict.Add((rotaindent.Codigo, rotaindent.Data_Agenda_Execucao, rotaindent.Identificador_Veiculo), rotaindent);
                                 }
 
                                 rotaindent.RotaIndustrialEntidades.Add(rodaindent);
@@ -165,7 +165,8 @@ namespace PluginFcvColeta.DataBase
             string sql_tr = MakeSqlDelete<LinhasTerminaisImp>(0);
 
             string[] sqls = { sql_lt, sql_tr};
-            ExecutaMultiplosSqlTransaction(sqls,null);
+            foreach (var sql in sqls)
+                ExecutaSql(m_ConexaoFisica, sql, null, m_TransacaoFisica);
         }
         public void DeletarDadosTrocasGeradosAnterior(int codigoEmpresa)
         {

@@ -20,7 +20,6 @@ namespace PluginFcvColeta.Plugin
                 Logger.Log("Configuracao.DataExecucao.GetValueOrDefault = " + Configuracao.DataExecucao.GetValueOrDefault().ToString());
                 Logger.Log("date = " + date.ToString());
 
-                m_DAO.DeletarDadosGeradosAnterior();
                 var rotas = m_DAO.CarregarRota_RotaEntidade(Configuracao.CodigoEmpresa);
 
                 Logger.Log("rotas.Count = " + rotas.Count.ToString());
@@ -59,6 +58,7 @@ namespace PluginFcvColeta.Plugin
                 }
 
                 m_DAO.IniciarTransacao();
+                m_DAO.DeletarDadosGeradosAnterior();
                 m_DAO.AplicarVinculosProcessados(rotas);
                 m_DAO.GravarLinhas(linhas);
                 m_DAO.GravarTerminais(linhasTerminais);
@@ -67,6 +67,7 @@ namespace PluginFcvColeta.Plugin
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                throw;
             }
             finally
             {
@@ -172,7 +173,7 @@ namespace PluginFcvColeta.Plugin
                 chegada = chegada.AddDays(1);
 
             var saida = date.Date.Add(entidade.Saida_Prevista.Value);
-            if (saidaTerminalAnterior.HasValue && saida < chegada)
+            if (saida < chegada)
                 saida = saida.AddDays(1);
 
             terminal.codigolinhas = identificadorIntegracao;

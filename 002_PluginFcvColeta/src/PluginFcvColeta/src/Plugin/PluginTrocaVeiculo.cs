@@ -25,6 +25,7 @@ namespace PluginFcvColeta.Plugin
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                throw;
             }
             finally
             {
