@@ -239,12 +239,20 @@ namespace BackEnd.Tests
         [Fact]
         public void ClientContextHidesLdaAndConnections()
         {
+            string lRegra = "function onNewRow(row) { row.DESCRICAO = [typeof lda, isServer].join(' '); }";
             fProvider.LoadScript("function seen() { return [typeof lda, typeof connections, typeof schema, isServer].join(' '); }");
             fProvider.Context = new DataService();
+            fProvider.Context.Schema.FindDataset("MacroGravar").BusinessRulesClient = Script(lRegra);
             Assert.Equal("object object object true", Chamar("seen"));
+            DeltaChange lRow = Linha(fProvider.Context, ChangeType.Insert, 0, "x");
+            fProvider.OnNewRow(lRow);
+            Assert.Equal("object true", lRow.NewValues["DESCRICAO"]);
 
-            fProvider.Context = ClienteCom("");
+            fProvider.Context = ClienteCom(lRegra);
             Assert.Equal("undefined undefined object false", Chamar("seen"));
+            // the table's rules see the new context too
+            fProvider.OnNewRow(lRow);
+            Assert.Equal("undefined false", lRow.NewValues["DESCRICAO"]);
         }
     }
 }

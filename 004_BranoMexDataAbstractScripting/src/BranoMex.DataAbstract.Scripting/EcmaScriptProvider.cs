@@ -130,6 +130,7 @@ namespace BranoMex.DataAbstract.Scripting {
                 if (value == fContext) return;
 
                 fContext = value;
+                fSubscripts.Clear();
                 if (value == null) {
                     fLDA = null;
                     if (GlobalContainsVar("lda")) fEngine.Globals.RemoveVariable("lda");
