@@ -237,6 +237,17 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void ScriptsPutPlainItemsIntoSchemaLists()
+        {
+            fProvider.Context = ClienteCom("");
+            fProvider.LoadScript("function put(a, b) { schema.relationships.add(a); schema.relationships.add(a); schema.relationships[1] = b; }");
+            var lItems = new[] { new SchemaRelationship { Name = "A" }, new SchemaRelationship { Name = "B" } };
+
+            Chamar("put", lItems[0], lItems[1]);
+            Assert.Equal(lItems, fProvider.Context.Schema.Relationships);
+        }
+
+        [Fact]
         public void ClientContextHidesLdaAndConnections()
         {
             string lRegra = "function onNewRow(row) { row.DESCRICAO = [typeof lda, isServer].join(' '); }";

@@ -342,7 +342,7 @@ public class SchemaListWrapper : global::BranoMex.DataAbstract.Scripting.ISchema
 		public static object Unwrap(object o)
 		{
 			var w = o as ISchemaWrapper;
-			return o is ISchemaWrapper ? w.Native : null;
+			return o is ISchemaWrapper ? w.Native : o;
 		}
 		object ISchemaWrapper.Native
 		{
