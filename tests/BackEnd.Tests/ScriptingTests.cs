@@ -180,6 +180,19 @@ namespace BackEnd.Tests
 
             Assert.Equal(new[] { "alterada" }, Descricoes());
             Assert.Equal(new[] { "1 alterada" }, fLog);
+            // a column the delta does not log is written to the final row
+            SchemaField lDescricao = fProvider.Context.Schema.FindDataset("MacroGravar").Fields.FindItem("DESCRICAO");
+            lDescricao.LogChanges = false;
+            fProvider.LoadScript(@"
+                function final(codigo) {
+                    lda.update('MacroGravar', { CODIGO: codigo }, { });
+                    var row = lda.deltas[0][0].finalRow;
+                    row.DESCRICAO = 'final';
+                    lda.discardChanges();
+                    return row.DESCRICAO;
+                }");
+            Assert.Equal("final", Chamar("final", lCodigo));
+            lDescricao.LogChanges = true;
             fProvider.LoadScript(@"
                 function remove(codigo) { lda.remove('MacroGravar', { CODIGO: codigo }); lda.applyChanges(); }
                 function change(codigo) { lda.update('MacroGravar', { CODIGO: codigo }, { DESCRICAO: 'x' }); lda.applyChanges(); }");

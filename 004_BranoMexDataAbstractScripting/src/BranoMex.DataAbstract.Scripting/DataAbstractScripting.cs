@@ -505,7 +505,7 @@ namespace BranoMex.DataAbstract.Scripting
       {
         object val = pkeydata.Get(aDelta.Schema.Fields[i].Name);
         if (val != Undefined.Instance)
-          output.set_Values(i, val);
+          output.set_Values(aDelta.Schema.Fields[i].Name, val);
       }
     }
 
@@ -838,7 +838,7 @@ namespace BranoMex.DataAbstract.Scripting
       {
         if (fRow.Table.Columns.Contains(aName))
         {
-          fChange.NewValues.set_Values(aName, aValue);
+          fRow[aName] = aValue ?? DBNull.Value;
           return aValue;
         }
         else
