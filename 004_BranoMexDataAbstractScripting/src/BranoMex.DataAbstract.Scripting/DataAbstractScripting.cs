@@ -302,6 +302,7 @@ namespace BranoMex.DataAbstract.Scripting
     {
       get
       {
+        CheckAvailable();
         return fSession.Timeout;
       }
     }
