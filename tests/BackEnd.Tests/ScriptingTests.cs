@@ -180,6 +180,19 @@ namespace BackEnd.Tests
 
             Assert.Equal(new[] { "alterada" }, Descricoes());
             Assert.Equal(new[] { "1 alterada" }, fLog);
+            // a column the delta does not log is written to the final row
+            SchemaField lDescricao = fProvider.Context.Schema.FindDataset("MacroGravar").Fields.FindItem("DESCRICAO");
+            lDescricao.LogChanges = false;
+            fProvider.LoadScript(@"
+                function final(codigo) {
+                    lda.update('MacroGravar', { CODIGO: codigo }, { });
+                    var row = lda.deltas[0][0].finalRow;
+                    row.DESCRICAO = 'final';
+                    lda.discardChanges();
+                    return row.DESCRICAO;
+                }");
+            Assert.Equal("final", Chamar("final", lCodigo));
+            lDescricao.LogChanges = true;
             fProvider.LoadScript(@"
                 function remove(codigo) { lda.remove('MacroGravar', { CODIGO: codigo }); lda.applyChanges(); }
                 function change(codigo) { lda.update('MacroGravar', { CODIGO: codigo }, { DESCRICAO: 'x' }); lda.applyChanges(); }");
@@ -237,14 +250,33 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void ScriptsPutPlainItemsIntoSchemaLists()
+        {
+            fProvider.Context = ClienteCom("");
+            fProvider.LoadScript("function put(a, b) { schema.relationships.add(a); schema.relationships.add(a); schema.relationships[1] = b; }");
+            var lItems = new[] { new SchemaRelationship { Name = "A" }, new SchemaRelationship { Name = "B" } };
+
+            Chamar("put", lItems[0], lItems[1]);
+            Assert.Equal(lItems, fProvider.Context.Schema.Relationships);
+        }
+
+        [Fact]
         public void ClientContextHidesLdaAndConnections()
         {
+            string lRegra = "function onNewRow(row) { row.DESCRICAO = [typeof lda, isServer].join(' '); }";
             fProvider.LoadScript("function seen() { return [typeof lda, typeof connections, typeof schema, isServer].join(' '); }");
             fProvider.Context = new DataService();
+            fProvider.Context.Schema.FindDataset("MacroGravar").BusinessRulesClient = Script(lRegra);
             Assert.Equal("object object object true", Chamar("seen"));
+            DeltaChange lRow = Linha(fProvider.Context, ChangeType.Insert, 0, "x");
+            fProvider.OnNewRow(lRow);
+            Assert.Equal("object true", lRow.NewValues["DESCRICAO"]);
 
-            fProvider.Context = ClienteCom("");
+            fProvider.Context = ClienteCom(lRegra);
             Assert.Equal("undefined undefined object false", Chamar("seen"));
+            // the table's rules see the new context too
+            fProvider.OnNewRow(lRow);
+            Assert.Equal("undefined false", lRow.NewValues["DESCRICAO"]);
         }
     }
 }
