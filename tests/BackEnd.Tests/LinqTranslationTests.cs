@@ -43,6 +43,17 @@ namespace BackEnd.Tests
             public string Code { get; set; }
         }
 
+        // a key that is not logged, behind a field that is not logged
+        [TableName("Note")]
+        public class Note
+        {
+            public string Text { get; set; }
+            [PrimaryKey, DataType(DataType.AutoInc)]
+            public int Id { get; set; }
+            [LogChanges]
+            public int Cat { get; set; }
+        }
+
         // the service's side: it keeps the requests that reach it and answers an empty table
         class Recorder : IClientChannel
         {
@@ -220,6 +231,15 @@ namespace BackEnd.Tests
             Item lClone = fItems.CloneTable(lRow);
             Assert.NotSame(lRow, lClone);
             Assert.Equal((-1, "n"), (lClone.Id, lClone.Name));
+
+            var lNotes = fAdapter.GetTable<Note>();
+            DeltaChange lUpdate = lNotes.UpdateRow(new Note { Id = 5, Cat = 2 });
+            Assert.Equal((5, 5, 2), (lUpdate.OldValues.Values["Id"], lUpdate.NewValues.Values["Id"], lUpdate.NewValues.Values["Cat"]));
+            var lNote = new Note { Cat = 3 };
+            DeltaChange lInsert = lNotes.InsertRow(lNote);
+            (lInsert.Status, lInsert.NewValues.Values["Id"]) = (ChangeStatus.Confirmed, 77);
+            lNotes.MergeChanges();
+            Assert.Equal((77, 3), (lNote.Id, lNote.Cat));
         }
     }
 }

@@ -323,7 +323,7 @@ namespace BranoMex.DataAbstract.Linq
                     for (cFldIdx = 0; cFldIdx <= (pkFields == null ? 0 : pkFields.Length) - 1; cFldIdx++)
                     {
                         val = delta.OldValues.Values[pkFields[cFldIdx].Name];
-                        key.Add(new KeyValuePair<int, object>(this.fSchema.Fields.IndexOf(pkFields[cFldIdx]), val));
+                        key.Add(new KeyValuePair<int, object>(this.fChanges.GetFieldIndexInValueArray(pkFields[cFldIdx].Name), val));
                     }
                 }
 

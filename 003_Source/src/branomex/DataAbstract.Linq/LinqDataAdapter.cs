@@ -658,7 +658,7 @@ namespace BranoMex.DataAbstract.Linq {
       
       int n = 0;
       for (int i = 0; i < lTable.fProperties.Length; i++) {
-        if (lTable.Schema.Fields[i].LogChanges) {
+        if (lTable.Schema.Fields[i].LogChanges || lTable.Schema.Fields[i].InPrimaryKey) {
           if (lTable.Schema.Fields[i].InPrimaryKey)
             lChange.OldValues.Values[n] = lTable.fProperties[i].GetValue(Data, null);
           lChange.NewValues.Values[n] = lTable.fProperties[i].GetValue(Data, null);
