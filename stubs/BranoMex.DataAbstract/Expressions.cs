@@ -141,7 +141,8 @@ namespace BranoMex.DataAbstract.Expressions
                 case BinaryOperator.GreaterOrEqual: aSql.Append(" >= "); break;
                 case BinaryOperator.Like: aSql.Append(" LIKE "); break;
                 case BinaryOperator.In: aSql.Append(" IN "); break;
-                case BinaryOperator.Addition: aSql.Append(" + "); break;
+                // Firebird joins strings by ||
+                case BinaryOperator.Addition: aSql.Append(new[] { Left, Right }.Any(a => a is ParameterExpression && FieldUtils.DataTypeToType(((ParameterExpression)a).Type) == typeof(string)) ? " || " : " + "); break;
                 case BinaryOperator.Subtraction: aSql.Append(" - "); break;
                 case BinaryOperator.Multiply: aSql.Append(" * "); break;
                 case BinaryOperator.Division: aSql.Append(" / "); break;

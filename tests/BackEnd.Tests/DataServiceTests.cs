@@ -75,6 +75,7 @@ namespace BackEnd.Tests
             var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico(), UseDynamicWhere = true };
             var lQuery = lAdapter.GetTable<MacroGravar>().Where(m => m.DESCRICAO == "parar");
             Assert.Equal(fParar, lQuery.Single().CODIGO);
+            Assert.Equal(fLigar, lAdapter.GetTable<MacroGravar>().Where(m => m.DESCRICAO.Contains("iga")).Single().CODIGO);
 
             var lAsync = lAdapter.BeginExecute(new IQueryable[] { lQuery }, null, null);
             lAdapter.EndExecute(lAsync);

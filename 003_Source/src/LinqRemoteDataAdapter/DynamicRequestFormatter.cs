@@ -45,7 +45,9 @@ namespace BranoMex.DataAbstract.Linq
                 this.Visit(val.Object);
                 var lLeft = fValue;
                 this.Visit(val.Arguments[0]);
-                var lRight = fValue;
+                var lWildcard = new BranoMex.DataAbstract.Expressions.ConstantExpression("%", BranoMex.DataAbstract.Schema.DataType.WideString);
+                var lRight = new BranoMex.DataAbstract.Expressions.BinaryExpression(new BranoMex.DataAbstract.Expressions.BinaryExpression(lWildcard, fValue, 
+                    BranoMex.DataAbstract.Expressions.BinaryOperator.Addition), lWildcard, BranoMex.DataAbstract.Expressions.BinaryOperator.Addition);
                 fValue = new BranoMex.DataAbstract.Expressions.BinaryExpression(lLeft, lRight, 
                     BranoMex.DataAbstract.Expressions.BinaryOperator.Like);
                 return null;
