@@ -111,6 +111,7 @@ namespace BackEnd.Tests
                 + " AND ([t0].[DESCRICAO] LIKE :p1 + '%')) AND (CHARACTER_LENGTH (TRIM( BOTH UPPER ([t0].[DESCRICAO]))) > 3))",
                 Sql(fItems.Where(x => x.Name.Contains("a") && x.Name.StartsWith("b") && x.Name.ToUpper().Trim().Length > 3)));
             Assert.Equal("SELECT DISTINCT [t0].[Cat] FROM [Item] AS [t0]", Sql(fItems.Select(x => x.Cat).Distinct()));
+            Assert.True(new SelectExpression(typeof(int), null, new ColumnDeclaration[0], null, null, null, aIsDistinct: true).ApplyColumns(new ColumnDeclaration[0]).Distinct);
             Assert.Equal("SELECT TOP (1) " + Columns + " FROM [Item] AS [t0] WHERE ([t0].[Cat] = 2)", Sql(() => fItems.First(x => x.Cat == 2)));
             Assert.Equal("SELECT AVG([t0].[Price]) AS [agg] FROM [Item] AS [t0] WHERE ([t0].[Cat] = 2)",
                 Sql(() => fItems.Where(x => x.Cat == 2).Average(x => x.Price)));

@@ -201,7 +201,7 @@ namespace BranoMex.DataAbstract.Linq
         {
             SelectExpression lSlf = this;
             return new SelectExpression(base.Type, lSlf.Alias, aColumns.OrderBy(c => c.Name),
-                fFrom, fWhere, fParameters, fOrderBy, fGroupBy, false, fSkip, fTake);
+                fFrom, fWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, fTake);
         }
 
         public SelectExpression SetDistinct(bool isDistinct)
