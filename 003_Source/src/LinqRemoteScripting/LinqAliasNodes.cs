@@ -162,7 +162,7 @@ namespace BranoMex.DataAbstract.Linq
             lSb.Append("SELECT ");
             if (fColumns != null)
                 for (int i = 0, n = fColumns.Count; i < n; i++)
-                    lSb.Append(fColumns[i]);
+                    lSb.Append(i == 0 ? "" : ", ").Append(fColumns[i]);
             lSb.Append(" FROM ");
             lSb.Append(fFrom);
             if (lSelect.Alias != null)
