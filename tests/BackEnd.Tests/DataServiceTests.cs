@@ -109,6 +109,7 @@ namespace BackEnd.Tests
         {
             var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico() };
             var lLista = lAdapter.GetTable<MacroGravar>().ToDABindingList();
+            lLista.Single(m => m.CODIGO == fParar).DESCRICAO = "parado";
             lLista.RemoveAt(lLista.IndexOf(lLista.Single(m => m.CODIGO == fParar)));
             var lNova = new MacroGravar { DESCRICAO = "frear" };
             lLista.Add(lNova);

@@ -186,6 +186,10 @@ namespace BranoMex.DataAbstract.Linq
                             {
                                 this.fModifiedList.Remove(anItem);
                                 this.fTable.Changes.Remove(change);
+                                if (change.Type == ChangeType.Update)
+                                {
+                                    this.fModifiedList.Add(anItem, this.fTable.DeleteRow(anItem));
+                                }
                             }
                             return;
                     }
