@@ -419,7 +419,7 @@ namespace BranoMex.DataAbstract.Linq
             {
                 this.IgnoreChange = true;
                 this.Merging = true;
-                if (rec.Length > this.ResetThreshold)
+                if ((rec != null) && (rec.Length > this.ResetThreshold))
                 {
                     this.RaiseListChangedEvents = false;
                 }
@@ -437,7 +437,7 @@ namespace BranoMex.DataAbstract.Linq
                 {
                     this.IgnoreChange = false;
                     this.Merging = false;
-                    if (rec.Length > this.ResetThreshold)
+                    if ((rec != null) && (rec.Length > this.ResetThreshold))
                     {
                         this.RaiseListChangedEvents = true;
                         this.OnListChanged(new ListChangedEventArgs(ListChangedType.Reset, -1));
