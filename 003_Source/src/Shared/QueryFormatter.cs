@@ -572,7 +572,7 @@ namespace BranoMex.DataAbstract.Linq
                     case TypeCode.String:
                     case TypeCode.DateTime:
                         fSb.Append('\'');
-                        fSb.Append(val.Value.ToString().Replace("'", "''"));
+                        fSb.Append((val.Value is DateTime ? ((DateTime)val.Value).ToString("yyyy-MM-dd HH:mm:ss.ffff", System.Globalization.CultureInfo.InvariantCulture) : val.Value.ToString()).Replace("'", "''"));
                         fSb.Append('\'');
                         break;
                     case TypeCode.Int32:
