@@ -37,7 +37,7 @@ namespace BackEnd.Tests
         {
             [PrimaryKey, LogChanges]
             public int PartId { get; set; }
-            [LogChanges]
+            [LogChanges, Relation("Item", "CODIGO")]
             public int ItemId { get; set; }
             [LogChanges]
             public string Code { get; set; }
@@ -62,6 +62,12 @@ namespace BackEnd.Tests
 
             public void Dispatch(IMessage aMessage)
             {
+                // the changes come back as they were sent
+                if (aMessage.MethodName == "UpdateData")
+                {
+                    aMessage.Result = aMessage.Parameters[0];
+                    return;
+                }
                 TableName = ((string[])aMessage.Parameters[0]).Single();
                 Request = ((TableRequestInfo[])aMessage.Parameters[1]).Single();
                 aMessage.Result = new Bin2DataStreamer().WriteTables(new[] { new DataTable(TableName) });
@@ -241,6 +247,23 @@ namespace BackEnd.Tests
             (lInsert.Status, lInsert.NewValues.Values["Id"]) = (ChangeStatus.Confirmed, 77);
             lNotes.MergeChanges();
             Assert.Equal((77, 3), (lNote.Id, lNote.Cat));
+        }
+
+        [Fact]
+        public void ApplyChanges_GivesTheDetailsOfANewMasterItsKey()
+        {
+            var lItem = new Item { Name = "m" };
+            fItems.InsertRow(lItem).NewValues.Values["CODIGO"] = 50;
+            var lOld = new Part { PartId = 1, ItemId = 7 };
+            var lNew = new Part { PartId = 2, ItemId = lItem.Id };
+            fParts.UpdateRow(lOld, lOld);
+            fParts.InsertRow(lNew);
+            foreach (DeltaChange lChange in fItems.Changes.Concat(fParts.Changes))
+                lChange.Status = ChangeStatus.Confirmed;
+
+            fAdapter.ApplyChanges();
+
+            Assert.Equal((50, 50, 7), (lItem.Id, lNew.ItemId, lOld.ItemId));
         }
     }
 }

@@ -209,7 +209,9 @@ namespace BranoMex.DataAbstract.Linq {
               var lCache = new Dictionary<object, object>();
               if (lTable.Changes != null)
                 foreach (DeltaChange lChange in lTable.Changes) {
-                  var lValue = lChange.OldValues.Values[lProp.Name];
+                  var lValue = lChange.OldValues.Values[lProp.Name] ?? lChange.NewValues.Values[lProp.Name];
+                  if (lValue == null)
+                    continue;
                   if (lCache.ContainsKey(lValue))
                     lChange.NewValues.Values[lProp.Name] = lCache[lValue];
                   else {
@@ -219,7 +221,7 @@ namespace BranoMex.DataAbstract.Linq {
                       lCache.Add(lValue, lNewValue);
                     }
                     else
-                      break;
+                      continue;
                   }
                 }
             }
