@@ -410,7 +410,7 @@ namespace BranoMex.DataAbstract.Linq
             elType = Utilities.GetElementType(elType);
             try
             {
-                Type elType2 = typeof(RemoteTableQuery<>).MakeGenericType(ElementType());
+                Type elType2 = typeof(RemoteTableQuery<>).MakeGenericType(elType);
                 return (IQueryable)Activator.CreateInstance(elType2, new object[] { this, anExpression });
 
 
