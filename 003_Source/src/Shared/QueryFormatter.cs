@@ -323,7 +323,7 @@ namespace BranoMex.DataAbstract.Linq
 								}
 
             }
-            else if (val.Method.Name == "Equals") 
+            if (val.Method.Name == "Equals") 
             {
                 if (val.Method.IsStatic && (val.Method.DeclaringType == typeof(object)))
                 {
