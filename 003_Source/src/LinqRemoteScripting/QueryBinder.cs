@@ -222,8 +222,8 @@ namespace BranoMex.DataAbstract.Linq
             if (lDefaultIfEmpty)
                 lCollection = ((MethodCallExpression)lCollection).Arguments[0];
             ProjectionExpression lInner = VisitSequence(lCollection);
-            // a plain table joins by a cross join; a query that uses the outer row by an apply (CrossApplyRewriter makes joins of most)
-            JoinType lJoinType = lInner.Select.From is TableExpression ? JoinType.CrossJoin : lDefaultIfEmpty ? JoinType.OuterApply : JoinType.CrossApply;
+            // DefaultIfEmpty joins by an outer apply; else a plain table by a cross join, a query that uses the outer row by an apply (CrossApplyRewriter makes joins of most)
+            JoinType lJoinType = lDefaultIfEmpty ? JoinType.OuterApply : lInner.Select.From is TableExpression ? JoinType.CrossJoin : JoinType.CrossApply;
             if (lJoinType == JoinType.OuterApply)
             {
                 // a column that is NULL when no inner row matched

@@ -251,7 +251,7 @@ namespace BranoMex.DataAbstract.Linq
     }
 
     /// <summary>
-    /// Turns the applies that only use the left side in their where into joins on that where.
+    /// Turns the applies that only use the left side in their where into joins on that where (an outer apply without one: on 1 = 1).
     /// </summary>
     internal class CrossApplyRewriter : ExpressionVisitor
     {
@@ -273,8 +273,8 @@ namespace BranoMex.DataAbstract.Linq
                 return val;
             ProjectedColumns lColumns = ColumnProjector.Project(lSelect.Where, lSelect.Alias, DeclaredAliasGatherer.Gather(lSelect.From), lSelect.Columns);
             lSelect = new SelectExpression(lSelect.Type, lSelect.Alias, lColumns.Columns, lSelect.From, null, lSelect.Parameters, lSelect.OrderBy);
-            JoinType lJoinType = lColumns.Projector == null ? JoinType.CrossJoin : val.JoinType == JoinType.CrossApply ? JoinType.InnerJoin : JoinType.LeftOuter;
-            return new JoinExpression(val.Type, val.Left, lSelect, lColumns.Projector, lJoinType);
+            JoinType lJoinType = val.JoinType == JoinType.OuterApply ? JoinType.LeftOuter : lColumns.Projector == null ? JoinType.CrossJoin : JoinType.InnerJoin;
+            return new JoinExpression(val.Type, val.Left, lSelect, lColumns.Projector ?? (lJoinType == JoinType.LeftOuter ? Expression.Equal(Expression.Constant(1), Expression.Constant(1)) : null), lJoinType);
         }
     }
 
