@@ -45,13 +45,15 @@ namespace BackEnd.Tests
 
         // a key that is not logged, behind a field that is not logged
         [TableName("Note")]
-        public class Note
+        public class Note : System.ComponentModel.INotifyPropertyChanged
         {
+            int fCat;
+            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
             public string Text { get; set; }
             [PrimaryKey, DataType(DataType.AutoInc)]
             public int Id { get; set; }
             [LogChanges]
-            public int Cat { get; set; }
+            public int Cat { get { return fCat; } set { fCat = value; PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs("Cat")); } }
         }
 
         // the service's side: it keeps the requests that reach it and answers an empty table
@@ -247,6 +249,14 @@ namespace BackEnd.Tests
             (lInsert.Status, lInsert.NewValues.Values["Id"]) = (ChangeStatus.Confirmed, 77);
             lNotes.MergeChanges();
             Assert.Equal((77, 3), (lNote.Id, lNote.Cat));
+            // values set later, on a new row and on an item of a binding list
+            lNote = fAdapter.NewRow<Note>();
+            DeltaChange lNewRow = lNotes.Changes.Changes.Last();
+            lNote.Cat = 4;
+            var lListed = new Note { Id = 8 };
+            new DABindingList<Note>(lNotes).Add(lListed);
+            lListed.Cat = 6;
+            Assert.Equal((4, 6), (lNewRow.NewValues.Values["Cat"], lNotes.Changes.Changes.Last().NewValues.Values["Cat"]));
         }
 
         [Fact]

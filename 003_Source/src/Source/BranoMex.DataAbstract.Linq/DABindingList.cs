@@ -174,7 +174,11 @@ namespace BranoMex.DataAbstract.Linq
                                 {
                                     if (this.fTable.fProperties[i].Name == aField)
                                     {
-                                        change.NewValues.set_Values(i, this.fTable.fProperties[i].GetValue(anItem, null));
+                                        int index = change.Delta.GetFieldIndexInValueArray(this.fTable.Schema.Fields[i].Name);
+                                        if (index >= 0)
+                                        {
+                                            change.NewValues.set_Values(index, this.fTable.fProperties[i].GetValue(anItem, null));
+                                        }
                                         break;
                                     }
                                 }
