@@ -75,6 +75,7 @@ namespace BackEnd.Tests
             var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico(), UseDynamicWhere = true };
             var lQuery = lAdapter.GetTable<MacroGravar>().Where(m => m.DESCRICAO == "parar");
             Assert.Equal(fParar, lQuery.Single().CODIGO);
+            Assert.Equal(fLigar, lAdapter.GetTable<MacroGravar>().Where(m => m.DESCRICAO.Contains("iga")).Single().CODIGO);
 
             var lAsync = lAdapter.BeginExecute(new IQueryable[] { lQuery }, null, null);
             lAdapter.EndExecute(lAsync);
@@ -108,6 +109,7 @@ namespace BackEnd.Tests
         {
             var lAdapter = new LinqRemoteDataAdapter { RemoteService = Servico() };
             var lLista = lAdapter.GetTable<MacroGravar>().ToDABindingList();
+            lLista.Single(m => m.CODIGO == fParar).DESCRICAO = "parado";
             lLista.RemoveAt(lLista.IndexOf(lLista.Single(m => m.CODIGO == fParar)));
             var lNova = new MacroGravar { DESCRICAO = "frear" };
             lLista.Add(lNova);

@@ -37,10 +37,23 @@ namespace BackEnd.Tests
         {
             [PrimaryKey, LogChanges]
             public int PartId { get; set; }
-            [LogChanges]
+            [LogChanges, Relation("Item", "CODIGO")]
             public int ItemId { get; set; }
             [LogChanges]
             public string Code { get; set; }
+        }
+
+        // a key that is not logged, behind a field that is not logged
+        [TableName("Note")]
+        public class Note : System.ComponentModel.INotifyPropertyChanged
+        {
+            int fCat;
+            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+            public string Text { get; set; }
+            [PrimaryKey, DataType(DataType.AutoInc)]
+            public int Id { get; set; }
+            [LogChanges]
+            public int Cat { get { return fCat; } set { fCat = value; PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs("Cat")); } }
         }
 
         // the service's side: it keeps the requests that reach it and answers an empty table
@@ -51,6 +64,12 @@ namespace BackEnd.Tests
 
             public void Dispatch(IMessage aMessage)
             {
+                // the changes come back as they were sent
+                if (aMessage.MethodName == "UpdateData")
+                {
+                    aMessage.Result = aMessage.Parameters[0];
+                    return;
+                }
                 TableName = ((string[])aMessage.Parameters[0]).Single();
                 Request = ((TableRequestInfo[])aMessage.Parameters[1]).Single();
                 aMessage.Result = new Bin2DataStreamer().WriteTables(new[] { new DataTable(TableName) });
@@ -100,6 +119,7 @@ namespace BackEnd.Tests
                 + " AND ([t0].[DESCRICAO] LIKE :p1 + '%')) AND (CHARACTER_LENGTH (TRIM( BOTH UPPER ([t0].[DESCRICAO]))) > 3))",
                 Sql(fItems.Where(x => x.Name.Contains("a") && x.Name.StartsWith("b") && x.Name.ToUpper().Trim().Length > 3)));
             Assert.Equal("SELECT DISTINCT [t0].[Cat] FROM [Item] AS [t0]", Sql(fItems.Select(x => x.Cat).Distinct()));
+            Assert.True(new SelectExpression(typeof(int), null, new ColumnDeclaration[0], null, null, null, aIsDistinct: true).ApplyColumns(new ColumnDeclaration[0]).Distinct);
             Assert.Equal("SELECT TOP (1) " + Columns + " FROM [Item] AS [t0] WHERE ([t0].[Cat] = 2)", Sql(() => fItems.First(x => x.Cat == 2)));
             Assert.Equal("SELECT AVG([t0].[Price]) AS [agg] FROM [Item] AS [t0] WHERE ([t0].[Cat] = 2)",
                 Sql(() => fItems.Where(x => x.Cat == 2).Average(x => x.Price)));
@@ -220,6 +240,40 @@ namespace BackEnd.Tests
             Item lClone = fItems.CloneTable(lRow);
             Assert.NotSame(lRow, lClone);
             Assert.Equal((-1, "n"), (lClone.Id, lClone.Name));
+
+            var lNotes = fAdapter.GetTable<Note>();
+            DeltaChange lUpdate = lNotes.UpdateRow(new Note { Id = 5, Cat = 2 });
+            Assert.Equal((5, 5, 2), (lUpdate.OldValues.Values["Id"], lUpdate.NewValues.Values["Id"], lUpdate.NewValues.Values["Cat"]));
+            var lNote = new Note { Cat = 3 };
+            DeltaChange lInsert = lNotes.InsertRow(lNote);
+            (lInsert.Status, lInsert.NewValues.Values["Id"]) = (ChangeStatus.Confirmed, 77);
+            lNotes.MergeChanges();
+            Assert.Equal((77, 3), (lNote.Id, lNote.Cat));
+            // values set later, on a new row and on an item of a binding list
+            lNote = fAdapter.NewRow<Note>();
+            DeltaChange lNewRow = lNotes.Changes.Changes.Last();
+            lNote.Cat = 4;
+            var lListed = new Note { Id = 8 };
+            new DABindingList<Note>(lNotes).Add(lListed);
+            lListed.Cat = 6;
+            Assert.Equal((4, 6), (lNewRow.NewValues.Values["Cat"], lNotes.Changes.Changes.Last().NewValues.Values["Cat"]));
+        }
+
+        [Fact]
+        public void ApplyChanges_GivesTheDetailsOfANewMasterItsKey()
+        {
+            var lItem = new Item { Name = "m" };
+            fItems.InsertRow(lItem).NewValues.Values["CODIGO"] = 50;
+            var lOld = new Part { PartId = 1, ItemId = 7 };
+            var lNew = new Part { PartId = 2, ItemId = lItem.Id };
+            fParts.UpdateRow(lOld, lOld);
+            fParts.InsertRow(lNew);
+            foreach (DeltaChange lChange in fItems.Changes.Concat(fParts.Changes))
+                lChange.Status = ChangeStatus.Confirmed;
+
+            fAdapter.ApplyChanges();
+
+            Assert.Equal((50, 50, 7), (lItem.Id, lNew.ItemId, lOld.ItemId));
         }
     }
 }

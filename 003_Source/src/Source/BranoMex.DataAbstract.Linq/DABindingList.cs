@@ -174,7 +174,11 @@ namespace BranoMex.DataAbstract.Linq
                                 {
                                     if (this.fTable.fProperties[i].Name == aField)
                                     {
-                                        change.NewValues.set_Values(i, this.fTable.fProperties[i].GetValue(anItem, null));
+                                        int index = change.Delta.GetFieldIndexInValueArray(this.fTable.Schema.Fields[i].Name);
+                                        if (index >= 0)
+                                        {
+                                            change.NewValues.set_Values(index, this.fTable.fProperties[i].GetValue(anItem, null));
+                                        }
                                         break;
                                     }
                                 }
@@ -186,6 +190,10 @@ namespace BranoMex.DataAbstract.Linq
                             {
                                 this.fModifiedList.Remove(anItem);
                                 this.fTable.Changes.Remove(change);
+                                if (change.Type == ChangeType.Update)
+                                {
+                                    this.fModifiedList.Add(anItem, this.fTable.DeleteRow(anItem));
+                                }
                             }
                             return;
                     }
@@ -415,7 +423,7 @@ namespace BranoMex.DataAbstract.Linq
             {
                 this.IgnoreChange = true;
                 this.Merging = true;
-                if (rec.Length > this.ResetThreshold)
+                if ((rec != null) && (rec.Length > this.ResetThreshold))
                 {
                     this.RaiseListChangedEvents = false;
                 }
@@ -433,7 +441,7 @@ namespace BranoMex.DataAbstract.Linq
                 {
                     this.IgnoreChange = false;
                     this.Merging = false;
-                    if (rec.Length > this.ResetThreshold)
+                    if ((rec != null) && (rec.Length > this.ResetThreshold))
                     {
                         this.RaiseListChangedEvents = true;
                         this.OnListChanged(new ListChangedEventArgs(ListChangedType.Reset, -1));
