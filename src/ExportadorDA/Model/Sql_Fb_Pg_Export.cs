@@ -120,8 +120,7 @@ namespace ExportadorDA.Model
             {
                 get
                 {
-                    string sql = string.Empty;
-                    sql =
+                    string sql =
                     @"
                     select
                         tpe.codigo as cod_tab_pac_exp ,
@@ -154,8 +153,7 @@ namespace ExportadorDA.Model
             {
                 get
                 {
-                    string sql = string.Empty;
-                    sql = @"
+                    string sql = @"
                     select
                         tvs.codigo,
                         tvs.codigo_tabela,
@@ -185,8 +183,7 @@ namespace ExportadorDA.Model
             {
                 get
                 {
-                    string sql = string.Empty;
-                    sql =
+                    string sql =
                     @"
                     select
                         tv.codigo,
@@ -226,8 +223,7 @@ namespace ExportadorDA.Model
             {
                 get
                 {
-                    string sql = string.Empty;
-                    sql =
+                    string sql =
                     @"
                     select
                         tvr.codigo,
@@ -264,8 +260,7 @@ namespace ExportadorDA.Model
             {
                 get
                 {
-                    string sql = string.Empty;
-                    sql =
+                    string sql =
                     @"
                     select
                        codigo,
