@@ -73,15 +73,15 @@ namespace PluginFcvColeta.DataBase
         public List<RotaIndustrial> CarregarRota_RotaEntidade(int codigoEmpresa) {
             Dictionary<(int, DateTime?, string), RotaIndustrial> rotaindDict = new Dictionary<(int, DateTime?, string), RotaIndustrial>();
             List<RotaIndustrial> rotasIndustriais = SelectSql<RotaIndustrial, RotaIndustrialEntidade, RotaIndustrial>(Sql_Fb_Pg_PluginFcvColeta.RotaIndustrial.Sql2, 
-                            (rotaind, rodaindent) => {
-                                if (!rotaindDict.TryGetValue((rotaind.Codigo, rotaind.Data_Agenda_Execucao, rotaind.Identificador_Veiculo), out RotaIndustrial rotaindent)) {
-                                    rotaindent = rotaind;
-                                    rotaindent.RotaIndustrialEntidades = new List<RotaIndustrialEntidade>();
-                                    rotaindDict.Add((rotaindent.Codigo, rotaindent.Data_Agenda_Execucao, rotaindent.Identificador_Veiculo), rotaindent);
+                            (rotaind, entidade) => {
+                                if (!rotaindDict.TryGetValue((rotaind.Codigo, rotaind.Data_Agenda_Execucao, rotaind.Identificador_Veiculo), out RotaIndustrial rota)) {
+                                    rota = rotaind;
+                                    rota.RotaIndustrialEntidades = new List<RotaIndustrialEntidade>();
+                                    rotaindDict.Add((rota.Codigo, rota.Data_Agenda_Execucao, rota.Identificador_Veiculo), rota);
                                 }
 
-                                rotaindent.RotaIndustrialEntidades.Add(rodaindent);
-                                return rotaindent;
+                                rota.RotaIndustrialEntidades.Add(entidade);
+                                return rota;
                             }, new { codigoEmpresa = codigoEmpresa }, splitOn: "codigo_rota_entidade").Distinct().ToList<RotaIndustrial>();
  
             return rotasIndustriais;
@@ -95,10 +95,10 @@ namespace PluginFcvColeta.DataBase
         }
 
         public void GravarLinhas(List<LinhasTabelasImp> fcvsCabecalho) {
-            foreach (var fvc in fcvsCabecalho) {
-                var param = new { fvc.codigo__c, fvc.codigoveiculo, fvc.codigolinha, fvc.codigotabela
-                                , fvc.codigojornada, fvc.dataexecucao, fvc.viagens, fvc.tipoveiculo
-                                , fvc.descricao, fvc.deltainicio};
+            foreach (var fcv in fcvsCabecalho) {
+                var param = new { fcv.codigo__c, fcv.codigoveiculo, fcv.codigolinha, fcv.codigotabela
+                                , fcv.codigojornada, fcv.dataexecucao, fcv.viagens, fcv.tipoveiculo
+                                , fcv.descricao, fcv.deltainicio};
                 string sql_fc = MakeSqlInsert<LinhasTabelasImp>(param);
                 ExecutaSql(m_ConexaoFisica, sql_fc, param, m_TransacaoFisica);
             }
