@@ -23,8 +23,7 @@ namespace PluginFcvColeta.DataBase
 
         public override IDbConnection NewConnection {
             get {
-                IDbConnection db = new DapperConFactory().Con;
-                return db;
+                return new DapperConFactory().Con;
             }
         }
 
@@ -66,13 +65,12 @@ namespace PluginFcvColeta.DataBase
 
         public List<RotaIndustrial> CarregarRotas(int codigoEmpresa)
         {
-            var rotasindustriais = SelectSql<RotaIndustrial>(Sql_Fb_Pg_PluginFcvColeta.RotaIndustrial.Sql, new { codigoEmpresa }).ToList();
-            return rotasindustriais;
+            return SelectSql<RotaIndustrial>(Sql_Fb_Pg_PluginFcvColeta.RotaIndustrial.Sql, new { codigoEmpresa }).ToList();
         }
 
         public List<RotaIndustrial> CarregarRota_RotaEntidade(int codigoEmpresa) {
             Dictionary<(int, DateTime?, string), RotaIndustrial> rotaindDict = new Dictionary<(int, DateTime?, string), RotaIndustrial>();
-            List<RotaIndustrial> rotasIndustriais = SelectSql<RotaIndustrial, RotaIndustrialEntidade, RotaIndustrial>(Sql_Fb_Pg_PluginFcvColeta.RotaIndustrial.Sql2, 
+            return SelectSql<RotaIndustrial, RotaIndustrialEntidade, RotaIndustrial>(Sql_Fb_Pg_PluginFcvColeta.RotaIndustrial.Sql2, 
                             (rotaind, entidade) => {
                                 if (!rotaindDict.TryGetValue((rotaind.Codigo, rotaind.Data_Agenda_Execucao, rotaind.Identificador_Veiculo), out RotaIndustrial rota)) {
                                     rota = rotaind;
@@ -83,15 +81,12 @@ namespace PluginFcvColeta.DataBase
                                 rota.RotaIndustrialEntidades.Add(entidade);
                                 return rota;
                             }, new { codigoEmpresa = codigoEmpresa }, splitOn: "codigo_rota_entidade").Distinct().ToList<RotaIndustrial>();
- 
-            return rotasIndustriais;
         }
 
 
         public List<RotaTrocaVeiculo> CarregarTrocasVeiculos(int codigoEmpresa)
         {
-            List<RotaTrocaVeiculo> trocasVeiculos = SelectSql<RotaTrocaVeiculo>(Sql_Fb_Pg_PluginFcvColeta.RotaTrocaVeiculo.Sql, new { codigoEmpresa }).ToList<RotaTrocaVeiculo>();
-            return trocasVeiculos;
+            return SelectSql<RotaTrocaVeiculo>(Sql_Fb_Pg_PluginFcvColeta.RotaTrocaVeiculo.Sql, new { codigoEmpresa }).ToList<RotaTrocaVeiculo>();
         }
 
         public void GravarLinhas(List<LinhasTabelasImp> fcvsCabecalho) {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using PluginFcvColeta.DataBase;
 using TabelasVerticais.API;
 
@@ -18,7 +17,7 @@ namespace PluginFcvColeta.Plugin
             try
             {
                 m_DAO = ProvedorDAO.Instancia;
-                m_CodigoEmpresa = (int)((Dictionary<string, object>)PluginSharedMemory.Session)["CodigoEmpresa"];
+                m_CodigoEmpresa = (int)PluginSharedMemory.Session["CodigoEmpresa"];
                 return true;
             }
             catch (Exception ex)

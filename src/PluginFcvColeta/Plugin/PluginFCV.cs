@@ -86,7 +86,7 @@ namespace PluginFcvColeta.Plugin
                 }
             }));
 
-            var qtd = rotas.RemoveAll(x => x.RotaIndustrialEntidades.Any(y => !y.Chegada_Prevista.HasValue && !y.Saida_Prevista.HasValue));
+            rotas.RemoveAll(x => x.RotaIndustrialEntidades.Any(y => !y.Chegada_Prevista.HasValue && !y.Saida_Prevista.HasValue));
         }
         private void MontarItinerarioTerm(LinhasTerminaisImp termIni, LinhasTerminaisImp termFim)
         {
@@ -218,9 +218,7 @@ namespace PluginFcvColeta.Plugin
                     break;
             }
 
-            var rotasFiltradas = rotas.FindAll(predicate);
-
-            return rotasFiltradas;
+            return rotas.FindAll(predicate);
         }
     }
 }

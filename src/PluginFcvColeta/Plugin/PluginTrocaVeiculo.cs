@@ -61,7 +61,7 @@ namespace PluginFcvColeta.Plugin
             try
             {
                 var diaSemana = new DiaSemana(troca.Data_Execucao).ToString();
-                var linha = new TrocaVeiculosImp()
+                return new TrocaVeiculosImp()
                 {
                     codigolinha = troca.Descricao ?? "",
                     codigotabela = diaSemana,
@@ -72,8 +72,6 @@ namespace PluginFcvColeta.Plugin
                     horaprevistatermino = DateTime.MinValue,
                     codigoempresa = troca.Codigo_empresa
                 };
-
-                return linha;
             }
             finally
             {
@@ -87,7 +85,6 @@ namespace PluginFcvColeta.Plugin
                 return ;
 
             msg = string.IsNullOrEmpty(msg) ? "trocas = " : msg ;
-            var primeiraTroca = trocas[0];
             Logger.Log("Codigo | Descricao | Data_Execucao | Data_Hora_Inicio | Identificador | Chegada_Prevista | Saida_Prevista");
             trocas.ForEach(troca => 
             Logger.Log(string.Format("  {0}  | {1}  | {2}  | {3}  | {4}  | {5}  | {6}  | {7} " 
