@@ -18,7 +18,7 @@ public class WhereParameterWrapper : global::BranoMex.DataAbstract.Scripting.Whe
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).ParameterName = (string)((string)(value));
+                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).ParameterName = value;
 			}
 		}
 		public int size
@@ -29,7 +29,7 @@ public class WhereParameterWrapper : global::BranoMex.DataAbstract.Scripting.Whe
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Size = (int)((int)(value));
+                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Size = value;
 			}
 		}
 		public string type
@@ -40,7 +40,7 @@ public class WhereParameterWrapper : global::BranoMex.DataAbstract.Scripting.Whe
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Type = (BranoMex.DataAbstract.Schema.DataType)((BranoMex.DataAbstract.Schema.DataType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.DataType), (string)value, true)));
+                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Type = (BranoMex.DataAbstract.Schema.DataType)Enum.Parse(typeof(BranoMex.DataAbstract.Schema.DataType), value, true);
 			}
 		}
 	}
@@ -60,7 +60,7 @@ public class WhereConstantWrapper : global::BranoMex.DataAbstract.Scripting.Wher
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.ConstantExpression)(fWhere)).Value = (object)((object)(value));
+                ((BranoMex.DataAbstract.Expressions.ConstantExpression)(fWhere)).Value = value;
 			}
 		}
 	}
@@ -80,7 +80,7 @@ public class WhereFieldWrapper : global::BranoMex.DataAbstract.Scripting.WhereBu
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).TableName = (string)((string)(value));
+                ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).TableName = value;
 			}
 		}
 		public string field
@@ -91,7 +91,7 @@ public class WhereFieldWrapper : global::BranoMex.DataAbstract.Scripting.WhereBu
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).FieldName = (string)((string)(value));
+                ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).FieldName = value;
 			}
 		}
 	}
@@ -143,7 +143,7 @@ public class WhereMacroWrapper : global::BranoMex.DataAbstract.Scripting.WhereBu
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Name = (string)((string)(value));
+                ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Name = value;
 			}
 		}
 	}
@@ -270,7 +270,7 @@ public class SchemaWrapper
 			}
 			set
 			{
-                fSchema.Version = (int)((int)(value));
+                fSchema.Version = value;
 			}
 		}
 		public string customAttributes
@@ -281,7 +281,7 @@ public class SchemaWrapper
 			}
 			set
 			{
-                fSchema.CustomAttributes = (string)((string)(value));
+                fSchema.CustomAttributes = value;
 			}
 		}
 	}
@@ -420,7 +420,7 @@ public class SchemaSQLElementWrapper
 			}
 			set
 			{
-                fElement.DynamicWhereXML = (string)((string)(value));
+                fElement.DynamicWhereXML = value;
 			}
 		}
 		public string customAttributes
@@ -431,7 +431,7 @@ public class SchemaSQLElementWrapper
 			}
 			set
 			{
-                fElement.CustomAttributes = (string)((string)(value));
+                fElement.CustomAttributes = value;
 			}
 		}
 		public bool @public
@@ -442,7 +442,7 @@ public class SchemaSQLElementWrapper
 			}
 			set
 			{
-                fElement.IsPublic = (bool)((bool)(value));
+                fElement.IsPublic = value;
 			}
 		}
 		public string businessClassID
@@ -453,7 +453,7 @@ public class SchemaSQLElementWrapper
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fElement).BusinessClassID = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fElement).BusinessClassID = value;
 			}
 		}
 		public string description
@@ -464,7 +464,7 @@ public class SchemaSQLElementWrapper
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaElement)fElement).Description = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaElement)fElement).Description = value;
 			}
 		}
 		public string name
@@ -475,7 +475,7 @@ public class SchemaSQLElementWrapper
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fElement).Name = (string)((string)(value));
+                ((BranoMex.Common.Collections.NamedObject)fElement).Name = value;
 			}
 		}
 	}
@@ -544,7 +544,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 			}
 			set
 			{
-                fDatatable.ReadOnly = (bool)((bool)(value));
+                fDatatable.ReadOnly = value;
 			}
 		}
 		public SchemaListWrapper fields
@@ -563,7 +563,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 			}
 			set
 			{
-                fDatatable.UpdateCommand = (string)((string)(value));
+                fDatatable.UpdateCommand = value;
 			}
 		}
 		public string deleteCommand
@@ -574,7 +574,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 			}
 			set
 			{
-                fDatatable.DeleteCommand = (string)((string)(value));
+                fDatatable.DeleteCommand = value;
 			}
 		}
 		public string insertCommand
@@ -585,7 +585,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 			}
 			set
 			{
-                fDatatable.InsertCommand = (string)((string)(value));
+                fDatatable.InsertCommand = value;
 			}
 		}
 		public string kind
@@ -611,7 +611,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 			}
 			set
 			{
-                (fDatatable as BranoMex.DataAbstract.Schema.SchemaUnionDataTable).DefaultSourceTable = (string)((string)(value));
+                (fDatatable as BranoMex.DataAbstract.Schema.SchemaUnionDataTable).DefaultSourceTable = value;
 			}
 		}
 		public int defaultSourceTableIndex
@@ -665,7 +665,7 @@ public class SchemaUnionSourceTableWrapper : global::BranoMex.DataAbstract.Scrip
 			}
 			set
 			{
-                fOrigin.IsReadOnly = (bool)((bool)(value));
+                fOrigin.IsReadOnly = value;
 			}
 		}
 	}
@@ -694,7 +694,7 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fField).BusinessClassID = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fField).BusinessClassID = value;
 			}
 		}
 		public string description
@@ -705,7 +705,7 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaElement)fField).Description = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaElement)fField).Description = value;
 			}
 		}
 		public string name
@@ -716,7 +716,7 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fField).Name = (string)((string)(value));
+                ((BranoMex.Common.Collections.NamedObject)fField).Name = value;
 			}
 		}
 		public string dataType
@@ -727,7 +727,7 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 			}
 			set
 			{
-                fField.DataType = (BranoMex.DataAbstract.Schema.DataType)((BranoMex.DataAbstract.Schema.DataType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.DataType), (string)value, true)));
+                fField.DataType = (BranoMex.DataAbstract.Schema.DataType)Enum.Parse(typeof(BranoMex.DataAbstract.Schema.DataType), value, true);
 			}
 		}
 		public int size
@@ -738,7 +738,7 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 			}
 			set
 			{
-                fField.Size = (uint)((uint)(value));
+                fField.Size = (uint)value;
 			}
 		}
 		public string blobType
@@ -749,7 +749,7 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 			}
 			set
 			{
-                fField.BlobType = (BranoMex.DataAbstract.Schema.BlobType)((BranoMex.DataAbstract.Schema.BlobType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.BlobType), (string)value, true)));
+                fField.BlobType = (BranoMex.DataAbstract.Schema.BlobType)Enum.Parse(typeof(BranoMex.DataAbstract.Schema.BlobType), value, true);
 			}
 		}
 		public string generatorName
@@ -760,7 +760,7 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 			}
 			set
 			{
-                fField.GeneratorName = (string)((string)(value));
+                fField.GeneratorName = value;
 			}
 		}
 	}
@@ -780,7 +780,7 @@ public class SchemaParameterWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaParameter)fField).Direction = (BranoMex.SDK.ParameterDirection)((BranoMex.SDK.ParameterDirection)(Enum.Parse(typeof(BranoMex.SDK.ParameterDirection), (string)value, true)));
+                ((BranoMex.DataAbstract.Schema.SchemaParameter)fField).Direction = (BranoMex.SDK.ParameterDirection)Enum.Parse(typeof(BranoMex.SDK.ParameterDirection), value, true);
 			}
 		}
 	}
@@ -800,7 +800,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Calculated = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Calculated = value;
 			}
 		}
 		public bool serverCalculated
@@ -811,7 +811,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerCalculated = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerCalculated = value;
 			}
 		}
 		public string defaultValue
@@ -822,7 +822,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DefaultValue = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DefaultValue = value;
 			}
 		}
 		public string customAttributes
@@ -833,7 +833,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).CustomAttributes = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).CustomAttributes = value;
 			}
 		}
 		public string dictionaryEntry
@@ -844,7 +844,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DictionaryEntry = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DictionaryEntry = value;
 			}
 		}
 		public string displayFormat
@@ -855,7 +855,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayFormat = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayFormat = value;
 			}
 		}
 		public string displayLabel
@@ -866,7 +866,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayLabel = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayLabel = value;
 			}
 		}
 		public int displayWidth
@@ -877,7 +877,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayWidth = (int)((int)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayWidth = value;
 			}
 		}
 		public string editFormat
@@ -888,7 +888,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditFormat = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditFormat = value;
 			}
 		}
 		public string editMask
@@ -899,7 +899,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditMask = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditMask = value;
 			}
 		}
 		public bool inPrimaryKey
@@ -910,7 +910,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).InPrimaryKey = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).InPrimaryKey = value;
 			}
 		}
 		public bool logChanges
@@ -921,7 +921,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).LogChanges = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).LogChanges = value;
 			}
 		}
 		public bool readOnly
@@ -932,7 +932,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ReadOnly = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ReadOnly = value;
 			}
 		}
 		public string regExpression
@@ -943,7 +943,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).RegExpression = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).RegExpression = value;
 			}
 		}
 		public bool required
@@ -954,7 +954,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Required = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Required = value;
 			}
 		}
 		public bool serverAutoRefresh
@@ -965,7 +965,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerAutoRefresh = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerAutoRefresh = value;
 			}
 		}
 		public bool visible
@@ -976,7 +976,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Visible = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Visible = value;
 			}
 		}
 		public string expression
@@ -987,7 +987,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Expression = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Expression = value;
 			}
 		}
 		public string alignment
@@ -998,7 +998,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Alignment = (BranoMex.DataAbstract.Schema.AlignmentType)((BranoMex.DataAbstract.Schema.AlignmentType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.AlignmentType), (string)value, true)));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Alignment = (BranoMex.DataAbstract.Schema.AlignmentType)Enum.Parse(typeof(BranoMex.DataAbstract.Schema.AlignmentType), value, true);
 			}
 		}
 	}
@@ -1029,7 +1029,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.Connection = (string)((string)(value));
+                fStatement.Connection = value;
 			}
 		}
 		public string sql
@@ -1040,7 +1040,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.SQL = (string)((string)(value));
+                fStatement.SQL = value;
 			}
 		}
 		public string name
@@ -1051,7 +1051,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fStatement).Name = (string)((string)(value));
+                ((BranoMex.Common.Collections.NamedObject)fStatement).Name = value;
 			}
 		}
 		public string description
@@ -1062,7 +1062,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaElement)fStatement).Description = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaElement)fStatement).Description = value;
 			}
 		}
 		public string targetTable
@@ -1073,7 +1073,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.TargetTable = (string)((string)(value));
+                fStatement.TargetTable = value;
 			}
 		}
 		public string connectionType
@@ -1084,7 +1084,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.ConnectionType = (string)((string)(value));
+                fStatement.ConnectionType = value;
 			}
 		}
 		public bool @default
@@ -1095,7 +1095,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.Default = (bool)((bool)(value));
+                fStatement.Default = value;
 			}
 		}
 		public string statementName
@@ -1106,7 +1106,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.StatementName = (string)((string)(value));
+                fStatement.StatementName = value;
 			}
 		}
 		public string statementType
@@ -1117,7 +1117,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.StatementType = (BranoMex.DataAbstract.Schema.StatementType)((BranoMex.DataAbstract.Schema.StatementType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.StatementType), (string)value, true)));
+                fStatement.StatementType = (BranoMex.DataAbstract.Schema.StatementType)Enum.Parse(typeof(BranoMex.DataAbstract.Schema.StatementType), value, true);
 			}
 		}
 		public string generatorName
@@ -1128,7 +1128,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.GeneratorName = (string)((string)(value));
+                fStatement.GeneratorName = value;
 			}
 		}
 		public SchemaListWrapper columnMappings
@@ -1165,7 +1165,7 @@ public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scriptin
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fColumn).Name = (string)((string)(value));
+                ((BranoMex.Common.Collections.NamedObject)fColumn).Name = value;
 			}
 		}
 		public string dataTableField
@@ -1176,7 +1176,7 @@ public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scriptin
 			}
 			set
 			{
-                fColumn.DataTableField = (string)((string)(value));
+                fColumn.DataTableField = value;
 			}
 		}
 		public string sqlOrigin
@@ -1187,7 +1187,7 @@ public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scriptin
 			}
 			set
 			{
-                fColumn.SQLOrigin = (string)((string)(value));
+                fColumn.SQLOrigin = value;
 			}
 		}
 		public string tableField
@@ -1198,7 +1198,7 @@ public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scriptin
 			}
 			set
 			{
-                fColumn.TableField = (string)((string)(value));
+                fColumn.TableField = value;
 			}
 		}
 	}
