@@ -3,7 +3,6 @@ using System;
 namespace BranoMex.DataAbstract.Scripting
 {
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class WhereParameterWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
 	{
 		internal WhereParameterWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
@@ -45,7 +44,6 @@ public class WhereParameterWrapper : global::BranoMex.DataAbstract.Scripting.Whe
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class WhereConstantWrapper : global::BranoMex.DataAbstract.Scripting.WhereParameterWrapper
 	{
 		internal WhereConstantWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
@@ -65,7 +63,6 @@ public class WhereConstantWrapper : global::BranoMex.DataAbstract.Scripting.Wher
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class WhereFieldWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
 	{
 		internal WhereFieldWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
@@ -96,7 +93,6 @@ public class WhereFieldWrapper : global::BranoMex.DataAbstract.Scripting.WhereBu
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class WhereMacroWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
 	{
 		public void add(WhereBuilderWrapper val)
@@ -148,7 +144,6 @@ public class WhereMacroWrapper : global::BranoMex.DataAbstract.Scripting.WhereBu
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class WhereBetweenWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
 	{
 		internal WhereBetweenWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
@@ -190,7 +185,6 @@ public class WhereBetweenWrapper : global::BranoMex.DataAbstract.Scripting.Where
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaWrapper
 	{
 		private SchemaListWrapper fupdateRules;
@@ -286,7 +280,6 @@ public class SchemaWrapper
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaListWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
 	{
 		internal System.Collections.IList fList;
@@ -372,7 +365,6 @@ public class SchemaListWrapper : global::BranoMex.DataAbstract.Scripting.ISchema
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaSQLElementWrapper
 	{
 		private SchemaListWrapper fparameters;
@@ -480,7 +472,6 @@ public class SchemaSQLElementWrapper
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaCommandWrapper : global::BranoMex.DataAbstract.Scripting.SchemaSQLElementWrapper, BranoMex.DataAbstract.Scripting.ISchemaWrapper
 	{
 		private BranoMex.DataAbstract.Schema.SchemaCommand fCommand;
@@ -510,7 +501,6 @@ public class SchemaCommandWrapper : global::BranoMex.DataAbstract.Scripting.Sche
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.SchemaSQLElementWrapper, BranoMex.DataAbstract.Scripting.ISchemaWrapper
 	{
 		private SchemaListWrapper fsourceTables;
@@ -624,7 +614,6 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaUnionSourceTableWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
 	{
 		private SchemaListWrapper fColumnMappings;
@@ -670,7 +659,6 @@ public class SchemaUnionSourceTableWrapper : global::BranoMex.DataAbstract.Scrip
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
 	{
 		internal BranoMex.DataAbstract.Schema.BaseField fField;
@@ -765,7 +753,6 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaParameterWrapper : global::BranoMex.DataAbstract.Scripting.SchemaBaseField
 	{
 		public SchemaParameterWrapper(BranoMex.DataAbstract.Schema.BaseField aValue) : base(aValue)
@@ -785,7 +772,6 @@ public class SchemaParameterWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.SchemaBaseField
 	{
 		public SchemaFieldWrapper(BranoMex.DataAbstract.Schema.BaseField aValue) : base(aValue)
@@ -1003,7 +989,6 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
 	{
 		private BranoMex.DataAbstract.Schema.SchemaSQLStatement fStatement;
@@ -1141,7 +1126,6 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
 	{
 		private BranoMex.DataAbstract.Schema.SchemaColumnMapping fColumn;
