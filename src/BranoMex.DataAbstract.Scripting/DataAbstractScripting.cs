@@ -468,14 +468,14 @@ namespace BranoMex.DataAbstract.Scripting
     internal List<Delta> fDeltas = new List<Delta>();
     internal SchemaNamedListWrapper fDeltaList;
 
-    internal BranoMex.DataAbstract.Server.DataParameter[] FillParameters(EcmaScriptArrayObject args)
+    internal DataParameter[] FillParameters(EcmaScriptArrayObject args)
     {
       if (args == null)
         return null;
-      BranoMex.DataAbstract.Server.DataParameter[] res = new BranoMex.DataAbstract.Server.DataParameter[args.Items.Count];
+      DataParameter[] res = new DataParameter[args.Items.Count];
       for (int i = 0, m = args.Items.Count - 1; i <= m; i++)
       {
-        var item = new BranoMex.DataAbstract.Server.DataParameter();
+        var item = new DataParameter();
         var val = args.Items[i] as EcmaScriptObject;
         if (val != null)
         {
@@ -583,7 +583,7 @@ namespace BranoMex.DataAbstract.Scripting
 
     public SelectResult selectSQL(string sql, EcmaScriptArrayObject parameters)
     {
-      BranoMex.DataAbstract.Server.TableRequestInfoV6 info = new BranoMex.DataAbstract.Server.TableRequestInfoV6();
+      TableRequestInfoV6 info = new TableRequestInfoV6();
       info.Sql = sql;
       info.Parameters = FillParameters(parameters);
       DataTable dataTable = new DataTable();
@@ -614,8 +614,8 @@ namespace BranoMex.DataAbstract.Scripting
   }
   public class SchemaNamedListWrapper : SchemaListWrapper
   {
-    private System.Func<object, string> fGetName;
-    private System.Func<object, object> fWrap;
+    private Func<object, string> fGetName;
+    private Func<object, object> fWrap;
 
     [System.Runtime.CompilerServices.IndexerName("item")]
     public object this[string s]
@@ -641,7 +641,7 @@ namespace BranoMex.DataAbstract.Scripting
       }
     }
 
-    public SchemaNamedListWrapper(System.Collections.IList aList, System.Func<object, object> aWrap, System.Func<object, string> aGetName)
+    public SchemaNamedListWrapper(System.Collections.IList aList, Func<object, object> aWrap, Func<object, string> aGetName)
       : base(aList)
     {
       fGetName = aGetName;

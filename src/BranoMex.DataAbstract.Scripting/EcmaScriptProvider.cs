@@ -15,7 +15,7 @@ namespace BranoMex.DataAbstract.Scripting {
     using BranoMex.DataAbstract.Server;
 
     [ToolboxBitmap(typeof(EcmaScriptProvider), "Glyphs.EcmaScriptProvider.png")]
-    public class EcmaScriptProvider : System.ComponentModel.Component, IScriptProvider {
+    public class EcmaScriptProvider : Component, IScriptProvider {
 
         private EcmaScriptComponent GetSubscript(string s, bool aServer, bool aDataTable = true) {
             EcmaScriptComponent component;
@@ -180,7 +180,7 @@ namespace BranoMex.DataAbstract.Scripting {
         }
 
 
-        private System.Collections.Generic.Dictionary<string, EcmaScriptComponent> fSubscripts = new Dictionary<string, EcmaScriptComponent>();
+        private Dictionary<string, EcmaScriptComponent> fSubscripts = new Dictionary<string, EcmaScriptComponent>();
 
         protected object Fail(params object[] args) {
             string s = args == null || args.Length == 0 ? null : Convert.ToString(args[0]);
@@ -231,7 +231,7 @@ namespace BranoMex.DataAbstract.Scripting {
         }
 
         [Browsable(false)]
-        public System.Collections.Generic.Dictionary<string, EcmaScriptComponent> SubScripts { get { return fSubscripts; } }
+        public Dictionary<string, EcmaScriptComponent> SubScripts { get { return fSubscripts; } }
 
         [Browsable(false)]
         public EcmaScriptComponent Engine { get { return fEngine; } }

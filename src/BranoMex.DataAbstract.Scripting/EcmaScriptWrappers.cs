@@ -1,6 +1,5 @@
 using BranoMex.DataAbstract.Expressions;
 using BranoMex.DataAbstract.Schema;
-using BranoMex.DataAbstract.Scripting;
 using BranoMex.DataAbstract.Server;
 using BranoMex.Script.EcmaScript;
 using System;

@@ -3,7 +3,7 @@ using System;
 namespace BranoMex.DataAbstract.Scripting
 {
 	/// <exclude/>
-public class WhereParameterWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+public class WhereParameterWrapper : WhereBuilderWrapper
 	{
 		internal WhereParameterWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
 		{
@@ -44,7 +44,7 @@ public class WhereParameterWrapper : global::BranoMex.DataAbstract.Scripting.Whe
 		}
 	}
 	/// <exclude/>
-public class WhereConstantWrapper : global::BranoMex.DataAbstract.Scripting.WhereParameterWrapper
+public class WhereConstantWrapper : WhereParameterWrapper
 	{
 		internal WhereConstantWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
 		{
@@ -63,7 +63,7 @@ public class WhereConstantWrapper : global::BranoMex.DataAbstract.Scripting.Wher
 		}
 	}
 	/// <exclude/>
-public class WhereFieldWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+public class WhereFieldWrapper : WhereBuilderWrapper
 	{
 		internal WhereFieldWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
 		{
@@ -93,7 +93,7 @@ public class WhereFieldWrapper : global::BranoMex.DataAbstract.Scripting.WhereBu
 		}
 	}
 	/// <exclude/>
-public class WhereMacroWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+public class WhereMacroWrapper : WhereBuilderWrapper
 	{
 		public void add(WhereBuilderWrapper val)
 		{
@@ -144,7 +144,7 @@ public class WhereMacroWrapper : global::BranoMex.DataAbstract.Scripting.WhereBu
 		}
 	}
 	/// <exclude/>
-public class WhereBetweenWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+public class WhereBetweenWrapper : WhereBuilderWrapper
 	{
 		internal WhereBetweenWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
 		{
@@ -280,7 +280,7 @@ public class SchemaWrapper
 		}
 	}
 	/// <exclude/>
-public class SchemaListWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaListWrapper : ISchemaWrapper
 	{
 		internal System.Collections.IList fList;
 		public SchemaListWrapper(System.Collections.IList aList)
@@ -472,7 +472,7 @@ public class SchemaSQLElementWrapper
 		}
 	}
 	/// <exclude/>
-public class SchemaCommandWrapper : global::BranoMex.DataAbstract.Scripting.SchemaSQLElementWrapper, BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaCommandWrapper : SchemaSQLElementWrapper, ISchemaWrapper
 	{
 		private BranoMex.DataAbstract.Schema.SchemaCommand fCommand;
 		public SchemaCommandWrapper(BranoMex.DataAbstract.Schema.SchemaCommand aCommand) : base(aCommand)
@@ -501,7 +501,7 @@ public class SchemaCommandWrapper : global::BranoMex.DataAbstract.Scripting.Sche
 		}
 	}
 	/// <exclude/>
-public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.SchemaSQLElementWrapper, BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaDataTableWrapper : SchemaSQLElementWrapper, ISchemaWrapper
 	{
 		private SchemaListWrapper fsourceTables;
 		private SchemaListWrapper ffields;
@@ -614,7 +614,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 		}
 	}
 	/// <exclude/>
-public class SchemaUnionSourceTableWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaUnionSourceTableWrapper : ISchemaWrapper
 	{
 		private SchemaListWrapper fColumnMappings;
 		private BranoMex.DataAbstract.Schema.SchemaUnionSourceTable fOrigin;
@@ -659,7 +659,7 @@ public class SchemaUnionSourceTableWrapper : global::BranoMex.DataAbstract.Scrip
 		}
 	}
 	/// <exclude/>
-public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaBaseField : ISchemaWrapper
 	{
 		internal BranoMex.DataAbstract.Schema.BaseField fField;
 		public SchemaBaseField(BranoMex.DataAbstract.Schema.BaseField aValue)
@@ -753,7 +753,7 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 		}
 	}
 	/// <exclude/>
-public class SchemaParameterWrapper : global::BranoMex.DataAbstract.Scripting.SchemaBaseField
+public class SchemaParameterWrapper : SchemaBaseField
 	{
 		public SchemaParameterWrapper(BranoMex.DataAbstract.Schema.BaseField aValue) : base(aValue)
 		{
@@ -772,7 +772,7 @@ public class SchemaParameterWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 		}
 	}
 	/// <exclude/>
-public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.SchemaBaseField
+public class SchemaFieldWrapper : SchemaBaseField
 	{
 		public SchemaFieldWrapper(BranoMex.DataAbstract.Schema.BaseField aValue) : base(aValue)
 		{
@@ -989,7 +989,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 		}
 	}
 	/// <exclude/>
-public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaSQLStatementWrapper : ISchemaWrapper
 	{
 		private BranoMex.DataAbstract.Schema.SchemaSQLStatement fStatement;
 		private SchemaListWrapper fColumnMappings;
@@ -1126,7 +1126,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 		}
 	}
 	/// <exclude/>
-public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaColumnMappingWrapper : ISchemaWrapper
 	{
 		private BranoMex.DataAbstract.Schema.SchemaColumnMapping fColumn;
 		public SchemaColumnMappingWrapper(BranoMex.DataAbstract.Schema.SchemaColumnMapping aColumn)
