@@ -479,8 +479,8 @@ namespace BranoMex.DataAbstract.Scripting
         var val = args.Items[i] as EcmaScriptObject;
         if (val != null)
         {
-          item.Name = val.Get("key") == null ? (string)null : val.Get("key").ToString();
-          item.Value = (object)val.Get("value");
+          item.Name = val.Get("key") == null ? null : val.Get("key").ToString();
+          item.Value = val.Get("value");
           res[i] = item;
         }
       }
@@ -600,7 +600,7 @@ namespace BranoMex.DataAbstract.Scripting
       {
         info.DynamicSelectFieldNames = new string[fields.Items.Count];
         for (int i = 0, m = fields.Items.Count - 1; i <= m; i++)
-          info.DynamicSelectFieldNames[i] = fields.Items[i] == null ? (string)null : fields.Items[i].ToString();
+          info.DynamicSelectFieldNames[i] = fields.Items[i] == null ? null : fields.Items[i].ToString();
       }
       if (aWhere == null)
         info.WhereClause = null;
@@ -768,7 +768,7 @@ namespace BranoMex.DataAbstract.Scripting
     internal DataRow fRow;
 
     public SelectResultRow(DataRow aRow)
-      : base((EcmaScriptObject)null)
+      : base(null)
     {
       fRow = aRow;
     }
@@ -802,7 +802,7 @@ namespace BranoMex.DataAbstract.Scripting
     private DeltaChange fChange;
 
     public FinalRowWrapper(DataRow aRow, DeltaChange aChange)
-      : base((EcmaScriptObject)null)
+      : base(null)
     {
       fRow = aRow;
       fChange = aChange;

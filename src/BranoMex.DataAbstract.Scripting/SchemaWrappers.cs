@@ -35,7 +35,7 @@ public class WhereParameterWrapper : WhereBuilderWrapper
 		{
 			get
 			{
-				return ((Enum)(((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Type)).ToString();
+				return ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Type.ToString();
 			}
 			set
 			{
@@ -97,15 +97,15 @@ public class WhereMacroWrapper : WhereBuilderWrapper
 	{
 		public void add(WhereBuilderWrapper val)
 		{
-			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Add((BranoMex.DataAbstract.Expressions.WhereExpression)val);
+			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Add(val);
 		}
 		public void removeAt(int no)
 		{
-			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).RemoveAt((int)no);
+			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).RemoveAt(no);
 		}
 		public void insert(int no, WhereBuilderWrapper val)
 		{
-			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Insert((int)no, (BranoMex.DataAbstract.Expressions.WhereExpression)val);
+			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Insert(no, val);
 		}
 		internal WhereMacroWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
 		{
@@ -124,11 +124,11 @@ public class WhereMacroWrapper : WhereBuilderWrapper
 		{
 			get
 			{
-				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere))[no];
+				return ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere))[no];
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere))[no] = (BranoMex.DataAbstract.Expressions.WhereExpression)value;
+                ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere))[no] = value;
 			}
 		}
 		public string name
@@ -154,33 +154,33 @@ public class WhereBetweenWrapper : WhereBuilderWrapper
 		{
 			get
 			{
-				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Lower;
+				return ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Lower;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Lower = (BranoMex.DataAbstract.Expressions.WhereExpression)(value);
+                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Lower = value;
 			}
 		}
 		public WhereBuilderWrapper upper
 		{
 			get
 			{
-				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Upper;
+				return ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Upper;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Upper = (BranoMex.DataAbstract.Expressions.WhereExpression)(value);
+                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Upper = value;
 			}
 		}
 		public WhereBuilderWrapper value
 		{
 			get
 			{
-				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Expression;
+				return ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Expression;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Expression = (BranoMex.DataAbstract.Expressions.WhereExpression)(value);
+                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Expression = value;
 			}
 		}
 	}
@@ -219,12 +219,12 @@ public class SchemaWrapper
 
 		public SchemaCommandWrapper findCommand(string aName)
 		{
-			return ((SchemaCommandWrapper)(fSchema.Commands).FindItem(aName));
+			return fSchema.Commands.FindItem(aName);
 		}
 
 		public SchemaDataTableWrapper findDataTable(string aName)
 		{
-			return ((SchemaDataTableWrapper)(fSchema.FindDataset(aName)));
+			return fSchema.FindDataset(aName);
 		}
 
 		public SchemaListWrapper dataTables
@@ -374,7 +374,7 @@ public class SchemaSQLElementWrapper
 		{
 			get
 			{
-				return (WhereBuilderWrapper)BranoMex.DataAbstract.Expressions.WhereExpression.FromString(where);
+				return BranoMex.DataAbstract.Expressions.WhereExpression.FromString(where);
 			}
 			set
 			{
@@ -441,33 +441,33 @@ public class SchemaSQLElementWrapper
 		{
 			get
 			{
-				return ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fElement).BusinessClassID;
+				return fElement.BusinessClassID;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fElement).BusinessClassID = value;
+                fElement.BusinessClassID = value;
 			}
 		}
 		public string description
 		{
 			get
 			{
-				return ((BranoMex.DataAbstract.Schema.SchemaElement)fElement).Description;
+				return fElement.Description;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaElement)fElement).Description = value;
+                fElement.Description = value;
 			}
 		}
 		public string name
 		{
 			get
 			{
-				return ((BranoMex.Common.Collections.NamedObject)fElement).Name;
+				return fElement.Name;
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fElement).Name = value;
+                fElement.Name = value;
 			}
 		}
 	}
@@ -635,7 +635,7 @@ public class SchemaUnionSourceTableWrapper : ISchemaWrapper
 		{
 			get
 			{
-				return ((BranoMex.Common.Collections.NamedObject)fOrigin).Name;
+				return fOrigin.Name;
 			}
 		}
 		public SchemaListWrapper columnMappings
@@ -678,40 +678,40 @@ public class SchemaBaseField : ISchemaWrapper
 		{
 			get
 			{
-				return ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fField).BusinessClassID;
+				return fField.BusinessClassID;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fField).BusinessClassID = value;
+                fField.BusinessClassID = value;
 			}
 		}
 		public string description
 		{
 			get
 			{
-				return ((BranoMex.DataAbstract.Schema.SchemaElement)fField).Description;
+				return fField.Description;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaElement)fField).Description = value;
+                fField.Description = value;
 			}
 		}
 		public string name
 		{
 			get
 			{
-				return ((BranoMex.Common.Collections.NamedObject)fField).Name;
+				return fField.Name;
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fField).Name = value;
+                fField.Name = value;
 			}
 		}
 		public string dataType
 		{
 			get
 			{
-				return ((Enum)(fField.DataType)).ToString();
+				return fField.DataType.ToString();
 			}
 			set
 			{
@@ -733,7 +733,7 @@ public class SchemaBaseField : ISchemaWrapper
 		{
 			get
 			{
-				return ((Enum)(fField.BlobType)).ToString();
+				return fField.BlobType.ToString();
 			}
 			set
 			{
@@ -763,7 +763,7 @@ public class SchemaParameterWrapper : SchemaBaseField
 		{
 			get
 			{
-				return ((Enum)(((BranoMex.DataAbstract.Schema.SchemaParameter)fField).Direction)).ToString();
+				return ((BranoMex.DataAbstract.Schema.SchemaParameter)fField).Direction.ToString();
 			}
 			set
 			{
@@ -980,7 +980,7 @@ public class SchemaFieldWrapper : SchemaBaseField
 		{
 			get
 			{
-				return ((Enum)(((BranoMex.DataAbstract.Schema.SchemaField)fField).Alignment)).ToString();
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).Alignment.ToString();
 			}
 			set
 			{
@@ -1032,22 +1032,22 @@ public class SchemaSQLStatementWrapper : ISchemaWrapper
 		{
 			get
 			{
-				return ((BranoMex.Common.Collections.NamedObject)fStatement).Name;
+				return fStatement.Name;
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fStatement).Name = value;
+                fStatement.Name = value;
 			}
 		}
 		public string description
 		{
 			get
 			{
-				return ((BranoMex.DataAbstract.Schema.SchemaElement)fStatement).Description;
+				return fStatement.Description;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaElement)fStatement).Description = value;
+                fStatement.Description = value;
 			}
 		}
 		public string targetTable
@@ -1098,7 +1098,7 @@ public class SchemaSQLStatementWrapper : ISchemaWrapper
 		{
 			get
 			{
-				return ((Enum)(fStatement.StatementType)).ToString();
+				return fStatement.StatementType.ToString();
 			}
 			set
 			{
@@ -1145,11 +1145,11 @@ public class SchemaColumnMappingWrapper : ISchemaWrapper
 		{
 			get
 			{
-				return ((BranoMex.Common.Collections.NamedObject)fColumn).Name;
+				return fColumn.Name;
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fColumn).Name = value;
+                fColumn.Name = value;
 			}
 		}
 		public string dataTableField
