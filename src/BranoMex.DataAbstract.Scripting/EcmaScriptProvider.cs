@@ -174,8 +174,8 @@ namespace BranoMex.DataAbstract.Scripting {
 
         private bool GlobalContainsVar(string s) {
             if (fEngine.GlobalObject.Scope == null) return false;
-            var l = fEngine.GlobalObject.Scope?.Storage as ScopeStorage;
-            if (l != null) return l.HasValue(s, false);
+            var lStorage = fEngine.GlobalObject.Scope?.Storage as ScopeStorage;
+            if (lStorage != null) return lStorage.HasValue(s, false);
             else return fEngine.Globals.ContainsVariable(s);
         }
 
@@ -508,14 +508,14 @@ namespace BranoMex.DataAbstract.Scripting {
             try {
                 try
                 {
-                    DeltaWrapper l = new DeltaWrapper(fLDA.fLDA, aDelta);
+                    DeltaWrapper lDelta = new DeltaWrapper(fLDA.fLDA, aDelta);
                     object lEvent = fEngine.GlobalObject.Get("beforeProcessDelta");
-                    if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(l);
+                    if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(lDelta);
 
                     var lComponent = GetSubscript(aDelta.Name, true);
                     if (lComponent != null) {
                         lEvent = lComponent.GlobalObject.Get("beforeProcessDelta");
-                        if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(l);
+                        if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(lDelta);
                     }
                 }
                 catch (TargetInvocationException lUnwrap)
@@ -534,14 +534,14 @@ namespace BranoMex.DataAbstract.Scripting {
             try {
                 try
                 {
-                    DeltaWrapper l = new DeltaWrapper(fLDA.fLDA, aDelta);
+                    DeltaWrapper lDelta = new DeltaWrapper(fLDA.fLDA, aDelta);
                     object lEvent = fEngine.GlobalObject.Get("afterProcessDelta");
-                    if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(l);
+                    if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(lDelta);
 
                     var lComponent = GetSubscript(aDelta.Name, true);
                     if (lComponent != null) {
                         lEvent = lComponent.GlobalObject.Get("afterProcessDelta");
-                        if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(l);
+                        if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(lDelta);
                     }
                 }
                 catch (TargetInvocationException lUnwrap)
@@ -560,16 +560,16 @@ namespace BranoMex.DataAbstract.Scripting {
             try {
                 try
                 {
-                    DeltaWrapper wd = new DeltaWrapper(fLDA.fLDA, aDelta);
-                    DeltaWrapperRow lDelta = wd[aDelta.IndexOf(aChange)];
+                    DeltaWrapper lDelta = new DeltaWrapper(fLDA.fLDA, aDelta);
+                    DeltaWrapperRow lChange = lDelta[aDelta.IndexOf(aChange)];
                         
                     object lEvent = fEngine.GlobalObject.Get("beforeProcessDeltaChange");
-                    if (lEvent is EcmaScriptObject) aCanRemove = (lEvent as EcmaScriptObject).Call(wd, lDelta, aWasRefreshed, aCanRemove).GetObjAsBoolean();
+                    if (lEvent is EcmaScriptObject) aCanRemove = (lEvent as EcmaScriptObject).Call(lDelta, lChange, aWasRefreshed, aCanRemove).GetObjAsBoolean();
 
                     var lComponent = GetSubscript(aDelta.Name, true);
                     if (lComponent != null) {
                         lEvent = lComponent.GlobalObject.Get("beforeProcessDeltaChange");
-                        if (lEvent is EcmaScriptObject) aCanRemove = (lEvent as EcmaScriptObject).Call(wd, lDelta, aWasRefreshed, aCanRemove).GetObjAsBoolean();
+                        if (lEvent is EcmaScriptObject) aCanRemove = (lEvent as EcmaScriptObject).Call(lDelta, lChange, aWasRefreshed, aCanRemove).GetObjAsBoolean();
                     }
                 }
                 catch (TargetInvocationException lUnwrap)
@@ -591,16 +591,16 @@ namespace BranoMex.DataAbstract.Scripting {
             try {
                 try
                 {
-                    DeltaWrapper wd = new DeltaWrapper(fLDA.fLDA, aDelta);
-                    DeltaWrapperRow lDelta = wd[aDelta.IndexOf(aChange)];
+                    DeltaWrapper lDelta = new DeltaWrapper(fLDA.fLDA, aDelta);
+                    DeltaWrapperRow lChange = lDelta[aDelta.IndexOf(aChange)];
                         
                     object lEvent = fEngine.GlobalObject.Get("afterProcessDeltaChange");
-                    if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(wd, lDelta, aWasRefreshed);
+                    if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(lDelta, lChange, aWasRefreshed);
 
                     var lComponent = GetSubscript(aDelta.Name, true);
                     if (lComponent != null) {
                         lEvent = lComponent.GlobalObject.Get("afterProcessDeltaChange");
-                        if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(wd, lDelta, aWasRefreshed);
+                        if (lEvent is EcmaScriptObject) (lEvent as EcmaScriptObject).Call(lDelta, lChange, aWasRefreshed);
                     }
                 }
                 catch (TargetInvocationException lUnwrap)
@@ -619,16 +619,16 @@ namespace BranoMex.DataAbstract.Scripting {
             try {
                 try
                 {
-                    DeltaWrapper wd = new DeltaWrapper(fLDA.fLDA, aDelta);
-                    DeltaWrapperRow lDelta = wd[aDelta.IndexOf(aChange)];
+                    DeltaWrapper lDelta = new DeltaWrapper(fLDA.fLDA, aDelta);
+                    DeltaWrapperRow lChange = lDelta[aDelta.IndexOf(aChange)];
                         
                     object lEvent = fEngine.GlobalObject.Get("onProcessError");
-                    if (lEvent is EcmaScriptObject) aCanContinue = (lEvent as EcmaScriptObject).Call(wd, lDelta, aCanContinue, aError.Message).GetObjAsBoolean();
+                    if (lEvent is EcmaScriptObject) aCanContinue = (lEvent as EcmaScriptObject).Call(lDelta, lChange, aCanContinue, aError.Message).GetObjAsBoolean();
 
                     var lComponent = GetSubscript(aDelta.Name, true);
                     if (lComponent != null) {
                         lEvent = lComponent.GlobalObject.Get("onProcessError");
-                        if (lEvent is EcmaScriptObject) aCanContinue = (lEvent as EcmaScriptObject).Call(wd, lDelta, aCanContinue, aError.Message).GetObjAsBoolean();
+                        if (lEvent is EcmaScriptObject) aCanContinue = (lEvent as EcmaScriptObject).Call(lDelta, lChange, aCanContinue, aError.Message).GetObjAsBoolean();
                     }
                 }
                 catch (TargetInvocationException lUnwrap)
@@ -819,11 +819,11 @@ namespace BranoMex.DataAbstract.Scripting {
             try {
                 try
                 {
-                    RowHelperWrapper l = null;
+                    RowHelperWrapper lRow = null;
                     object lEvent = fEngine.GlobalObject.Get("beforeDelete");
                     if (lEvent is EcmaScriptObject) {
-                        l = l ?? new RowHelperWrapper(aRow);
-                        (lEvent as EcmaScriptObject).Call(l);
+                        lRow = lRow ?? new RowHelperWrapper(aRow);
+                        (lEvent as EcmaScriptObject).Call(lRow);
                     }
 
                     if (fIsServer) {
@@ -831,8 +831,8 @@ namespace BranoMex.DataAbstract.Scripting {
                         if (lServer != null) {
                             lEvent = lServer.GlobalObject.Get("beforeDelete");
                             if (lEvent is EcmaScriptObject) {
-                                l = l ?? new RowHelperWrapper(aRow);
-                                (lEvent as EcmaScriptObject).Call(l);
+                                lRow = lRow ?? new RowHelperWrapper(aRow);
+                                (lEvent as EcmaScriptObject).Call(lRow);
                             }
                         }
                     }
@@ -841,8 +841,8 @@ namespace BranoMex.DataAbstract.Scripting {
                     if (lClient != null) {
                         lEvent = lClient.GlobalObject.Get("beforeDelete");
                         if (lEvent is EcmaScriptObject) {
-                            l = l ?? new RowHelperWrapper(aRow);
-                            (lEvent as EcmaScriptObject).Call(l);
+                            lRow = lRow ?? new RowHelperWrapper(aRow);
+                            (lEvent as EcmaScriptObject).Call(lRow);
                         }
                     }
                 }
@@ -862,11 +862,11 @@ namespace BranoMex.DataAbstract.Scripting {
             try {
                 try
                 {
-                    RowHelperWrapper l = null;
+                    RowHelperWrapper lRow = null;
                     object lEvent = fEngine.GlobalObject.Get("beforePost");
                     if (lEvent is EcmaScriptObject) {
-                        l = l ?? new RowHelperWrapper(aRow);
-                        (lEvent as EcmaScriptObject).Call(l);
+                        lRow = lRow ?? new RowHelperWrapper(aRow);
+                        (lEvent as EcmaScriptObject).Call(lRow);
                     }
 
                     if (fIsServer) {
@@ -874,8 +874,8 @@ namespace BranoMex.DataAbstract.Scripting {
                         if (lServer != null) {
                             lEvent = lServer.GlobalObject.Get("beforePost");
                             if (lEvent is EcmaScriptObject) {
-                                l = l ?? new RowHelperWrapper(aRow);
-                                (lEvent as EcmaScriptObject).Call(l);
+                                lRow = lRow ?? new RowHelperWrapper(aRow);
+                                (lEvent as EcmaScriptObject).Call(lRow);
                             }
                         }
                     }
@@ -884,8 +884,8 @@ namespace BranoMex.DataAbstract.Scripting {
                     if (lClient != null) {
                         lEvent = lClient.GlobalObject.Get("beforePost");
                         if (lEvent is EcmaScriptObject) {
-                            l = l ?? new RowHelperWrapper(aRow);
-                            (lEvent as EcmaScriptObject).Call(l);
+                            lRow = lRow ?? new RowHelperWrapper(aRow);
+                            (lEvent as EcmaScriptObject).Call(lRow);
                         }
                     }
                 }

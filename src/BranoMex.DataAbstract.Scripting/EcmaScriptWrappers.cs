@@ -302,12 +302,12 @@ namespace BranoMex.DataAbstract.Scripting
           throw new Exception("No primary key defined for " + this.fChange.Delta.Schema.Name);
         
         // here we're cutting corners and using the scripting LocalDataAdapter in a non-scripted environment.
-        DataTable T1 = new DataTable();
-        T1.TableName = fDelta.name;
-        fDelta.fLDA.Fill(T1, where, true);
-        if (T1.Rows.Count == 0)
+        DataTable lTable = new DataTable();
+        lTable.TableName = fDelta.name;
+        fDelta.fLDA.Fill(lTable, where, true);
+        if (lTable.Rows.Count == 0)
           return Undefined.Instance;
-        fOrgRow = new SelectResultRow(T1.Rows[0]);
+        fOrgRow = new SelectResultRow(lTable.Rows[0]);
         return fOrgRow;
       }
     }
@@ -325,10 +325,10 @@ namespace BranoMex.DataAbstract.Scripting
         }
         if (fChange.Type == ChangeType.Insert)
           return fNew;
-        SelectResultRow S1 = originalRow as SelectResultRow;
-        if (S1 == null)
+        SelectResultRow lOriginal = originalRow as SelectResultRow;
+        if (lOriginal == null)
           return fNew;
-        fFinalRow = new FinalRowWrapper(S1.fRow, fChange);       
+        fFinalRow = new FinalRowWrapper(lOriginal.fRow, fChange);       
         return fFinalRow;
       }
     }
