@@ -788,9 +788,9 @@ namespace BranoMex.DataAbstract.Scripting
         return base.Get(aName);
     }
 
-    public override object GetIndex(int aName)
+    public override object GetIndex(int aIndex)
     {
-      object res = fRow[aName];
+      object res = fRow[aIndex];
       if (res == DBNull.Value)
         res = Undefined.Instance;
       return res;
@@ -821,9 +821,9 @@ namespace BranoMex.DataAbstract.Scripting
         return fRow[aName];
     }
 
-    public override object GetIndex(int aName)
+    public override object GetIndex(int aIndex)
     {
-      return fChange.NewValues.get_Values(aName);
+      return fChange.NewValues.get_Values(aIndex);
     }
 
     public override object Put(string aName, object aValue)
@@ -848,11 +848,11 @@ namespace BranoMex.DataAbstract.Scripting
       return fChange.NewValues.get_Values(aName);
     }
 
-    public override object PutIndex(int aName, object aValue)
+    public override object PutIndex(int aIndex, object aValue)
     {
       if (aValue == Undefined.Instance)
         aValue = null;
-      fChange.NewValues.set_Values(aName, aValue);
+      fChange.NewValues.set_Values(aIndex, aValue);
       return aValue;
     }
   }

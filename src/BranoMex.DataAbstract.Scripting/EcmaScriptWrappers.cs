@@ -187,12 +187,12 @@ namespace BranoMex.DataAbstract.Scripting
       return this.GetIndex(i);
     }
 
-    public override object GetIndex(int aName)
+    public override object GetIndex(int aIndex)
     {
         if (fOld)
-        return this.fChange.OldValues[aName];
+        return this.fChange.OldValues[aIndex];
       else
-        return this.fChange.NewValues[aName];
+        return this.fChange.NewValues[aIndex];
     }
 
     public override object Put(string aName, object aValue)
@@ -203,14 +203,14 @@ namespace BranoMex.DataAbstract.Scripting
       return PutIndex(i, aValue);
     }
    
-    public override object PutIndex(int aName, object aValue)
+    public override object PutIndex(int aIndex, object aValue)
     {
       if (aValue == Undefined.Instance)
         aValue = null;
       if (fOld)
-        this.fChange.OldValues[aName] = aValue;
+        this.fChange.OldValues[aIndex] = aValue;
       else
-        this.fChange.NewValues[aName] = aValue;
+        this.fChange.NewValues[aIndex] = aValue;
       return null;
     }
   } 
@@ -563,11 +563,11 @@ namespace BranoMex.DataAbstract.Scripting
       return this.fRow.get_CurrentValues(aName);
     }
     
-    public override object GetIndex(int aName)
+    public override object GetIndex(int aIndex)
     {
       if (fOld)
-        return this.fRow.get_PreviousValues(aName);
-      return this.fRow.get_CurrentValues(aName);
+        return this.fRow.get_PreviousValues(aIndex);
+      return this.fRow.get_CurrentValues(aIndex);
     }
 
 
@@ -585,14 +585,14 @@ namespace BranoMex.DataAbstract.Scripting
       return aValue;
     }
    
-    public override object PutIndex(int aName, object aValue)
+    public override object PutIndex(int aIndex, object aValue)
     {
       if (aValue == Undefined.Instance)
         aValue = null;
       if (fOld)
-        aValue = this.fRow.get_PreviousValues(aName);
+        aValue = this.fRow.get_PreviousValues(aIndex);
       else
-        this.fRow.set_CurrentValues(aName, aValue);
+        this.fRow.set_CurrentValues(aIndex, aValue);
       return aValue;
     }
   }
