@@ -468,19 +468,19 @@ namespace BranoMex.DataAbstract.Scripting
     internal List<Delta> fDeltas = new List<Delta>();
     internal SchemaNamedListWrapper fDeltaList;
 
-    internal BranoMex.DataAbstract.Server.DataParameter[] FillParameters(EcmaScriptArrayObject args)
+    internal DataParameter[] FillParameters(EcmaScriptArrayObject args)
     {
       if (args == null)
         return null;
-      BranoMex.DataAbstract.Server.DataParameter[] res = new BranoMex.DataAbstract.Server.DataParameter[args.Items.Count];
+      DataParameter[] res = new DataParameter[args.Items.Count];
       for (int i = 0, m = args.Items.Count - 1; i <= m; i++)
       {
-        var item = new BranoMex.DataAbstract.Server.DataParameter();
+        var item = new DataParameter();
         var val = args.Items[i] as EcmaScriptObject;
         if (val != null)
         {
-          item.Name = val.Get("key") == null ? (string)null : val.Get("key").ToString();
-          item.Value = (object)val.Get("value");
+          item.Name = val.Get("key") == null ? null : val.Get("key").ToString();
+          item.Value = val.Get("value");
           res[i] = item;
         }
       }
@@ -583,7 +583,7 @@ namespace BranoMex.DataAbstract.Scripting
 
     public SelectResult selectSQL(string sql, EcmaScriptArrayObject parameters)
     {
-      BranoMex.DataAbstract.Server.TableRequestInfoV6 info = new BranoMex.DataAbstract.Server.TableRequestInfoV6();
+      TableRequestInfoV6 info = new TableRequestInfoV6();
       info.Sql = sql;
       info.Parameters = FillParameters(parameters);
       DataTable dataTable = new DataTable();
@@ -600,7 +600,7 @@ namespace BranoMex.DataAbstract.Scripting
       {
         info.DynamicSelectFieldNames = new string[fields.Items.Count];
         for (int i = 0, m = fields.Items.Count - 1; i <= m; i++)
-          info.DynamicSelectFieldNames[i] = fields.Items[i] == null ? (string)null : fields.Items[i].ToString();
+          info.DynamicSelectFieldNames[i] = fields.Items[i] == null ? null : fields.Items[i].ToString();
       }
       if (aWhere == null)
         info.WhereClause = null;
@@ -614,8 +614,8 @@ namespace BranoMex.DataAbstract.Scripting
   }
   public class SchemaNamedListWrapper : SchemaListWrapper
   {
-    private System.Func<object, string> fGetName;
-    private System.Func<object, object> fWrap;
+    private Func<object, string> fGetName;
+    private Func<object, object> fWrap;
 
     [System.Runtime.CompilerServices.IndexerName("item")]
     public object this[string s]
@@ -641,7 +641,7 @@ namespace BranoMex.DataAbstract.Scripting
       }
     }
 
-    public SchemaNamedListWrapper(System.Collections.IList aList, System.Func<object, object> aWrap, System.Func<object, string> aGetName)
+    public SchemaNamedListWrapper(System.Collections.IList aList, Func<object, object> aWrap, Func<object, string> aGetName)
       : base(aList)
     {
       fGetName = aGetName;
@@ -768,7 +768,7 @@ namespace BranoMex.DataAbstract.Scripting
     internal DataRow fRow;
 
     public SelectResultRow(DataRow aRow)
-      : base((EcmaScriptObject)null)
+      : base(null)
     {
       fRow = aRow;
     }
@@ -788,9 +788,9 @@ namespace BranoMex.DataAbstract.Scripting
         return base.Get(aName);
     }
 
-    public override object GetIndex(int aName)
+    public override object GetIndex(int aIndex)
     {
-      object res = fRow[aName];
+      object res = fRow[aIndex];
       if (res == DBNull.Value)
         res = Undefined.Instance;
       return res;
@@ -802,7 +802,7 @@ namespace BranoMex.DataAbstract.Scripting
     private DeltaChange fChange;
 
     public FinalRowWrapper(DataRow aRow, DeltaChange aChange)
-      : base((EcmaScriptObject)null)
+      : base(null)
     {
       fRow = aRow;
       fChange = aChange;
@@ -821,9 +821,9 @@ namespace BranoMex.DataAbstract.Scripting
         return fRow[aName];
     }
 
-    public override object GetIndex(int aName)
+    public override object GetIndex(int aIndex)
     {
-      return fChange.NewValues.get_Values(aName);
+      return fChange.NewValues.get_Values(aIndex);
     }
 
     public override object Put(string aName, object aValue)
@@ -848,11 +848,11 @@ namespace BranoMex.DataAbstract.Scripting
       return fChange.NewValues.get_Values(aName);
     }
 
-    public override object PutIndex(int aName, object aValue)
+    public override object PutIndex(int aIndex, object aValue)
     {
       if (aValue == Undefined.Instance)
         aValue = null;
-      fChange.NewValues.set_Values(aName, aValue);
+      fChange.NewValues.set_Values(aIndex, aValue);
       return aValue;
     }
   }

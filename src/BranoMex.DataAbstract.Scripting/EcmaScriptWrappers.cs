@@ -1,6 +1,5 @@
 using BranoMex.DataAbstract.Expressions;
 using BranoMex.DataAbstract.Schema;
-using BranoMex.DataAbstract.Scripting;
 using BranoMex.DataAbstract.Server;
 using BranoMex.Script.EcmaScript;
 using System;
@@ -188,12 +187,12 @@ namespace BranoMex.DataAbstract.Scripting
       return this.GetIndex(i);
     }
 
-    public override object GetIndex(int aName)
+    public override object GetIndex(int aIndex)
     {
         if (fOld)
-        return this.fChange.OldValues[aName];
+        return this.fChange.OldValues[aIndex];
       else
-        return this.fChange.NewValues[aName];
+        return this.fChange.NewValues[aIndex];
     }
 
     public override object Put(string aName, object aValue)
@@ -204,14 +203,14 @@ namespace BranoMex.DataAbstract.Scripting
       return PutIndex(i, aValue);
     }
    
-    public override object PutIndex(int aName, object aValue)
+    public override object PutIndex(int aIndex, object aValue)
     {
       if (aValue == Undefined.Instance)
         aValue = null;
       if (fOld)
-        this.fChange.OldValues[aName] = aValue;
+        this.fChange.OldValues[aIndex] = aValue;
       else
-        this.fChange.NewValues[aName] = aValue;
+        this.fChange.NewValues[aIndex] = aValue;
       return null;
     }
   } 
@@ -303,12 +302,12 @@ namespace BranoMex.DataAbstract.Scripting
           throw new Exception("No primary key defined for " + this.fChange.Delta.Schema.Name);
         
         // here we're cutting corners and using the scripting LocalDataAdapter in a non-scripted environment.
-        DataTable T1 = new DataTable();
-        T1.TableName = fDelta.name;
-        fDelta.fLDA.Fill(T1, where, true);
-        if (T1.Rows.Count == 0)
+        DataTable lTable = new DataTable();
+        lTable.TableName = fDelta.name;
+        fDelta.fLDA.Fill(lTable, where, true);
+        if (lTable.Rows.Count == 0)
           return Undefined.Instance;
-        fOrgRow = new SelectResultRow(T1.Rows[0]);
+        fOrgRow = new SelectResultRow(lTable.Rows[0]);
         return fOrgRow;
       }
     }
@@ -326,10 +325,10 @@ namespace BranoMex.DataAbstract.Scripting
         }
         if (fChange.Type == ChangeType.Insert)
           return fNew;
-        SelectResultRow S1 = originalRow as SelectResultRow;
-        if (S1 == null)
+        SelectResultRow lOriginal = originalRow as SelectResultRow;
+        if (lOriginal == null)
           return fNew;
-        fFinalRow = new FinalRowWrapper(S1.fRow, fChange);       
+        fFinalRow = new FinalRowWrapper(lOriginal.fRow, fChange);       
         return fFinalRow;
       }
     }
@@ -564,11 +563,11 @@ namespace BranoMex.DataAbstract.Scripting
       return this.fRow.get_CurrentValues(aName);
     }
     
-    public override object GetIndex(int aName)
+    public override object GetIndex(int aIndex)
     {
       if (fOld)
-        return this.fRow.get_PreviousValues(aName);
-      return this.fRow.get_CurrentValues(aName);
+        return this.fRow.get_PreviousValues(aIndex);
+      return this.fRow.get_CurrentValues(aIndex);
     }
 
 
@@ -586,14 +585,14 @@ namespace BranoMex.DataAbstract.Scripting
       return aValue;
     }
    
-    public override object PutIndex(int aName, object aValue)
+    public override object PutIndex(int aIndex, object aValue)
     {
       if (aValue == Undefined.Instance)
         aValue = null;
       if (fOld)
-        aValue = this.fRow.get_PreviousValues(aName);
+        aValue = this.fRow.get_PreviousValues(aIndex);
       else
-        this.fRow.set_CurrentValues(aName, aValue);
+        this.fRow.set_CurrentValues(aIndex, aValue);
       return aValue;
     }
   }

@@ -3,8 +3,7 @@ using System;
 namespace BranoMex.DataAbstract.Scripting
 {
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class WhereParameterWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+public class WhereParameterWrapper : WhereBuilderWrapper
 	{
 		internal WhereParameterWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
 		{
@@ -18,7 +17,7 @@ public class WhereParameterWrapper : global::BranoMex.DataAbstract.Scripting.Whe
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).ParameterName = (string)((string)(value));
+                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).ParameterName = value;
 			}
 		}
 		public int size
@@ -29,24 +28,23 @@ public class WhereParameterWrapper : global::BranoMex.DataAbstract.Scripting.Whe
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Size = (int)((int)(value));
+                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Size = value;
 			}
 		}
 		public string type
 		{
 			get
 			{
-				return ((Enum)(((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Type)).ToString();
+				return ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Type.ToString();
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Type = (BranoMex.DataAbstract.Schema.DataType)((BranoMex.DataAbstract.Schema.DataType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.DataType), (string)value, true)));
+                ((BranoMex.DataAbstract.Expressions.ParameterExpression)(fWhere)).Type = (BranoMex.DataAbstract.Schema.DataType)Enum.Parse(typeof(BranoMex.DataAbstract.Schema.DataType), value, true);
 			}
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class WhereConstantWrapper : global::BranoMex.DataAbstract.Scripting.WhereParameterWrapper
+public class WhereConstantWrapper : WhereParameterWrapper
 	{
 		internal WhereConstantWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
 		{
@@ -60,13 +58,12 @@ public class WhereConstantWrapper : global::BranoMex.DataAbstract.Scripting.Wher
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.ConstantExpression)(fWhere)).Value = (object)((object)(value));
+                ((BranoMex.DataAbstract.Expressions.ConstantExpression)(fWhere)).Value = value;
 			}
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class WhereFieldWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+public class WhereFieldWrapper : WhereBuilderWrapper
 	{
 		internal WhereFieldWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
 		{
@@ -80,7 +77,7 @@ public class WhereFieldWrapper : global::BranoMex.DataAbstract.Scripting.WhereBu
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).TableName = (string)((string)(value));
+                ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).TableName = value;
 			}
 		}
 		public string field
@@ -91,25 +88,24 @@ public class WhereFieldWrapper : global::BranoMex.DataAbstract.Scripting.WhereBu
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).FieldName = (string)((string)(value));
+                ((BranoMex.DataAbstract.Expressions.FieldExpression)(fWhere)).FieldName = value;
 			}
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class WhereMacroWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+public class WhereMacroWrapper : WhereBuilderWrapper
 	{
 		public void add(WhereBuilderWrapper val)
 		{
-			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Add((BranoMex.DataAbstract.Expressions.WhereExpression)val);
+			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Add(val);
 		}
 		public void removeAt(int no)
 		{
-			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).RemoveAt((int)no);
+			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).RemoveAt(no);
 		}
 		public void insert(int no, WhereBuilderWrapper val)
 		{
-			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Insert((int)no, (BranoMex.DataAbstract.Expressions.WhereExpression)val);
+			((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Insert(no, val);
 		}
 		internal WhereMacroWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
 		{
@@ -128,11 +124,11 @@ public class WhereMacroWrapper : global::BranoMex.DataAbstract.Scripting.WhereBu
 		{
 			get
 			{
-				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere))[no];
+				return ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere))[no];
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere))[no] = (BranoMex.DataAbstract.Expressions.WhereExpression)value;
+                ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere))[no] = value;
 			}
 		}
 		public string name
@@ -143,13 +139,12 @@ public class WhereMacroWrapper : global::BranoMex.DataAbstract.Scripting.WhereBu
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Name = (string)((string)(value));
+                ((BranoMex.DataAbstract.Expressions.MacroExpression)(fWhere)).Name = value;
 			}
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class WhereBetweenWrapper : global::BranoMex.DataAbstract.Scripting.WhereBuilderWrapper
+public class WhereBetweenWrapper : WhereBuilderWrapper
 	{
 		internal WhereBetweenWrapper(BranoMex.DataAbstract.Expressions.WhereExpression aWhere) : base(aWhere)
 		{
@@ -159,38 +154,37 @@ public class WhereBetweenWrapper : global::BranoMex.DataAbstract.Scripting.Where
 		{
 			get
 			{
-				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Lower;
+				return ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Lower;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Lower = (BranoMex.DataAbstract.Expressions.WhereExpression)(value);
+                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Lower = value;
 			}
 		}
 		public WhereBuilderWrapper upper
 		{
 			get
 			{
-				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Upper;
+				return ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Upper;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Upper = (BranoMex.DataAbstract.Expressions.WhereExpression)(value);
+                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Upper = value;
 			}
 		}
 		public WhereBuilderWrapper value
 		{
 			get
 			{
-				return (WhereBuilderWrapper)((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Expression;
+				return ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Expression;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Expression = (BranoMex.DataAbstract.Expressions.WhereExpression)(value);
+                ((BranoMex.DataAbstract.Expressions.BetweenExpression)(fWhere)).Expression = value;
 			}
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaWrapper
 	{
 		private SchemaListWrapper fupdateRules;
@@ -225,12 +219,12 @@ public class SchemaWrapper
 
 		public SchemaCommandWrapper findCommand(string aName)
 		{
-			return ((SchemaCommandWrapper)(fSchema.Commands).FindItem(aName));
+			return fSchema.Commands.FindItem(aName);
 		}
 
 		public SchemaDataTableWrapper findDataTable(string aName)
 		{
-			return ((SchemaDataTableWrapper)(fSchema.FindDataset(aName)));
+			return fSchema.FindDataset(aName);
 		}
 
 		public SchemaListWrapper dataTables
@@ -270,7 +264,7 @@ public class SchemaWrapper
 			}
 			set
 			{
-                fSchema.Version = (int)((int)(value));
+                fSchema.Version = value;
 			}
 		}
 		public string customAttributes
@@ -281,13 +275,12 @@ public class SchemaWrapper
 			}
 			set
 			{
-                fSchema.CustomAttributes = (string)((string)(value));
+                fSchema.CustomAttributes = value;
 			}
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class SchemaListWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaListWrapper : ISchemaWrapper
 	{
 		internal System.Collections.IList fList;
 		public SchemaListWrapper(System.Collections.IList aList)
@@ -372,7 +365,6 @@ public class SchemaListWrapper : global::BranoMex.DataAbstract.Scripting.ISchema
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 public class SchemaSQLElementWrapper
 	{
 		private SchemaListWrapper fparameters;
@@ -382,7 +374,7 @@ public class SchemaSQLElementWrapper
 		{
 			get
 			{
-				return (WhereBuilderWrapper)BranoMex.DataAbstract.Expressions.WhereExpression.FromString(where);
+				return BranoMex.DataAbstract.Expressions.WhereExpression.FromString(where);
 			}
 			set
 			{
@@ -420,7 +412,7 @@ public class SchemaSQLElementWrapper
 			}
 			set
 			{
-                fElement.DynamicWhereXML = (string)((string)(value));
+                fElement.DynamicWhereXML = value;
 			}
 		}
 		public string customAttributes
@@ -431,7 +423,7 @@ public class SchemaSQLElementWrapper
 			}
 			set
 			{
-                fElement.CustomAttributes = (string)((string)(value));
+                fElement.CustomAttributes = value;
 			}
 		}
 		public bool @public
@@ -442,46 +434,45 @@ public class SchemaSQLElementWrapper
 			}
 			set
 			{
-                fElement.IsPublic = (bool)((bool)(value));
+                fElement.IsPublic = value;
 			}
 		}
 		public string businessClassID
 		{
 			get
 			{
-				return ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fElement).BusinessClassID;
+				return fElement.BusinessClassID;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fElement).BusinessClassID = (string)((string)(value));
+                fElement.BusinessClassID = value;
 			}
 		}
 		public string description
 		{
 			get
 			{
-				return ((BranoMex.DataAbstract.Schema.SchemaElement)fElement).Description;
+				return fElement.Description;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaElement)fElement).Description = (string)((string)(value));
+                fElement.Description = value;
 			}
 		}
 		public string name
 		{
 			get
 			{
-				return ((BranoMex.Common.Collections.NamedObject)fElement).Name;
+				return fElement.Name;
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fElement).Name = (string)((string)(value));
+                fElement.Name = value;
 			}
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class SchemaCommandWrapper : global::BranoMex.DataAbstract.Scripting.SchemaSQLElementWrapper, BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaCommandWrapper : SchemaSQLElementWrapper, ISchemaWrapper
 	{
 		private BranoMex.DataAbstract.Schema.SchemaCommand fCommand;
 		public SchemaCommandWrapper(BranoMex.DataAbstract.Schema.SchemaCommand aCommand) : base(aCommand)
@@ -510,8 +501,7 @@ public class SchemaCommandWrapper : global::BranoMex.DataAbstract.Scripting.Sche
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.SchemaSQLElementWrapper, BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaDataTableWrapper : SchemaSQLElementWrapper, ISchemaWrapper
 	{
 		private SchemaListWrapper fsourceTables;
 		private SchemaListWrapper ffields;
@@ -544,7 +534,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 			}
 			set
 			{
-                fDatatable.ReadOnly = (bool)((bool)(value));
+                fDatatable.ReadOnly = value;
 			}
 		}
 		public SchemaListWrapper fields
@@ -563,7 +553,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 			}
 			set
 			{
-                fDatatable.UpdateCommand = (string)((string)(value));
+                fDatatable.UpdateCommand = value;
 			}
 		}
 		public string deleteCommand
@@ -574,7 +564,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 			}
 			set
 			{
-                fDatatable.DeleteCommand = (string)((string)(value));
+                fDatatable.DeleteCommand = value;
 			}
 		}
 		public string insertCommand
@@ -585,7 +575,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 			}
 			set
 			{
-                fDatatable.InsertCommand = (string)((string)(value));
+                fDatatable.InsertCommand = value;
 			}
 		}
 		public string kind
@@ -611,7 +601,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 			}
 			set
 			{
-                (fDatatable as BranoMex.DataAbstract.Schema.SchemaUnionDataTable).DefaultSourceTable = (string)((string)(value));
+                (fDatatable as BranoMex.DataAbstract.Schema.SchemaUnionDataTable).DefaultSourceTable = value;
 			}
 		}
 		public int defaultSourceTableIndex
@@ -624,8 +614,7 @@ public class SchemaDataTableWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class SchemaUnionSourceTableWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaUnionSourceTableWrapper : ISchemaWrapper
 	{
 		private SchemaListWrapper fColumnMappings;
 		private BranoMex.DataAbstract.Schema.SchemaUnionSourceTable fOrigin;
@@ -646,7 +635,7 @@ public class SchemaUnionSourceTableWrapper : global::BranoMex.DataAbstract.Scrip
 		{
 			get
 			{
-				return ((BranoMex.Common.Collections.NamedObject)fOrigin).Name;
+				return fOrigin.Name;
 			}
 		}
 		public SchemaListWrapper columnMappings
@@ -665,13 +654,12 @@ public class SchemaUnionSourceTableWrapper : global::BranoMex.DataAbstract.Scrip
 			}
 			set
 			{
-                fOrigin.IsReadOnly = (bool)((bool)(value));
+                fOrigin.IsReadOnly = value;
 			}
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaBaseField : ISchemaWrapper
 	{
 		internal BranoMex.DataAbstract.Schema.BaseField fField;
 		public SchemaBaseField(BranoMex.DataAbstract.Schema.BaseField aValue)
@@ -690,44 +678,44 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 		{
 			get
 			{
-				return ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fField).BusinessClassID;
+				return fField.BusinessClassID;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.BusinessSchemaElement)fField).BusinessClassID = (string)((string)(value));
+                fField.BusinessClassID = value;
 			}
 		}
 		public string description
 		{
 			get
 			{
-				return ((BranoMex.DataAbstract.Schema.SchemaElement)fField).Description;
+				return fField.Description;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaElement)fField).Description = (string)((string)(value));
+                fField.Description = value;
 			}
 		}
 		public string name
 		{
 			get
 			{
-				return ((BranoMex.Common.Collections.NamedObject)fField).Name;
+				return fField.Name;
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fField).Name = (string)((string)(value));
+                fField.Name = value;
 			}
 		}
 		public string dataType
 		{
 			get
 			{
-				return ((Enum)(fField.DataType)).ToString();
+				return fField.DataType.ToString();
 			}
 			set
 			{
-                fField.DataType = (BranoMex.DataAbstract.Schema.DataType)((BranoMex.DataAbstract.Schema.DataType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.DataType), (string)value, true)));
+                fField.DataType = (BranoMex.DataAbstract.Schema.DataType)Enum.Parse(typeof(BranoMex.DataAbstract.Schema.DataType), value, true);
 			}
 		}
 		public int size
@@ -738,18 +726,18 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 			}
 			set
 			{
-                fField.Size = (uint)((uint)(value));
+                fField.Size = (uint)value;
 			}
 		}
 		public string blobType
 		{
 			get
 			{
-				return ((Enum)(fField.BlobType)).ToString();
+				return fField.BlobType.ToString();
 			}
 			set
 			{
-                fField.BlobType = (BranoMex.DataAbstract.Schema.BlobType)((BranoMex.DataAbstract.Schema.BlobType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.BlobType), (string)value, true)));
+                fField.BlobType = (BranoMex.DataAbstract.Schema.BlobType)Enum.Parse(typeof(BranoMex.DataAbstract.Schema.BlobType), value, true);
 			}
 		}
 		public string generatorName
@@ -760,13 +748,12 @@ public class SchemaBaseField : global::BranoMex.DataAbstract.Scripting.ISchemaWr
 			}
 			set
 			{
-                fField.GeneratorName = (string)((string)(value));
+                fField.GeneratorName = value;
 			}
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class SchemaParameterWrapper : global::BranoMex.DataAbstract.Scripting.SchemaBaseField
+public class SchemaParameterWrapper : SchemaBaseField
 	{
 		public SchemaParameterWrapper(BranoMex.DataAbstract.Schema.BaseField aValue) : base(aValue)
 		{
@@ -776,17 +763,16 @@ public class SchemaParameterWrapper : global::BranoMex.DataAbstract.Scripting.Sc
 		{
 			get
 			{
-				return ((Enum)(((BranoMex.DataAbstract.Schema.SchemaParameter)fField).Direction)).ToString();
+				return ((BranoMex.DataAbstract.Schema.SchemaParameter)fField).Direction.ToString();
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaParameter)fField).Direction = (BranoMex.SDK.ParameterDirection)((BranoMex.SDK.ParameterDirection)(Enum.Parse(typeof(BranoMex.SDK.ParameterDirection), (string)value, true)));
+                ((BranoMex.DataAbstract.Schema.SchemaParameter)fField).Direction = (BranoMex.SDK.ParameterDirection)Enum.Parse(typeof(BranoMex.SDK.ParameterDirection), value, true);
 			}
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.SchemaBaseField
+public class SchemaFieldWrapper : SchemaBaseField
 	{
 		public SchemaFieldWrapper(BranoMex.DataAbstract.Schema.BaseField aValue) : base(aValue)
 		{
@@ -800,7 +786,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Calculated = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Calculated = value;
 			}
 		}
 		public bool serverCalculated
@@ -811,7 +797,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerCalculated = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerCalculated = value;
 			}
 		}
 		public string defaultValue
@@ -822,7 +808,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DefaultValue = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DefaultValue = value;
 			}
 		}
 		public string customAttributes
@@ -833,7 +819,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).CustomAttributes = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).CustomAttributes = value;
 			}
 		}
 		public string dictionaryEntry
@@ -844,7 +830,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DictionaryEntry = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DictionaryEntry = value;
 			}
 		}
 		public string displayFormat
@@ -855,7 +841,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayFormat = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayFormat = value;
 			}
 		}
 		public string displayLabel
@@ -866,7 +852,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayLabel = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayLabel = value;
 			}
 		}
 		public int displayWidth
@@ -877,7 +863,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayWidth = (int)((int)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).DisplayWidth = value;
 			}
 		}
 		public string editFormat
@@ -888,7 +874,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditFormat = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditFormat = value;
 			}
 		}
 		public string editMask
@@ -899,7 +885,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditMask = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).EditMask = value;
 			}
 		}
 		public bool inPrimaryKey
@@ -910,7 +896,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).InPrimaryKey = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).InPrimaryKey = value;
 			}
 		}
 		public bool logChanges
@@ -921,7 +907,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).LogChanges = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).LogChanges = value;
 			}
 		}
 		public bool readOnly
@@ -932,7 +918,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ReadOnly = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ReadOnly = value;
 			}
 		}
 		public string regExpression
@@ -943,7 +929,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).RegExpression = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).RegExpression = value;
 			}
 		}
 		public bool required
@@ -954,7 +940,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Required = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Required = value;
 			}
 		}
 		public bool serverAutoRefresh
@@ -965,7 +951,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerAutoRefresh = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).ServerAutoRefresh = value;
 			}
 		}
 		public bool visible
@@ -976,7 +962,7 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Visible = (bool)((bool)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Visible = value;
 			}
 		}
 		public string expression
@@ -987,24 +973,23 @@ public class SchemaFieldWrapper : global::BranoMex.DataAbstract.Scripting.Schema
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Expression = (string)((string)(value));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Expression = value;
 			}
 		}
 		public string alignment
 		{
 			get
 			{
-				return ((Enum)(((BranoMex.DataAbstract.Schema.SchemaField)fField).Alignment)).ToString();
+				return ((BranoMex.DataAbstract.Schema.SchemaField)fField).Alignment.ToString();
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Alignment = (BranoMex.DataAbstract.Schema.AlignmentType)((BranoMex.DataAbstract.Schema.AlignmentType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.AlignmentType), (string)value, true)));
+                ((BranoMex.DataAbstract.Schema.SchemaField)fField).Alignment = (BranoMex.DataAbstract.Schema.AlignmentType)Enum.Parse(typeof(BranoMex.DataAbstract.Schema.AlignmentType), value, true);
 			}
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaSQLStatementWrapper : ISchemaWrapper
 	{
 		private BranoMex.DataAbstract.Schema.SchemaSQLStatement fStatement;
 		private SchemaListWrapper fColumnMappings;
@@ -1029,7 +1014,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.Connection = (string)((string)(value));
+                fStatement.Connection = value;
 			}
 		}
 		public string sql
@@ -1040,29 +1025,29 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.SQL = (string)((string)(value));
+                fStatement.SQL = value;
 			}
 		}
 		public string name
 		{
 			get
 			{
-				return ((BranoMex.Common.Collections.NamedObject)fStatement).Name;
+				return fStatement.Name;
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fStatement).Name = (string)((string)(value));
+                fStatement.Name = value;
 			}
 		}
 		public string description
 		{
 			get
 			{
-				return ((BranoMex.DataAbstract.Schema.SchemaElement)fStatement).Description;
+				return fStatement.Description;
 			}
 			set
 			{
-                ((BranoMex.DataAbstract.Schema.SchemaElement)fStatement).Description = (string)((string)(value));
+                fStatement.Description = value;
 			}
 		}
 		public string targetTable
@@ -1073,7 +1058,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.TargetTable = (string)((string)(value));
+                fStatement.TargetTable = value;
 			}
 		}
 		public string connectionType
@@ -1084,7 +1069,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.ConnectionType = (string)((string)(value));
+                fStatement.ConnectionType = value;
 			}
 		}
 		public bool @default
@@ -1095,7 +1080,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.Default = (bool)((bool)(value));
+                fStatement.Default = value;
 			}
 		}
 		public string statementName
@@ -1106,18 +1091,18 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.StatementName = (string)((string)(value));
+                fStatement.StatementName = value;
 			}
 		}
 		public string statementType
 		{
 			get
 			{
-				return ((Enum)(fStatement.StatementType)).ToString();
+				return fStatement.StatementType.ToString();
 			}
 			set
 			{
-                fStatement.StatementType = (BranoMex.DataAbstract.Schema.StatementType)((BranoMex.DataAbstract.Schema.StatementType)(Enum.Parse(typeof(BranoMex.DataAbstract.Schema.StatementType), (string)value, true)));
+                fStatement.StatementType = (BranoMex.DataAbstract.Schema.StatementType)Enum.Parse(typeof(BranoMex.DataAbstract.Schema.StatementType), value, true);
 			}
 		}
 		public string generatorName
@@ -1128,7 +1113,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 			}
 			set
 			{
-                fStatement.GeneratorName = (string)((string)(value));
+                fStatement.GeneratorName = value;
 			}
 		}
 		public SchemaListWrapper columnMappings
@@ -1141,8 +1126,7 @@ public class SchemaSQLStatementWrapper : global::BranoMex.DataAbstract.Scripting
 		}
 	}
 	/// <exclude/>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scripting.ISchemaWrapper
+public class SchemaColumnMappingWrapper : ISchemaWrapper
 	{
 		private BranoMex.DataAbstract.Schema.SchemaColumnMapping fColumn;
 		public SchemaColumnMappingWrapper(BranoMex.DataAbstract.Schema.SchemaColumnMapping aColumn)
@@ -1161,11 +1145,11 @@ public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scriptin
 		{
 			get
 			{
-				return ((BranoMex.Common.Collections.NamedObject)fColumn).Name;
+				return fColumn.Name;
 			}
 			set
 			{
-                ((BranoMex.Common.Collections.NamedObject)fColumn).Name = (string)((string)(value));
+                fColumn.Name = value;
 			}
 		}
 		public string dataTableField
@@ -1176,7 +1160,7 @@ public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scriptin
 			}
 			set
 			{
-                fColumn.DataTableField = (string)((string)(value));
+                fColumn.DataTableField = value;
 			}
 		}
 		public string sqlOrigin
@@ -1187,7 +1171,7 @@ public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scriptin
 			}
 			set
 			{
-                fColumn.SQLOrigin = (string)((string)(value));
+                fColumn.SQLOrigin = value;
 			}
 		}
 		public string tableField
@@ -1198,7 +1182,7 @@ public class SchemaColumnMappingWrapper : global::BranoMex.DataAbstract.Scriptin
 			}
 			set
 			{
-                fColumn.TableField = (string)((string)(value));
+                fColumn.TableField = value;
 			}
 		}
 	}
