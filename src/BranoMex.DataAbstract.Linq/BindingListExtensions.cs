@@ -5,11 +5,7 @@ namespace BranoMex.DataAbstract.Linq
     using global::System.Collections.Generic;
     using System.Collections;
     using BranoMex.DataAbstract.Linq;
-    using global::System;
-    using global::System.Data;
-    using global::System.Collections.Generic;
     using global::System.Linq;
-    using BranoMex.DataAbstract.Linq;
     using global::System.ComponentModel;
     using global::System.Runtime.CompilerServices;
     using global::System.Runtime.InteropServices;
