@@ -13,14 +13,14 @@ namespace BranoMex.DataAbstract.Linq
     internal class ProjectedColumns
     {
         // Fields
-        private readonly System.Linq.Expressions.Expression aProjector;
-        private readonly ReadOnlyCollection<ColumnDeclaration> aColumns;
+        private readonly System.Linq.Expressions.Expression fProjector;
+        private readonly ReadOnlyCollection<ColumnDeclaration> fColumns;
 
         // Methods
         public ProjectedColumns(System.Linq.Expressions.Expression aProjector, ReadOnlyCollection<ColumnDeclaration> aColumns)
         {
-            this.aProjector = aProjector;
-            this.aColumns = aColumns;
+            this.fProjector = aProjector;
+            this.fColumns = aColumns;
         }
 
         // Properties
@@ -28,7 +28,7 @@ namespace BranoMex.DataAbstract.Linq
         {
             get
             {
-                return this.aProjector;
+                return this.fProjector;
             }
         }
 
@@ -36,7 +36,7 @@ namespace BranoMex.DataAbstract.Linq
         {
             get
             {
-                return this.aColumns;
+                return this.fColumns;
             }
         }
     }
