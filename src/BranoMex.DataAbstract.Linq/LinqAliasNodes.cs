@@ -157,7 +157,6 @@ namespace BranoMex.DataAbstract.Linq
 
         public override string ToString()
         {
-            var lSelect = this;
             StringBuilder lSb = new StringBuilder();
             lSb.Append("SELECT ");
             if (fColumns != null)
@@ -165,10 +164,10 @@ namespace BranoMex.DataAbstract.Linq
                     lSb.Append(i == 0 ? "" : ", ").Append(fColumns[i]);
             lSb.Append(" FROM ");
             lSb.Append(fFrom);
-            if (lSelect.Alias != null)
+            if (Alias != null)
             {
                 lSb.Append(" AS ");
-                lSb.Append(lSelect.Alias);
+                lSb.Append(Alias);
             }
             if (fWhere != null)
             {
@@ -183,64 +182,57 @@ namespace BranoMex.DataAbstract.Linq
 
         public SelectExpression AddColumn(ColumnDeclaration column)
         {
-            SelectExpression lSlf = this;
             var lCols = new List<ColumnDeclaration>(fColumns);
             lCols.Add(column);
-            return new SelectExpression(base.Type, lSlf.Alias, lCols, fFrom, fWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, fTake);
+            return new SelectExpression(base.Type, Alias, lCols, fFrom, fWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, fTake);
         }
 
         public SelectExpression RemoveColumn(ColumnDeclaration column)
         {
-            SelectExpression lSelf = this;
             var lCols = new List<ColumnDeclaration>(fColumns);
             lCols.Remove(column);
-            return new SelectExpression(base.Type, lSelf.Alias, lCols, fFrom, fWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, fTake);
+            return new SelectExpression(base.Type, Alias, lCols, fFrom, fWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, fTake);
         }
         
         public SelectExpression ApplyColumns(IEnumerable<ColumnDeclaration> aColumns)
         {
-            SelectExpression lSlf = this;
-            return new SelectExpression(base.Type, lSlf.Alias, aColumns.OrderBy(c => c.Name),
+            return new SelectExpression(base.Type, Alias, aColumns.OrderBy(c => c.Name),
                 fFrom, fWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, fTake);
         }
 
         public SelectExpression SetDistinct(bool isDistinct)
         {
-            SelectExpression lSlf = this;
             if (fDistinct != isDistinct)
-                return new SelectExpression(base.Type, lSlf.Alias, fColumns, fFrom, fWhere, fParameters, fOrderBy, fGroupBy, isDistinct, fSkip, fTake);
+                return new SelectExpression(base.Type, Alias, fColumns, fFrom, fWhere, fParameters, fOrderBy, fGroupBy, isDistinct, fSkip, fTake);
             return this;
         }
 
         public SelectExpression SetWhere(Expression lWhere)
         {
-            SelectExpression lSlf = this;
             if (lWhere != fWhere)
-                return new SelectExpression(base.Type, lSlf.Alias, fColumns, fFrom, lWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, fTake);
+                return new SelectExpression(base.Type, Alias, fColumns, fFrom, lWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, fTake);
             return this;
         }
 
         public SelectExpression AddOrderExpression(OrderExpression ordering)
         {
-            SelectExpression lSlf = this;
             List<OrderExpression> lNewOrdering = new List<OrderExpression>();
             if (fOrderBy != null)
             {
                 lNewOrdering.AddRange(fOrderBy);
             }
             lNewOrdering.Add(ordering);
-            return new SelectExpression(base.Type, lSlf.Alias,
+            return new SelectExpression(base.Type, Alias,
                 fColumns, fFrom, fWhere, fParameters, lNewOrdering, fGroupBy, fDistinct, fSkip, fTake);
         }
 
         public SelectExpression RemoveOrderExpression(OrderExpression ordering)
         {
-            SelectExpression lthis = this;
             if (fOrderBy != null && fOrderBy.Count > 0)
             {
                 List<OrderExpression> copy = new List<OrderExpression>(fOrderBy);
                 copy.Remove(ordering);
-                return new SelectExpression(base.Type, lthis.Alias,
+                return new SelectExpression(base.Type, Alias,
                     fColumns, fFrom, fWhere, fParameters, copy, fGroupBy, fDistinct, fSkip, fTake);
             }
             return this;
@@ -248,23 +240,21 @@ namespace BranoMex.DataAbstract.Linq
 
         public SelectExpression AddGroupExpression(Expression expression)
         {
-            SelectExpression lSlf = this;
             List<Expression> lNewGroupbys = new List<Expression>();
             if (fGroupBy != null)
                 lNewGroupbys.AddRange(fGroupBy);
             lNewGroupbys.Add(expression);
-            return new SelectExpression(base.Type, lSlf.Alias,
+            return new SelectExpression(base.Type, Alias,
                 fColumns, fFrom, fWhere, fParameters, fOrderBy, lNewGroupbys, fDistinct, fSkip, fTake);
         }
 
         public SelectExpression RemoveGroupExpression(Expression expression)
         {
-            var lthis = this;
             if (fGroupBy != null && fGroupBy.Count > 0)
             {
                 List<Expression> copy = new List<Expression>(fGroupBy);
                 copy.Remove(expression);
-                return new SelectExpression(base.Type, lthis.Alias,
+                return new SelectExpression(base.Type, Alias,
                     fColumns, fFrom, fWhere, fParameters, fOrderBy, copy, fDistinct, fSkip, fTake);
             }
             return this;
@@ -272,28 +262,25 @@ namespace BranoMex.DataAbstract.Linq
 
         public SelectExpression SetSkip(Expression aSkip)
         {
-            var lThis = this;
             if (aSkip != fSkip)
-                return new SelectExpression(base.Type, lThis.Alias,
+                return new SelectExpression(base.Type, Alias,
                     fColumns, fFrom, fWhere, fParameters, fOrderBy, fGroupBy, fDistinct, aSkip, fTake);
             return this;
         }
 
         public SelectExpression SetTake(Expression aTake)
         {
-            var lThis = this;
             if (aTake != fTake)
-                return new SelectExpression(base.Type, lThis.Alias,
+                return new SelectExpression(base.Type, Alias,
                     fColumns, fFrom, fWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, aTake);
             return this;
         }
 
         public SelectExpression AddRedundantSelect(TableAlias newAlias)
         {
-            var lThis = this;
             SelectExpression lNewSelect = ColumnMapper.Map(DeclaredAliasGatherer.Gather(fFrom), newAlias, this) as SelectExpression;
             SelectExpression newInner = new SelectExpression(base.Type, newAlias, fColumns, fFrom, fWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, fTake);
-            return new SelectExpression(base.Type, lThis.Alias, lNewSelect.fColumns, newInner, 
+            return new SelectExpression(base.Type, Alias, lNewSelect.fColumns, newInner, 
                 null, null, null, null, false, null, null);
         }
 

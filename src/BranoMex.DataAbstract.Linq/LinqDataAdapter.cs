@@ -91,7 +91,6 @@ namespace BranoMex.DataAbstract.Linq {
     }
 
     internal object FillMethod(int[] anOffsets, System.Data.IDataReader aReader, RequestData aInfo, Expression aExpression) {
-      LinqDataAdapter lThis = this;
 
       LambdaExpression lLambda = aExpression as LambdaExpression;
       QueryResult lQR;
@@ -141,7 +140,7 @@ namespace BranoMex.DataAbstract.Linq {
 
         lResult2 = lTempList;
       }
-      else if (lThis.UseBindableClass && lResult2 != null && aExpression.Type.IsClass && aExpression.Type.GetConstructor(new Type[] { }) != null) {
+      else if (UseBindableClass && lResult2 != null && aExpression.Type.IsClass && aExpression.Type.GetConstructor(new Type[] { }) != null) {
         var at = aExpression.Type.GetCustomAttributes(typeof(TableNameAttribute), true);
         if ((at != null ? at.Length : 0) > 0) {
           var ltb = (IDABindingList)Activator.CreateInstance(typeof(DABindingList<>).MakeGenericType(aExpression.Type), aInfo.RemoteTable);
@@ -163,8 +162,7 @@ namespace BranoMex.DataAbstract.Linq {
     }
 
     internal void MergeDelta() {
-      LinqDataAdapter lThis = this;
-      lThis.SyncRelatedFields();
+      SyncRelatedFields();
       if (fTables != null)
         foreach (KeyValuePair<string, IRemoteTable> kv in fTables)
           kv.Value.MergeChanges();
@@ -192,7 +190,6 @@ namespace BranoMex.DataAbstract.Linq {
     }
 
     internal void SyncRelatedFields() {
-      LinqDataAdapter lThis = this;
       if (fTables != null)
         foreach (KeyValuePair<string, IRemoteTable> kv in fTables) {
           var lTable = kv.Value;
@@ -203,7 +200,7 @@ namespace BranoMex.DataAbstract.Linq {
               if ((at != null ? at.Length : 0) == 0)
                 continue;
               var lAttr = at[0] as RelationAttribute;
-              var lNewTable = lThis.GetRemoteTableByShortName(lAttr.RelationTableName);
+              var lNewTable = GetRemoteTableByShortName(lAttr.RelationTableName);
               if (lNewTable == null)
                 continue;
               var lCache = new Dictionary<object, object>();
@@ -334,11 +331,10 @@ namespace BranoMex.DataAbstract.Linq {
     /// Sends all pending changes of all tables to the server.
     /// </summary>
     public void ApplyChanges() {
-      LinqDataAdapter lThis = this;
       
       // Collect all changes. We send these as open arrays to support Linked tables
       List<Delta> lDelta = new List<Delta>();
-      lThis.TriggerApplyChanges();
+      TriggerApplyChanges();
       if (fTables != null)
         foreach (KeyValuePair<string, IRemoteTable> kv in fTables) {
           if (kv.Value.Changes.Count > 0)
@@ -354,13 +350,13 @@ namespace BranoMex.DataAbstract.Linq {
       // Put the Delta in back into the Tables;
       if (lDelta2 != null)
         foreach (Delta ld in lDelta2) {
-          var lTable = lThis.GetRemoteTableByShortName(ld.Name);
+          var lTable = GetRemoteTableByShortName(ld.Name);
           var lOriginal = lTable == null ? null : lTable.Changes;
           if (lOriginal == null)
             continue;
           if (ld != null)
             foreach (DeltaChange lChange in ld) {
-              int aChange = lThis.IndexOfChange(lOriginal, lChange.ChangeID);
+              int aChange = IndexOfChange(lOriginal, lChange.ChangeID);
               if (aChange > -1) {
                 lOriginal.RemoveAt(aChange);
                 lOriginal.Add(lChange);
@@ -377,18 +373,18 @@ namespace BranoMex.DataAbstract.Linq {
             }
         }
 
-      lThis.MergeDelta();
+      MergeDelta();
 
       List<DeltaChange> lDeltaChanges = new List<DeltaChange>();
       StringBuilder lException = new StringBuilder();
       if (lDelta != null)
         foreach (Delta ld in lDelta) {
-          lThis.CheckFailures(ld, lDeltaChanges, lException);
+          CheckFailures(ld, lDeltaChanges, lException);
         }
 
-      lThis.CancelChanges();
+      CancelChanges();
 
-      lThis.ThrowFailures(lDeltaChanges, lException.ToString());
+      ThrowFailures(lDeltaChanges, lException.ToString());
     }
 
     /// <summary>
@@ -398,10 +394,9 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="state">Opaque state object</param>
     /// <returns>IAsyncResult to use to check call status.</returns>
     public IAsyncResult BeginApplyChanges(AsyncCallback cb, object state) {
-      LinqDataAdapter lThis = this;
       // Collect all changes. We send these as open arrays to support Linked tables
       List<Delta> lDelta = new List<Delta>();
-      lThis.TriggerApplyChanges();
+      TriggerApplyChanges();
       if (fTables != null)
         foreach (KeyValuePair<string, IRemoteTable> kv in fTables) {
           if (kv.Value.Changes.Count > 0)
@@ -418,7 +413,6 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="state">Opaque state object</param>
     /// <returns>IAsyncResult to use to check call status.</returns>
     public IAsyncResult BeginExecute(IQueryable[] Query, AsyncCallback cb, object state) {
-      LinqDataAdapter lThis = this;
       RequestData[] lInfo;
       Expression[] lExpr;
       PrepareQueries(Query, out lInfo, out lExpr);
@@ -466,10 +460,9 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="Query">Queries to execute.</param>
     /// <returns>object array of results</returns>
     public object[] Execute(IQueryable[] Query) {
-      LinqDataAdapter lThis = this;
       RequestData[] lInfo;
       Expression[] lExpr;
-      lThis.PrepareQueries(Query, out lInfo, out lExpr);
+      PrepareQueries(Query, out lInfo, out lExpr);
       
       object[] lResult = new object[Query == null ? 0 : Query.Length];
       FetchData(lInfo.Select(a => a.RequestInfo).ToArray(), lInfo.Select(a => a.TableName).ToArray(), (anIdx, anOffsets, aReader) => {
@@ -485,10 +478,9 @@ namespace BranoMex.DataAbstract.Linq {
     /// <typeparam name="T">Type of the row to create</typeparam>
     /// <returns>Instance of T</returns>
     public T NewRow<T>() where T : class, new() {
-      LinqDataAdapter lThis = this;
       var lResult = new T();
-      if (lThis.UseBindableClass) {
-        var lTable = lThis.GetTable<T>();
+      if (UseBindableClass) {
+        var lTable = GetTable<T>();
         var lChange = lTable.Changes.Add(lTable.Changes.CurrentChangeID);
         lTable.OriginalChanges.Add(new DeltaOrigin<T>(lResult, lChange));
         lChange.Type = ChangeType.Insert;
@@ -518,13 +510,13 @@ namespace BranoMex.DataAbstract.Linq {
         }
 
         if (lResult is INotifyPropertyChanged) {
-          var lWorker = new InsertWorker<T>(lResult, lThis.GetTable<T>(), lChange);
+          var lWorker = new InsertWorker<T>(lResult, GetTable<T>(), lChange);
           (lResult as INotifyPropertyChanged).PropertyChanged += new PropertyChangedEventHandler(lWorker.Changed);
         }
       }
       
-      if (lThis.InitScriptProvider())
-        ScriptProvider.OnNewRow(new LinqRowWrapper<T>(lThis.GetTable<T>(), lResult));
+      if (InitScriptProvider())
+        ScriptProvider.OnNewRow(new LinqRowWrapper<T>(GetTable<T>(), lResult));
       return lResult;
     }
 
@@ -537,9 +529,8 @@ namespace BranoMex.DataAbstract.Linq {
     /// <remarks>The passed instance of T is added into the table; any modifications
     /// made to the object later will be represented in the DeltaChange.</remarks>
     public DeltaChange InsertRow<T>(T Data) where T : class, new() {
-      LinqDataAdapter lThis = this;
       DeltaChange lResult;
-      var lTable = lThis.GetTable<T>();
+      var lTable = GetTable<T>();
       var lOriginal = lTable.OriginalChanges.Find((a) => (a.Table == Data));
       DeltaChange lChange;
       if (lOriginal == null) {
@@ -575,8 +566,8 @@ namespace BranoMex.DataAbstract.Linq {
       }
       lResult = lChange;
 
-      if (lThis.InitScriptProvider())
-        ScriptProvider.OnNewRow(new LinqRowWrapper<T>(lThis.GetTable<T>(), Data));
+      if (InitScriptProvider())
+        ScriptProvider.OnNewRow(new LinqRowWrapper<T>(GetTable<T>(), Data));
       return lResult;
     }
 
@@ -587,9 +578,8 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="Data">Instance of T identifying the row to delete</param>
     /// <returns>DeltaChange describing the deleted row</returns>
     public DeltaChange DeleteRow<T>(T Data) where T : class, new(){
-      LinqDataAdapter lThis = this;
       DeltaChange lResult;
-      var lTable = lThis.GetTable<T>();
+      var lTable = GetTable<T>();
       var lChange = lTable.Changes.Add(lTable.Changes.CurrentChangeID);
       lTable.OriginalChanges.Add(new DeltaOrigin<T>(Data, lChange));
       lChange.Type = ChangeType.Delete;      
@@ -603,7 +593,7 @@ namespace BranoMex.DataAbstract.Linq {
       }
       lResult = lChange;
       
-      if (lThis.InitScriptProvider())
+      if (InitScriptProvider())
         ScriptProvider.BeforeDelete(lResult);
       return lResult;
     }
@@ -616,9 +606,8 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="NewData">Data to be updated</param>
     /// <returns>DeltaChange describing the updated row.</returns>
     public DeltaChange UpdateRow<T>(T OriginalData, T NewData) where T : class, new() {
-      LinqDataAdapter lThis = this;
       DeltaChange lResult;
-      var lTable = lThis.GetTable<T>();
+      var lTable = GetTable<T>();
       var lOriginal = lTable.OriginalChanges.Find((a) => (a.Table == NewData));
       DeltaChange lChange;
       if (lOriginal == null) {
@@ -638,7 +627,7 @@ namespace BranoMex.DataAbstract.Linq {
       }
 
       lResult = lChange;
-      if (lThis.InitScriptProvider())
+      if (InitScriptProvider())
         ScriptProvider.BeforePost(lResult);
       return lResult;
     }
@@ -651,9 +640,8 @@ namespace BranoMex.DataAbstract.Linq {
     /// <returns>DeltaChange describing the updated row.</returns>
     /// <remarks>The existing instance will be updated with any later changes made.</remarks>
     public DeltaChange UpdateRow<T>(T Data) where T : class, new() {
-      LinqDataAdapter lThis = this;
       DeltaChange lResult;
-      var lTable = lThis.GetTable<T>();
+      var lTable = GetTable<T>();
       var lChange = lTable.Changes.Add(lTable.Changes.CurrentChangeID);
       lTable.OriginalChanges.Add(new DeltaOrigin<T>(Data, lChange));
       lChange.Type = ChangeType.Update;      
@@ -669,7 +657,7 @@ namespace BranoMex.DataAbstract.Linq {
       }
       lResult = lChange;
 
-      if (lThis.InitScriptProvider())
+      if (InitScriptProvider())
         ScriptProvider.BeforePost(lResult);
       return lResult;
     }
@@ -682,12 +670,11 @@ namespace BranoMex.DataAbstract.Linq {
     /// <returns>New instance containing the <em>original</em> contents of the old row.</returns>
     /// <remarks>If the source object implements ICloneable the Clone method is used, elsewise properties are copied.</remarks>
     public T CloneTable<T>(T aInput) where T : class, new() {
-      LinqDataAdapter lThis = this;
       if (aInput is ICloneable)
         return (T)(aInput as ICloneable).Clone();
       
       T lResult = new T();
-      var lTable = lThis.GetTable<T>();
+      var lTable = GetTable<T>();
       for (int i = 0; i < lTable.fProperties.Length; i++) {
         lTable.fProperties[i].SetValue(lResult, lTable.fProperties[i].GetValue(aInput, null), null);
       }
@@ -718,8 +705,7 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="Parameters">Parameters to pass with the request. May be null or empty</param>
     /// <returns>Query on the RemoteTable of T</returns>
     public RemoteTableQuery<T> GetTable<T>(DataParameter[] Parameters) where T : class, new() {
-      LinqDataAdapter lThis = this;
-      RemoteTable<T> lBase = lThis.GetTable<T>();
+      RemoteTable<T> lBase = GetTable<T>();
       if ((Parameters != null ? Parameters.Length : 0) > 0)
         return (RemoteTableQuery<T>)ParameterizedRequest.WithParameters(lBase, Parameters);
       else
