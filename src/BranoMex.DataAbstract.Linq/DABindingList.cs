@@ -284,8 +284,7 @@ namespace BranoMex.DataAbstract.Linq
                     {
                         dataTypeDefault = ((DataTypeAttribute) customAttributes[0]).DataType;
                     }
-                    DataType type3 = dataTypeDefault;
-                    switch (type3)
+                    switch (dataTypeDefault)
                     {
                         case DataType.AutoInc:
                         case DataType.LargeAutoInc:
@@ -397,7 +396,6 @@ namespace BranoMex.DataAbstract.Linq
                 {
                     this.fAllProps = typeof(T).GetProperties(BindingFlags.Instance | BindingFlags.Public);
                 }
-                PropertyInfo[] fAllProps = this.fAllProps;
                 for (int i = 0; i < fAllProps.Length; i++)
                 {
                     PropertyInfo info = fAllProps[i];

@@ -417,15 +417,13 @@ namespace BranoMex.DataAbstract.Linq {
       Expression[] lExpr;
       PrepareQueries(Query, out lInfo, out lExpr);
       
-      System.IAsyncResult lResult;
       LINQRDAAsyncState lState = new LINQRDAAsyncState(cb) { RequestInfo = lInfo, Expression = lExpr };
-      lResult = lState;
       lState.AsyncResult = BeginFetchData(lInfo.Select(a => a.RequestInfo).ToArray(), lInfo.Select(a => a.TableName).ToArray(), (anIdx, anOffsets, aReader) => {
         lock (fAsyncResults)
           fAsyncResults[lExpr[anIdx]] = FillMethod(anOffsets, aReader, lInfo[anIdx], lExpr[anIdx]);
-      }, (lResult as LINQRDAAsyncState).Callback, state);
+      }, lState.Callback, state);
 
-      return lResult;
+      return lState;
     }
 
     /// <summary>
@@ -529,7 +527,6 @@ namespace BranoMex.DataAbstract.Linq {
     /// <remarks>The passed instance of T is added into the table; any modifications
     /// made to the object later will be represented in the DeltaChange.</remarks>
     public DeltaChange InsertRow<T>(T Data) where T : class, new() {
-      DeltaChange lResult;
       var lTable = GetTable<T>();
       var lOriginal = lTable.OriginalChanges.Find((a) => (a.Table == Data));
       DeltaChange lChange;
@@ -564,11 +561,10 @@ namespace BranoMex.DataAbstract.Linq {
           n++;
         }
       }
-      lResult = lChange;
 
       if (InitScriptProvider())
         ScriptProvider.OnNewRow(new LinqRowWrapper<T>(GetTable<T>(), Data));
-      return lResult;
+      return lChange;
     }
 
     /// <summary>
@@ -578,7 +574,6 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="Data">Instance of T identifying the row to delete</param>
     /// <returns>DeltaChange describing the deleted row</returns>
     public DeltaChange DeleteRow<T>(T Data) where T : class, new(){
-      DeltaChange lResult;
       var lTable = GetTable<T>();
       var lChange = lTable.Changes.Add(lTable.Changes.CurrentChangeID);
       lTable.OriginalChanges.Add(new DeltaOrigin<T>(Data, lChange));
@@ -591,11 +586,10 @@ namespace BranoMex.DataAbstract.Linq {
           n++;
         }
       }
-      lResult = lChange;
       
       if (InitScriptProvider())
-        ScriptProvider.BeforeDelete(lResult);
-      return lResult;
+        ScriptProvider.BeforeDelete(lChange);
+      return lChange;
     }
 
     /// <summary>
@@ -606,7 +600,6 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="NewData">Data to be updated</param>
     /// <returns>DeltaChange describing the updated row.</returns>
     public DeltaChange UpdateRow<T>(T OriginalData, T NewData) where T : class, new() {
-      DeltaChange lResult;
       var lTable = GetTable<T>();
       var lOriginal = lTable.OriginalChanges.Find((a) => (a.Table == NewData));
       DeltaChange lChange;
@@ -626,10 +619,9 @@ namespace BranoMex.DataAbstract.Linq {
         }
       }
 
-      lResult = lChange;
       if (InitScriptProvider())
-        ScriptProvider.BeforePost(lResult);
-      return lResult;
+        ScriptProvider.BeforePost(lChange);
+      return lChange;
     }
 
     /// <summary>
@@ -640,7 +632,6 @@ namespace BranoMex.DataAbstract.Linq {
     /// <returns>DeltaChange describing the updated row.</returns>
     /// <remarks>The existing instance will be updated with any later changes made.</remarks>
     public DeltaChange UpdateRow<T>(T Data) where T : class, new() {
-      DeltaChange lResult;
       var lTable = GetTable<T>();
       var lChange = lTable.Changes.Add(lTable.Changes.CurrentChangeID);
       lTable.OriginalChanges.Add(new DeltaOrigin<T>(Data, lChange));
@@ -655,11 +646,10 @@ namespace BranoMex.DataAbstract.Linq {
           n++;
         }
       }
-      lResult = lChange;
 
       if (InitScriptProvider())
-        ScriptProvider.BeforePost(lResult);
-      return lResult;
+        ScriptProvider.BeforePost(lChange);
+      return lChange;
     }
 
     /// <summary>

@@ -23,7 +23,6 @@ namespace BranoMex.DataAbstract.Linq
                 return null;
 
             int cDelIdx;
-            DeltaOrigin<T> resDelList = null;
 
             for (cDelIdx = 0; cDelIdx <= fOriginalChanges.Count - 1; cDelIdx++)
             {
@@ -48,7 +47,7 @@ namespace BranoMex.DataAbstract.Linq
                     return curDelList;
             }
 
-            return resDelList;
+            return null;
         }
 
         internal RequestData Translate(Expression anExpression)
@@ -379,8 +378,6 @@ namespace BranoMex.DataAbstract.Linq
             if (lRes != null)
                 return lRes;
 
-            LambdaExpression lambda = anExpression as LambdaExpression;
-
             object lResultData = null;
 
             var request = Translate(anExpression);
@@ -448,9 +445,7 @@ namespace BranoMex.DataAbstract.Linq
 
         public T CloneTable(T aInput)
         {
-            T result = fDataAdapter.CloneTable<T>(aInput);
-
-            return result;
+            return fDataAdapter.CloneTable<T>(aInput);
         }
 
         public PropertyInfo[] GetPropertiesWithRelation()
