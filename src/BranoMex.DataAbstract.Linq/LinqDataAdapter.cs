@@ -113,7 +113,7 @@ namespace BranoMex.DataAbstract.Linq {
       if (lLambda != null)
         lResult2 = Expression.Invoke(aInfo.Reader, Expression.Constant(lQR));
       else
-        lResult2 = ((aInfo.Reader.Compile() as Func<QueryResult, object>))(lQR);
+        lResult2 = aInfo.Reader.Compile()(lQR);
 
       if (lQR is EnumerableQueryResult) {
         var lType = Utilities.GetElementType(aExpression.Type);
@@ -697,7 +697,7 @@ namespace BranoMex.DataAbstract.Linq {
     public RemoteTableQuery<T> GetTable<T>(DataParameter[] Parameters) where T : class, new() {
       RemoteTable<T> lBase = GetTable<T>();
       if ((Parameters != null ? Parameters.Length : 0) > 0)
-        return (RemoteTableQuery<T>)ParameterizedRequest.WithParameters(lBase, Parameters);
+        return ParameterizedRequest.WithParameters(lBase, Parameters);
       else
         return lBase;
     }

@@ -102,8 +102,8 @@ namespace BranoMex.DataAbstract.Linq
             else
             {
                 DataParameter[] lImportedParams = new DataParameter[(lNewParams).Length + (result.RequestInfo.Parameters).Length];
-                Array.Copy(lNewParams as Array, lImportedParams as Array, (lNewParams).Length);
-                Array.Copy(result.RequestInfo.Parameters as Array, 0, lImportedParams as Array, (lNewParams).Length, (result.RequestInfo.Parameters).Length);
+                Array.Copy(lNewParams, lImportedParams, (lNewParams).Length);
+                Array.Copy(result.RequestInfo.Parameters, 0, lImportedParams, (lNewParams).Length, (result.RequestInfo.Parameters).Length);
                 result.RequestInfo.Parameters = lImportedParams;
             }
             }
