@@ -23,9 +23,9 @@ namespace BranoMex.DataAbstract.Linq
             {
                 fUseMonoWorkaround = true;
                 BindingList<MonoBindingListTestClass> list = new BindingList<MonoBindingListTestClass>();
-                MonoBindingListTestClass local = list.AddNew();
+                MonoBindingListTestClass probe = list.AddNew();
                 list.ListChanged += new ListChangedEventHandler(BindingListExtensions.MonoChanged);
-                local.Change = true;
+                probe.Change = true;
             }
         }
 

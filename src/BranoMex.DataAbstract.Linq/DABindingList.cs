@@ -391,7 +391,7 @@ namespace BranoMex.DataAbstract.Linq
             int index = this.FindMatchingRecord(rec);
             if (index != -1)
             {
-                T local = this[index];
+                T existing = this[index];
                 if (this.fAllProps == null)
                 {
                     this.fAllProps = typeof(T).GetProperties(BindingFlags.Instance | BindingFlags.Public);
@@ -403,7 +403,7 @@ namespace BranoMex.DataAbstract.Linq
                     {
                         if (info.CanWrite && info.CanRead)
                         {
-                            info.SetValue(local, info.GetValue(rec, new object[0]), new object[0]);
+                            info.SetValue(existing, info.GetValue(rec, new object[0]), new object[0]);
                         }
                     }
                 }
@@ -429,9 +429,9 @@ namespace BranoMex.DataAbstract.Linq
                 {
                     if (rec != null)
                     {
-                        foreach (T local in rec)
+                        foreach (T item in rec)
                         {
-                            this.MergeRecord(local);
+                            this.MergeRecord(item);
                         }
                     }
                 }

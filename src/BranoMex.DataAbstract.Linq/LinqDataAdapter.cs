@@ -97,23 +97,23 @@ namespace BranoMex.DataAbstract.Linq {
       if (Utilities.FindEnumerable(aExpression.Type) != null)
         lQR = new EnumerableQueryResult(aReader, anOffsets);
       else {
-        List<object[]> lResult = new List<object[]>();
+        List<object[]> lRows = new List<object[]>();
         while (aReader.Read()) {
           object[] lItem = new object[anOffsets == null ? 0 : anOffsets.Length];
           if (anOffsets != null)
             for (int j = 0; j < anOffsets.Length; j++) {
               lItem[anOffsets[j]] = aReader.GetValue(j);
             }
-          lResult.Add(lItem);
+          lRows.Add(lItem);
         }
 
-        lQR = new CloningQueryResult(lResult);
+        lQR = new CloningQueryResult(lRows);
       }
-      object lResult2;
+      object lResult;
       if (lLambda != null)
-        lResult2 = Expression.Invoke(aInfo.Reader, Expression.Constant(lQR));
+        lResult = Expression.Invoke(aInfo.Reader, Expression.Constant(lQR));
       else
-        lResult2 = aInfo.Reader.Compile()(lQR);
+        lResult = aInfo.Reader.Compile()(lQR);
 
       if (lQR is EnumerableQueryResult) {
         var lType = Utilities.GetElementType(aExpression.Type);
@@ -130,7 +130,7 @@ namespace BranoMex.DataAbstract.Linq {
         if (ltb != null)
           ltb.IgnoreChange = true;
 
-        var lEnumerable = lResult2 as System.Collections.IEnumerable;
+        var lEnumerable = lResult as System.Collections.IEnumerable;
         if (lEnumerable != null)
           foreach (object obj in lEnumerable)
             lTempList.Add(obj);
@@ -138,19 +138,19 @@ namespace BranoMex.DataAbstract.Linq {
         if (ltb != null)
           ltb.IgnoreChange = false;
 
-        lResult2 = lTempList;
+        lResult = lTempList;
       }
-      else if (UseBindableClass && lResult2 != null && aExpression.Type.IsClass && aExpression.Type.GetConstructor(new Type[] { }) != null) {
+      else if (UseBindableClass && lResult != null && aExpression.Type.IsClass && aExpression.Type.GetConstructor(new Type[] { }) != null) {
         var at = aExpression.Type.GetCustomAttributes(typeof(TableNameAttribute), true);
         if ((at != null ? at.Length : 0) > 0) {
           var ltb = (IDABindingList)Activator.CreateInstance(typeof(DABindingList<>).MakeGenericType(aExpression.Type), aInfo.RemoteTable);
           ltb.IgnoreChange = true;
-          ltb.Add(lResult2);
+          ltb.Add(lResult);
           ltb.IgnoreChange = false;
         }
       }
 
-      return lResult2;
+      return lResult;
     }
 
     internal object CheckAsyncResult(Expression expr) {
@@ -341,15 +341,15 @@ namespace BranoMex.DataAbstract.Linq {
             lDelta.Add(kv.Value.Changes);
         }
 
-      Delta[] lDelta2 = new Delta[lDelta.Count];
+      Delta[] lDeltaClones = new Delta[lDelta.Count];
       for (int i = 0; i < lDelta.Count; i++)
-        lDelta2[i] = (lDelta[i].Clone() as Delta);
+        lDeltaClones[i] = (lDelta[i].Clone() as Delta);
       
-      InternalUpdate(lDelta2);
+      InternalUpdate(lDeltaClones);
 
       // Put the Delta in back into the Tables;
-      if (lDelta2 != null)
-        foreach (Delta ld in lDelta2) {
+      if (lDeltaClones != null)
+        foreach (Delta ld in lDeltaClones) {
           var lTable = GetRemoteTableByShortName(ld.Name);
           var lOriginal = lTable == null ? null : lTable.Changes;
           if (lOriginal == null)

@@ -407,8 +407,8 @@ namespace BranoMex.DataAbstract.Linq
             elType = Utilities.GetElementType(elType);
             try
             {
-                Type elType2 = typeof(RemoteTableQuery<>).MakeGenericType(elType);
-                return (IQueryable)Activator.CreateInstance(elType2, new object[] { this, anExpression });
+                Type queryType = typeof(RemoteTableQuery<>).MakeGenericType(elType);
+                return (IQueryable)Activator.CreateInstance(queryType, new object[] { this, anExpression });
 
 
             }
