@@ -25,11 +25,11 @@ namespace BranoMex.DataAbstract.Linq
 
         public void Changed(object sender, PropertyChangedEventArgs args)
         {
-            int property = Array.FindIndex(this.fTable.Properties, p => p.Name == args.PropertyName);
-            int index = (property < 0) ? -1 : this.fChange.Delta.GetFieldIndexInValueArray(this.fTable.Schema.Fields[property].Name);
+            int propertyIndex = Array.FindIndex(this.fTable.Properties, p => p.Name == args.PropertyName);
+            int index = (propertyIndex < 0) ? -1 : this.fChange.Delta.GetFieldIndexInValueArray(this.fTable.Schema.Fields[propertyIndex].Name);
             if (index >= 0)
             {
-                this.fChange.NewValues.set_Values(index, this.fTable.Properties[property].GetValue(this.fData, null));
+                this.fChange.NewValues.set_Values(index, this.fTable.Properties[propertyIndex].GetValue(this.fData, null));
             }
             if (this.fTable.fDataAdapter.InitScriptProvider())
             {

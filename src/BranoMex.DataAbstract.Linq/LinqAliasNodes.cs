@@ -207,10 +207,10 @@ namespace BranoMex.DataAbstract.Linq
             return this;
         }
 
-        public SelectExpression SetWhere(Expression lWhere)
+        public SelectExpression SetWhere(Expression aWhere)
         {
-            if (lWhere != fWhere)
-                return new SelectExpression(base.Type, Alias, fColumns, fFrom, lWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, fTake);
+            if (aWhere != fWhere)
+                return new SelectExpression(base.Type, Alias, fColumns, fFrom, aWhere, fParameters, fOrderBy, fGroupBy, fDistinct, fSkip, fTake);
             return this;
         }
 

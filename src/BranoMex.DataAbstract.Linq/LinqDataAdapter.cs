@@ -183,9 +183,9 @@ namespace BranoMex.DataAbstract.Linq {
       
     internal IRemoteTable GetRemoteTableByShortName(string aName) {
       if (fTables != null)
-        foreach (KeyValuePair<string, IRemoteTable> lIRemoteTable in fTables)
-          if (aName.Equals(lIRemoteTable.Value.TableName))
-            return lIRemoteTable.Value;
+        foreach (KeyValuePair<string, IRemoteTable> kv in fTables)
+          if (aName.Equals(kv.Value.TableName))
+            return kv.Value;
       return null;
     }
 
@@ -356,9 +356,9 @@ namespace BranoMex.DataAbstract.Linq {
             continue;
           if (ld != null)
             foreach (DeltaChange lChange in ld) {
-              int aChange = IndexOfChange(lOriginal, lChange.ChangeID);
-              if (aChange > -1) {
-                lOriginal.RemoveAt(aChange);
+              int lIndex = IndexOfChange(lOriginal, lChange.ChangeID);
+              if (lIndex > -1) {
+                lOriginal.RemoveAt(lIndex);
                 lOriginal.Add(lChange);
               }
             }

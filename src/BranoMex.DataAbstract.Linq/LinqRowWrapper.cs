@@ -15,13 +15,13 @@ namespace BranoMex.DataAbstract.Linq
     internal class LinqRowWrapper<T> : IRowHelper
     {
         // Fields
-        private IRemoteTable fRow;
+        private IRemoteTable fTable;
         private T fData;
 
         // Methods
-        public LinqRowWrapper(IRemoteTable aRow, T aData)
+        public LinqRowWrapper(IRemoteTable aTable, T aData)
         {
-            this.fRow = aRow;
+            this.fTable = aTable;
             this.fData = aData;
         }
 
@@ -30,7 +30,7 @@ namespace BranoMex.DataAbstract.Linq
         {
             get
             {
-                return this.fRow.TableName;
+                return this.fTable.TableName;
             }
         }
 
@@ -41,12 +41,12 @@ namespace BranoMex.DataAbstract.Linq
 
         public object get_CurrentValues(string index)
         {
-            return this.fRow.Properties[this.fRow.Schema.Fields.IndexOfName(index)].GetValue(this.fData, null);
+            return this.fTable.Properties[this.fTable.Schema.Fields.IndexOfName(index)].GetValue(this.fData, null);
         }
 
         public void set_CurrentValues(string index, object value)
         {
-            this.fRow.Properties[this.fRow.Schema.Fields.IndexOfName(index)].SetValue(this.fData, value, null);
+            this.fTable.Properties[this.fTable.Schema.Fields.IndexOfName(index)].SetValue(this.fData, value, null);
         }
 
         public object get_PreviousValues(string index)
@@ -56,29 +56,29 @@ namespace BranoMex.DataAbstract.Linq
 
         public object get_CurrentValues(int index)
         {
-            return this.fRow.Properties[index].GetValue(this.fData, null);
+            return this.fTable.Properties[index].GetValue(this.fData, null);
         }
 
         public void set_CurrentValues(int index, object value)
         {
-            this.fRow.Properties[index].SetValue(this.fData, value, null);
+            this.fTable.Properties[index].SetValue(this.fData, value, null);
         }
 
         public DataType get_FieldType(int index)
         {
-            return this.fRow.Schema.Fields[index].DataType;
+            return this.fTable.Schema.Fields[index].DataType;
         }
 
         public string get_FieldName(int index)
         {
-            return this.fRow.Schema.Fields[index].Name;
+            return this.fTable.Schema.Fields[index].Name;
         }
 
         public int FieldCount
         {
             get
             {
-                return this.fRow.Schema.Fields.Count;
+                return this.fTable.Schema.Fields.Count;
             }
         }
 

@@ -83,9 +83,9 @@ namespace BranoMex.DataAbstract.Linq
             }
 
             var rootExpression = RootQueryableFinder.Find(this.Expression);
-            var projector = Expression.Convert(Expression.Property(rootExpression, typeof(IQueryable).GetProperty("Provider")), typeof(IRemoteQueryProvider));
-            var lambda2 = ProjectionBuilder.Build(this, projection, projector);
-            var reader = ProjectionBuilder.GetReader(lambda2, projection.Aggregator, expectsCloningResult: true);
+            var provider = Expression.Convert(Expression.Property(rootExpression, typeof(IQueryable).GetProperty("Provider")), typeof(IRemoteQueryProvider));
+            var projector = ProjectionBuilder.Build(this, projection, provider);
+            var reader = ProjectionBuilder.GetReader(projector, projection.Aggregator, expectsCloningResult: true);
 
             var paramNames = parameters.Select(v => v.Name).ToArray();
             var paramValues = parameters.Select(v => (ConstantExpression)v.Value).Select(c => c == null ? null : c.Value).ToArray();
