@@ -305,7 +305,6 @@ namespace BranoMex.DataAbstract.Linq
             if ((pkFields == null ? 0 : pkFields.Length) == 0)
                 pkFields = fSchema.Fields.GetLoggedFields();
 
-            bool auto_inc = fSchema.Fields.HasServerRefreshFields() || fSchema.Fields.HasAutoIncFields();
             var key = new List<KeyValuePair<int, object>>(pkFields.Count());
 
             //foreach change select one record from the original table
