@@ -5,11 +5,7 @@ namespace BranoMex.DataAbstract.Linq
     using global::System.Collections.Generic;
     using System.Collections;
     using BranoMex.DataAbstract.Linq;
-    using global::System;
-    using global::System.Data;
-    using global::System.Collections.Generic;
     using global::System.Linq;
-    using BranoMex.DataAbstract.Linq;
     using global::System.ComponentModel;
     using global::System.Runtime.CompilerServices;
     using global::System.Runtime.InteropServices;
@@ -27,9 +23,9 @@ namespace BranoMex.DataAbstract.Linq
             {
                 fUseMonoWorkaround = true;
                 BindingList<MonoBindingListTestClass> list = new BindingList<MonoBindingListTestClass>();
-                MonoBindingListTestClass local = list.AddNew();
+                MonoBindingListTestClass probe = list.AddNew();
                 list.ListChanged += new ListChangedEventHandler(BindingListExtensions.MonoChanged);
-                local.Change = true;
+                probe.Change = true;
             }
         }
 

@@ -284,8 +284,7 @@ namespace BranoMex.DataAbstract.Linq
                     {
                         dataTypeDefault = ((DataTypeAttribute) customAttributes[0]).DataType;
                     }
-                    DataType type3 = dataTypeDefault;
-                    switch (type3)
+                    switch (dataTypeDefault)
                     {
                         case DataType.AutoInc:
                         case DataType.LargeAutoInc:
@@ -392,12 +391,11 @@ namespace BranoMex.DataAbstract.Linq
             int index = this.FindMatchingRecord(rec);
             if (index != -1)
             {
-                T local = this[index];
+                T existing = this[index];
                 if (this.fAllProps == null)
                 {
                     this.fAllProps = typeof(T).GetProperties(BindingFlags.Instance | BindingFlags.Public);
                 }
-                PropertyInfo[] fAllProps = this.fAllProps;
                 for (int i = 0; i < fAllProps.Length; i++)
                 {
                     PropertyInfo info = fAllProps[i];
@@ -405,7 +403,7 @@ namespace BranoMex.DataAbstract.Linq
                     {
                         if (info.CanWrite && info.CanRead)
                         {
-                            info.SetValue(local, info.GetValue(rec, new object[0]), new object[0]);
+                            info.SetValue(existing, info.GetValue(rec, new object[0]), new object[0]);
                         }
                     }
                 }
@@ -431,9 +429,9 @@ namespace BranoMex.DataAbstract.Linq
                 {
                     if (rec != null)
                     {
-                        foreach (T local in rec)
+                        foreach (T item in rec)
                         {
-                            this.MergeRecord(local);
+                            this.MergeRecord(item);
                         }
                     }
                 }

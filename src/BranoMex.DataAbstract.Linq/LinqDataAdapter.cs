@@ -91,30 +91,29 @@ namespace BranoMex.DataAbstract.Linq {
     }
 
     internal object FillMethod(int[] anOffsets, System.Data.IDataReader aReader, RequestData aInfo, Expression aExpression) {
-      LinqDataAdapter lThis = this;
 
       LambdaExpression lLambda = aExpression as LambdaExpression;
       QueryResult lQR;
       if (Utilities.FindEnumerable(aExpression.Type) != null)
         lQR = new EnumerableQueryResult(aReader, anOffsets);
       else {
-        List<object[]> lResult = new List<object[]>();
+        List<object[]> lRows = new List<object[]>();
         while (aReader.Read()) {
           object[] lItem = new object[anOffsets == null ? 0 : anOffsets.Length];
           if (anOffsets != null)
             for (int j = 0; j < anOffsets.Length; j++) {
               lItem[anOffsets[j]] = aReader.GetValue(j);
             }
-          lResult.Add(lItem);
+          lRows.Add(lItem);
         }
 
-        lQR = new CloningQueryResult(lResult);
+        lQR = new CloningQueryResult(lRows);
       }
-      object lResult2;
+      object lResult;
       if (lLambda != null)
-        lResult2 = Expression.Invoke(aInfo.Reader, Expression.Constant(lQR));
+        lResult = Expression.Invoke(aInfo.Reader, Expression.Constant(lQR));
       else
-        lResult2 = ((aInfo.Reader.Compile() as Func<QueryResult, object>))(lQR);
+        lResult = aInfo.Reader.Compile()(lQR);
 
       if (lQR is EnumerableQueryResult) {
         var lType = Utilities.GetElementType(aExpression.Type);
@@ -131,7 +130,7 @@ namespace BranoMex.DataAbstract.Linq {
         if (ltb != null)
           ltb.IgnoreChange = true;
 
-        var lEnumerable = lResult2 as System.Collections.IEnumerable;
+        var lEnumerable = lResult as System.Collections.IEnumerable;
         if (lEnumerable != null)
           foreach (object obj in lEnumerable)
             lTempList.Add(obj);
@@ -139,19 +138,19 @@ namespace BranoMex.DataAbstract.Linq {
         if (ltb != null)
           ltb.IgnoreChange = false;
 
-        lResult2 = lTempList;
+        lResult = lTempList;
       }
-      else if (lThis.UseBindableClass && lResult2 != null && aExpression.Type.IsClass && aExpression.Type.GetConstructor(new Type[] { }) != null) {
+      else if (UseBindableClass && lResult != null && aExpression.Type.IsClass && aExpression.Type.GetConstructor(new Type[] { }) != null) {
         var at = aExpression.Type.GetCustomAttributes(typeof(TableNameAttribute), true);
         if ((at != null ? at.Length : 0) > 0) {
           var ltb = (IDABindingList)Activator.CreateInstance(typeof(DABindingList<>).MakeGenericType(aExpression.Type), aInfo.RemoteTable);
           ltb.IgnoreChange = true;
-          ltb.Add(lResult2);
+          ltb.Add(lResult);
           ltb.IgnoreChange = false;
         }
       }
 
-      return lResult2;
+      return lResult;
     }
 
     internal object CheckAsyncResult(Expression expr) {
@@ -163,8 +162,7 @@ namespace BranoMex.DataAbstract.Linq {
     }
 
     internal void MergeDelta() {
-      LinqDataAdapter lThis = this;
-      lThis.SyncRelatedFields();
+      SyncRelatedFields();
       if (fTables != null)
         foreach (KeyValuePair<string, IRemoteTable> kv in fTables)
           kv.Value.MergeChanges();
@@ -185,14 +183,13 @@ namespace BranoMex.DataAbstract.Linq {
       
     internal IRemoteTable GetRemoteTableByShortName(string aName) {
       if (fTables != null)
-        foreach (KeyValuePair<string, IRemoteTable> lIRemoteTable in fTables)
-          if (aName.Equals(lIRemoteTable.Value.TableName))
-            return lIRemoteTable.Value;
+        foreach (KeyValuePair<string, IRemoteTable> kv in fTables)
+          if (aName.Equals(kv.Value.TableName))
+            return kv.Value;
       return null;
     }
 
     internal void SyncRelatedFields() {
-      LinqDataAdapter lThis = this;
       if (fTables != null)
         foreach (KeyValuePair<string, IRemoteTable> kv in fTables) {
           var lTable = kv.Value;
@@ -203,7 +200,7 @@ namespace BranoMex.DataAbstract.Linq {
               if ((at != null ? at.Length : 0) == 0)
                 continue;
               var lAttr = at[0] as RelationAttribute;
-              var lNewTable = lThis.GetRemoteTableByShortName(lAttr.RelationTableName);
+              var lNewTable = GetRemoteTableByShortName(lAttr.RelationTableName);
               if (lNewTable == null)
                 continue;
               var lCache = new Dictionary<object, object>();
@@ -334,35 +331,34 @@ namespace BranoMex.DataAbstract.Linq {
     /// Sends all pending changes of all tables to the server.
     /// </summary>
     public void ApplyChanges() {
-      LinqDataAdapter lThis = this;
       
       // Collect all changes. We send these as open arrays to support Linked tables
       List<Delta> lDelta = new List<Delta>();
-      lThis.TriggerApplyChanges();
+      TriggerApplyChanges();
       if (fTables != null)
         foreach (KeyValuePair<string, IRemoteTable> kv in fTables) {
           if (kv.Value.Changes.Count > 0)
             lDelta.Add(kv.Value.Changes);
         }
 
-      Delta[] lDelta2 = new Delta[lDelta.Count];
+      Delta[] lDeltaClones = new Delta[lDelta.Count];
       for (int i = 0; i < lDelta.Count; i++)
-        lDelta2[i] = (lDelta[i].Clone() as Delta);
+        lDeltaClones[i] = (lDelta[i].Clone() as Delta);
       
-      InternalUpdate(lDelta2);
+      InternalUpdate(lDeltaClones);
 
       // Put the Delta in back into the Tables;
-      if (lDelta2 != null)
-        foreach (Delta ld in lDelta2) {
-          var lTable = lThis.GetRemoteTableByShortName(ld.Name);
+      if (lDeltaClones != null)
+        foreach (Delta ld in lDeltaClones) {
+          var lTable = GetRemoteTableByShortName(ld.Name);
           var lOriginal = lTable == null ? null : lTable.Changes;
           if (lOriginal == null)
             continue;
           if (ld != null)
             foreach (DeltaChange lChange in ld) {
-              int aChange = lThis.IndexOfChange(lOriginal, lChange.ChangeID);
-              if (aChange > -1) {
-                lOriginal.RemoveAt(aChange);
+              int lIndex = IndexOfChange(lOriginal, lChange.ChangeID);
+              if (lIndex > -1) {
+                lOriginal.RemoveAt(lIndex);
                 lOriginal.Add(lChange);
               }
             }
@@ -377,18 +373,18 @@ namespace BranoMex.DataAbstract.Linq {
             }
         }
 
-      lThis.MergeDelta();
+      MergeDelta();
 
       List<DeltaChange> lDeltaChanges = new List<DeltaChange>();
       StringBuilder lException = new StringBuilder();
       if (lDelta != null)
         foreach (Delta ld in lDelta) {
-          lThis.CheckFailures(ld, lDeltaChanges, lException);
+          CheckFailures(ld, lDeltaChanges, lException);
         }
 
-      lThis.CancelChanges();
+      CancelChanges();
 
-      lThis.ThrowFailures(lDeltaChanges, lException.ToString());
+      ThrowFailures(lDeltaChanges, lException.ToString());
     }
 
     /// <summary>
@@ -398,10 +394,9 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="state">Opaque state object</param>
     /// <returns>IAsyncResult to use to check call status.</returns>
     public IAsyncResult BeginApplyChanges(AsyncCallback cb, object state) {
-      LinqDataAdapter lThis = this;
       // Collect all changes. We send these as open arrays to support Linked tables
       List<Delta> lDelta = new List<Delta>();
-      lThis.TriggerApplyChanges();
+      TriggerApplyChanges();
       if (fTables != null)
         foreach (KeyValuePair<string, IRemoteTable> kv in fTables) {
           if (kv.Value.Changes.Count > 0)
@@ -418,20 +413,17 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="state">Opaque state object</param>
     /// <returns>IAsyncResult to use to check call status.</returns>
     public IAsyncResult BeginExecute(IQueryable[] Query, AsyncCallback cb, object state) {
-      LinqDataAdapter lThis = this;
       RequestData[] lInfo;
       Expression[] lExpr;
       PrepareQueries(Query, out lInfo, out lExpr);
       
-      System.IAsyncResult lResult;
       LINQRDAAsyncState lState = new LINQRDAAsyncState(cb) { RequestInfo = lInfo, Expression = lExpr };
-      lResult = lState;
       lState.AsyncResult = BeginFetchData(lInfo.Select(a => a.RequestInfo).ToArray(), lInfo.Select(a => a.TableName).ToArray(), (anIdx, anOffsets, aReader) => {
         lock (fAsyncResults)
           fAsyncResults[lExpr[anIdx]] = FillMethod(anOffsets, aReader, lInfo[anIdx], lExpr[anIdx]);
-      }, (lResult as LINQRDAAsyncState).Callback, state);
+      }, lState.Callback, state);
 
-      return lResult;
+      return lState;
     }
 
     /// <summary>
@@ -466,10 +458,9 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="Query">Queries to execute.</param>
     /// <returns>object array of results</returns>
     public object[] Execute(IQueryable[] Query) {
-      LinqDataAdapter lThis = this;
       RequestData[] lInfo;
       Expression[] lExpr;
-      lThis.PrepareQueries(Query, out lInfo, out lExpr);
+      PrepareQueries(Query, out lInfo, out lExpr);
       
       object[] lResult = new object[Query == null ? 0 : Query.Length];
       FetchData(lInfo.Select(a => a.RequestInfo).ToArray(), lInfo.Select(a => a.TableName).ToArray(), (anIdx, anOffsets, aReader) => {
@@ -485,10 +476,9 @@ namespace BranoMex.DataAbstract.Linq {
     /// <typeparam name="T">Type of the row to create</typeparam>
     /// <returns>Instance of T</returns>
     public T NewRow<T>() where T : class, new() {
-      LinqDataAdapter lThis = this;
       var lResult = new T();
-      if (lThis.UseBindableClass) {
-        var lTable = lThis.GetTable<T>();
+      if (UseBindableClass) {
+        var lTable = GetTable<T>();
         var lChange = lTable.Changes.Add(lTable.Changes.CurrentChangeID);
         lTable.OriginalChanges.Add(new DeltaOrigin<T>(lResult, lChange));
         lChange.Type = ChangeType.Insert;
@@ -518,13 +508,13 @@ namespace BranoMex.DataAbstract.Linq {
         }
 
         if (lResult is INotifyPropertyChanged) {
-          var lWorker = new InsertWorker<T>(lResult, lThis.GetTable<T>(), lChange);
+          var lWorker = new InsertWorker<T>(lResult, GetTable<T>(), lChange);
           (lResult as INotifyPropertyChanged).PropertyChanged += new PropertyChangedEventHandler(lWorker.Changed);
         }
       }
       
-      if (lThis.InitScriptProvider())
-        ScriptProvider.OnNewRow(new LinqRowWrapper<T>(lThis.GetTable<T>(), lResult));
+      if (InitScriptProvider())
+        ScriptProvider.OnNewRow(new LinqRowWrapper<T>(GetTable<T>(), lResult));
       return lResult;
     }
 
@@ -537,9 +527,7 @@ namespace BranoMex.DataAbstract.Linq {
     /// <remarks>The passed instance of T is added into the table; any modifications
     /// made to the object later will be represented in the DeltaChange.</remarks>
     public DeltaChange InsertRow<T>(T Data) where T : class, new() {
-      LinqDataAdapter lThis = this;
-      DeltaChange lResult;
-      var lTable = lThis.GetTable<T>();
+      var lTable = GetTable<T>();
       var lOriginal = lTable.OriginalChanges.Find((a) => (a.Table == Data));
       DeltaChange lChange;
       if (lOriginal == null) {
@@ -573,11 +561,10 @@ namespace BranoMex.DataAbstract.Linq {
           n++;
         }
       }
-      lResult = lChange;
 
-      if (lThis.InitScriptProvider())
-        ScriptProvider.OnNewRow(new LinqRowWrapper<T>(lThis.GetTable<T>(), Data));
-      return lResult;
+      if (InitScriptProvider())
+        ScriptProvider.OnNewRow(new LinqRowWrapper<T>(GetTable<T>(), Data));
+      return lChange;
     }
 
     /// <summary>
@@ -587,9 +574,7 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="Data">Instance of T identifying the row to delete</param>
     /// <returns>DeltaChange describing the deleted row</returns>
     public DeltaChange DeleteRow<T>(T Data) where T : class, new(){
-      LinqDataAdapter lThis = this;
-      DeltaChange lResult;
-      var lTable = lThis.GetTable<T>();
+      var lTable = GetTable<T>();
       var lChange = lTable.Changes.Add(lTable.Changes.CurrentChangeID);
       lTable.OriginalChanges.Add(new DeltaOrigin<T>(Data, lChange));
       lChange.Type = ChangeType.Delete;      
@@ -601,11 +586,10 @@ namespace BranoMex.DataAbstract.Linq {
           n++;
         }
       }
-      lResult = lChange;
       
-      if (lThis.InitScriptProvider())
-        ScriptProvider.BeforeDelete(lResult);
-      return lResult;
+      if (InitScriptProvider())
+        ScriptProvider.BeforeDelete(lChange);
+      return lChange;
     }
 
     /// <summary>
@@ -616,9 +600,7 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="NewData">Data to be updated</param>
     /// <returns>DeltaChange describing the updated row.</returns>
     public DeltaChange UpdateRow<T>(T OriginalData, T NewData) where T : class, new() {
-      LinqDataAdapter lThis = this;
-      DeltaChange lResult;
-      var lTable = lThis.GetTable<T>();
+      var lTable = GetTable<T>();
       var lOriginal = lTable.OriginalChanges.Find((a) => (a.Table == NewData));
       DeltaChange lChange;
       if (lOriginal == null) {
@@ -637,10 +619,9 @@ namespace BranoMex.DataAbstract.Linq {
         }
       }
 
-      lResult = lChange;
-      if (lThis.InitScriptProvider())
-        ScriptProvider.BeforePost(lResult);
-      return lResult;
+      if (InitScriptProvider())
+        ScriptProvider.BeforePost(lChange);
+      return lChange;
     }
 
     /// <summary>
@@ -651,9 +632,7 @@ namespace BranoMex.DataAbstract.Linq {
     /// <returns>DeltaChange describing the updated row.</returns>
     /// <remarks>The existing instance will be updated with any later changes made.</remarks>
     public DeltaChange UpdateRow<T>(T Data) where T : class, new() {
-      LinqDataAdapter lThis = this;
-      DeltaChange lResult;
-      var lTable = lThis.GetTable<T>();
+      var lTable = GetTable<T>();
       var lChange = lTable.Changes.Add(lTable.Changes.CurrentChangeID);
       lTable.OriginalChanges.Add(new DeltaOrigin<T>(Data, lChange));
       lChange.Type = ChangeType.Update;      
@@ -667,11 +646,10 @@ namespace BranoMex.DataAbstract.Linq {
           n++;
         }
       }
-      lResult = lChange;
 
-      if (lThis.InitScriptProvider())
-        ScriptProvider.BeforePost(lResult);
-      return lResult;
+      if (InitScriptProvider())
+        ScriptProvider.BeforePost(lChange);
+      return lChange;
     }
 
     /// <summary>
@@ -682,12 +660,11 @@ namespace BranoMex.DataAbstract.Linq {
     /// <returns>New instance containing the <em>original</em> contents of the old row.</returns>
     /// <remarks>If the source object implements ICloneable the Clone method is used, elsewise properties are copied.</remarks>
     public T CloneTable<T>(T aInput) where T : class, new() {
-      LinqDataAdapter lThis = this;
       if (aInput is ICloneable)
         return (T)(aInput as ICloneable).Clone();
       
       T lResult = new T();
-      var lTable = lThis.GetTable<T>();
+      var lTable = GetTable<T>();
       for (int i = 0; i < lTable.fProperties.Length; i++) {
         lTable.fProperties[i].SetValue(lResult, lTable.fProperties[i].GetValue(aInput, null), null);
       }
@@ -718,10 +695,9 @@ namespace BranoMex.DataAbstract.Linq {
     /// <param name="Parameters">Parameters to pass with the request. May be null or empty</param>
     /// <returns>Query on the RemoteTable of T</returns>
     public RemoteTableQuery<T> GetTable<T>(DataParameter[] Parameters) where T : class, new() {
-      LinqDataAdapter lThis = this;
-      RemoteTable<T> lBase = lThis.GetTable<T>();
+      RemoteTable<T> lBase = GetTable<T>();
       if ((Parameters != null ? Parameters.Length : 0) > 0)
-        return (RemoteTableQuery<T>)ParameterizedRequest.WithParameters(lBase, Parameters);
+        return ParameterizedRequest.WithParameters(lBase, Parameters);
       else
         return lBase;
     }

@@ -23,7 +23,6 @@ namespace BranoMex.DataAbstract.Linq
                 return null;
 
             int cDelIdx;
-            DeltaOrigin<T> resDelList = null;
 
             for (cDelIdx = 0; cDelIdx <= fOriginalChanges.Count - 1; cDelIdx++)
             {
@@ -48,7 +47,7 @@ namespace BranoMex.DataAbstract.Linq
                     return curDelList;
             }
 
-            return resDelList;
+            return null;
         }
 
         internal RequestData Translate(Expression anExpression)
@@ -84,9 +83,9 @@ namespace BranoMex.DataAbstract.Linq
             }
 
             var rootExpression = RootQueryableFinder.Find(this.Expression);
-            var projector = Expression.Convert(Expression.Property(rootExpression, typeof(IQueryable).GetProperty("Provider")), typeof(IRemoteQueryProvider));
-            var lambda2 = ProjectionBuilder.Build(this, projection, projector);
-            var reader = ProjectionBuilder.GetReader(lambda2, projection.Aggregator, expectsCloningResult: true);
+            var provider = Expression.Convert(Expression.Property(rootExpression, typeof(IQueryable).GetProperty("Provider")), typeof(IRemoteQueryProvider));
+            var projector = ProjectionBuilder.Build(this, projection, provider);
+            var reader = ProjectionBuilder.GetReader(projector, projection.Aggregator, expectsCloningResult: true);
 
             var paramNames = parameters.Select(v => v.Name).ToArray();
             var paramValues = parameters.Select(v => (ConstantExpression)v.Value).Select(c => c == null ? null : c.Value).ToArray();
@@ -103,8 +102,8 @@ namespace BranoMex.DataAbstract.Linq
             else
             {
                 DataParameter[] lImportedParams = new DataParameter[(lNewParams).Length + (result.RequestInfo.Parameters).Length];
-                Array.Copy(lNewParams as Array, lImportedParams as Array, (lNewParams).Length);
-                Array.Copy(result.RequestInfo.Parameters as Array, 0, lImportedParams as Array, (lNewParams).Length, (result.RequestInfo.Parameters).Length);
+                Array.Copy(lNewParams, lImportedParams, (lNewParams).Length);
+                Array.Copy(result.RequestInfo.Parameters, 0, lImportedParams, (lNewParams).Length, (result.RequestInfo.Parameters).Length);
                 result.RequestInfo.Parameters = lImportedParams;
             }
             }
@@ -306,7 +305,6 @@ namespace BranoMex.DataAbstract.Linq
             if ((pkFields == null ? 0 : pkFields.Length) == 0)
                 pkFields = fSchema.Fields.GetLoggedFields();
 
-            bool auto_inc = fSchema.Fields.HasServerRefreshFields() || fSchema.Fields.HasAutoIncFields();
             var key = new List<KeyValuePair<int, object>>(pkFields.Count());
 
             //foreach change select one record from the original table
@@ -379,8 +377,6 @@ namespace BranoMex.DataAbstract.Linq
             if (lRes != null)
                 return lRes;
 
-            LambdaExpression lambda = anExpression as LambdaExpression;
-
             object lResultData = null;
 
             var request = Translate(anExpression);
@@ -410,8 +406,8 @@ namespace BranoMex.DataAbstract.Linq
             elType = Utilities.GetElementType(elType);
             try
             {
-                Type elType2 = typeof(RemoteTableQuery<>).MakeGenericType(elType);
-                return (IQueryable)Activator.CreateInstance(elType2, new object[] { this, anExpression });
+                Type queryType = typeof(RemoteTableQuery<>).MakeGenericType(elType);
+                return (IQueryable)Activator.CreateInstance(queryType, new object[] { this, anExpression });
 
 
             }
@@ -448,9 +444,7 @@ namespace BranoMex.DataAbstract.Linq
 
         public T CloneTable(T aInput)
         {
-            T result = fDataAdapter.CloneTable<T>(aInput);
-
-            return result;
+            return fDataAdapter.CloneTable<T>(aInput);
         }
 
         public PropertyInfo[] GetPropertiesWithRelation()
