@@ -8,9 +8,7 @@ namespace BranoMex.DataAbstract.Linq
     using global::System.Linq;
     using global::System.ComponentModel;
     using global::System.Runtime.CompilerServices;
-    using global::System.Runtime.InteropServices;
 
-    [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
     public static class BindingListExtensions
     {
         // Fields

@@ -9,10 +9,8 @@ namespace BranoMex.DataAbstract.Linq
     using global::System.Diagnostics;
     using global::System.Reflection;
     using global::System.Runtime.CompilerServices;
-    using global::System.Runtime.InteropServices;
     using global::System.Threading;
 
-    [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
     public partial class DABindingList<T> : BindingList<T>, IDABindingList, IDAApplyChangesCallback where T: class, new()
     {
         // Fields

@@ -5,10 +5,8 @@ namespace BranoMex.DataAbstract.Linq
     using BranoMex.DataAbstract.Linq;
     using BranoMex.DataAbstract.Schema;
     using global::System.ComponentModel;
-    using global::System.Runtime.InteropServices;
     using global::System.Threading;
 
-    [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
     internal partial class InsertWorker<T> where T: class, new()
     {
         // Fields

@@ -7,7 +7,6 @@ using System.Drawing;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using BranoMex.DataAbstract;
 using BranoMex.DataAbstract.Linq;
@@ -91,7 +90,6 @@ namespace BranoMex.DataAbstract.Linq {
     }
 
     internal object FillMethod(int[] anOffsets, System.Data.IDataReader aReader, RequestData aInfo, Expression aExpression) {
-
       LambdaExpression lLambda = aExpression as LambdaExpression;
       QueryResult lQR;
       if (Utilities.FindEnumerable(aExpression.Type) != null)
@@ -252,7 +250,6 @@ namespace BranoMex.DataAbstract.Linq {
       return false;
     }
 
-    [StructLayout(LayoutKind.Auto,CharSet=CharSet.Auto)]
     internal class LINQRDAAsyncState : AsyncResultWrapper {
       public RequestData[] RequestInfo;
       public Expression[] Expression;
@@ -331,7 +328,6 @@ namespace BranoMex.DataAbstract.Linq {
     /// Sends all pending changes of all tables to the server.
     /// </summary>
     public void ApplyChanges() {
-      
       // Collect all changes. We send these as open arrays to support Linked tables
       List<Delta> lDelta = new List<Delta>();
       TriggerApplyChanges();

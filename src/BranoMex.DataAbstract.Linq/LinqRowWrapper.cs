@@ -9,9 +9,7 @@ namespace BranoMex.DataAbstract.Linq
     using global::System.Data.Common;
     using global::System.Drawing;
     using global::System.Runtime.CompilerServices;
-    using global::System.Runtime.InteropServices;
 
-    [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
     internal class LinqRowWrapper<T> : IRowHelper
     {
         // Fields

@@ -7,9 +7,7 @@ namespace BranoMex.DataAbstract.Linq
     using global::System.ComponentModel;
     using global::System.Linq.Expressions;
     using global::System.Runtime.CompilerServices;
-    using global::System.Runtime.InteropServices;
 
-    [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
     internal class ProjectedColumns
     {
         // Fields
